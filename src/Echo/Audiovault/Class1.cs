@@ -1,0 +1,9 @@
+namespace Echo.Audiovault
+{
+    /// <summary>
+    /// This class is empty.
+    /// </summary>
+    class Class1
+    {
+    }
+}

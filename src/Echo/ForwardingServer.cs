@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+using System.Threading;
+using EchoLogging;
+
+namespace Echo
+{
+    public class ForwardingServer
+    {
+        public static ForwardingServer Server = null;
+        TcpListener tcpListener;
+        Thread listenThread;
+
+        private List<ForwardingServerClient> clients = new List<ForwardingServerClient>();
+
+        /// <summary>
+        /// Truncates or right-pads with spaces to exactly length characters; zero or negative
+        /// length gives "", and a null string gives length spaces via the catch.
+        /// </summary>
+        public static string make_length(string str, int length)
+        {
+            if (length <= 0)
+            {
+                return "";
+            }
+            try
+            {
+                if (str.Length > length)
+                {
+                    str = str.Substring(0, length);
+                }
+                else if (str.Length < length)
+                {
+                    str = str.PadRight(length, ' ');
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Error preparing string '{0}'/{1} for forwarding: {2}", str, length, ex.ToString());
+                return "".PadRight(length, ' ');
+            }
+            return str;
+        }
+
+        /// <summary>
+        /// Fixed-width record: category 3, cut 4, "SONG", title 43, artist 34, then 37 blank
+        /// characters, length 5, CR and NUL, 132 characters in total.
+        /// </summary>
+        public static string get_message_from_song(SS32Event song)
+        {
+            try
+            {
+                StringBuilder s = new StringBuilder();
+                s.Append(make_length(song.CatId, 3));
+                s.Append(make_length(song.CutId, 4));
+                s.Append("SONG");
+                s.Append(make_length(song.Title, 43));
+                s.Append(make_length(song.Artist, 34));
+                s.Append(make_length("", 34));
+                s.Append(make_length("", 2));
+                s.Append(make_length("", 1));
+                s.Append(make_length(song.Len, 5));
+                s.Append('\r');
+                s.Append('\0');
+                return s.ToString();
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Couldn't pack song into message to forward: {0}", ex.ToString());
+            }
+            return "";
+        }
+
+        public ForwardingServer()
+        {
+            try
+            {
+                StationConfigNowPlayingForwarding settings = Program.mainStation.nowplaying.forwarding;
+                tcpListener = new TcpListener(IPAddress.Parse(settings.bindaddress), settings.port);
+                listenThread = new Thread(new ThreadStart(ListenForClients));
+                listenThread.Start();
+                Server = this;
+                Logging.Info("Listening on port {0} to forward NP data", settings.port);
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Couldn't listen on port {0} to forward NP data:\n{1}", Program.mainStation.nowplaying.port, ex.Message);
+            }
+        }
+
+        public void stop()
+        {
+            try
+            {
+                listenThread.Abort();
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Couldn't abort forwarding server thread: {0}", ex.ToString());
+            }
+        }
+
+        private void ListenForClients()
+        {
+            try
+            {
+                tcpListener.Start();
+                while (true)
+                {
+                    try
+                    {
+                        TcpClient client = tcpListener.AcceptTcpClient();
+
+                        Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClient));
+                        clientThread.Start(client);
+                        Logging.Info("Client connected to NP Forwarder");
+                    }
+                    catch (Exception ex)
+                    {
+                        Logging.Error("Error accepting NP Forwarder client connection: {0}", ex.ToString());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Error listening for Now Playing information: {0}", ex.ToString());
+            }
+        }
+
+
+        private void HandleClient(object client)
+        {
+            TcpClient tcpClient = null;
+            try
+            {
+                tcpClient = (TcpClient)client;
+                ForwardingServerClient serverClient = new ForwardingServerClient(tcpClient);
+                add_client(serverClient);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public class BroadcastMessage
+        {
+            public BroadcastMessage(ForwardingServerClient client, string message)
+            {
+                this.client = client;
+                this.message = message;
+            }
+            public ForwardingServerClient client;
+            public string message;
+        }
+
+        public void broadcast(string message)
+        {
+            try
+            {
+                // FindAll copies the list so clients removed during sending do not disturb the
+                // iteration; each send runs on the thread pool so one slow client does not delay
+                // the rest.
+                clients.FindAll((client) => true).ForEach((client) =>
+                {
+                    try
+                    {
+                        ThreadPool.QueueUserWorkItem(o =>
+                        {
+                            try
+                            {
+                                BroadcastMessage msg = (BroadcastMessage)o;
+                                msg.client.send(msg.message);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logging.Error("Error sending single client message during broadcast: {0}", ex.ToString());
+                            }
+                        }, new BroadcastMessage(client, message));
+                    }
+                    catch (Exception) { }
+                });
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Error broadcasting NP Forwarding message: {0}", ex.ToString());
+            }
+        }
+
+        public void remove_client(ForwardingServerClient client)
+        {
+            try
+            {
+                // Clients are matched by guid rather than reference.
+                int index = clients.FindIndex((c) =>
+                {
+                    try
+                    {
+                        return c.guid.Equals(client.guid);
+                    }
+                    catch (Exception) { }
+                    return false;
+                });
+                if (index >= 0)
+                {
+                    clients.RemoveAt(index);
+                }
+            }
+            catch (Exception) { }
+        }
+
+        public void add_client(ForwardingServerClient client)
+        {
+            try
+            {
+                clients.Add(client);
+            }
+            catch (Exception) { }
+        }
+    }
+}

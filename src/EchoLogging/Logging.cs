@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using NLog;
+using System.Diagnostics;
+using System.Reflection;
+
+
+namespace EchoLogging
+{
+    public class Log {
+        public string type;
+        public string message;
+        public DateTime timestamp;
+
+        public Log(string type, string message) {
+            this.type = type;
+            this.message = message;
+            this.timestamp = DateTime.Now;
+        }
+    }
+
+    public class Logging {
+
+        public static Dictionary<string, LimitedQueue<Log>> Queues = new Dictionary<string, LimitedQueue<Log>>();
+        public static Queue<Log> DebugQueue = new Queue<Log>(100);
+        public static Queue<Log> InfoQueue = new Queue<Log>(100);
+        public static Queue<Log> WarnQueue = new Queue<Log>(100);
+        public static Queue<Log> ErrorQueue = new Queue<Log>(100);
+
+        public static Queue<Log> AllQueue = new Queue<Log>(100);
+
+        public static Log[] GetLogs(string type) {
+            try {
+                if (Queues.ContainsKey(type)) {
+                    return Queues[type].ToArray();
+                } else {
+                    return new Log[] { };
+                }
+            } catch (System.Exception e) {
+                NLog.LogManager
+                    .GetCurrentClassLogger()
+                    .Error("Error getting Echo Application Logs '{0}': {1}", type, e.ToString());
+            }
+            return new Log[] { };
+        }
+
+        /// <summary>
+        /// frame_count says how many stack frames to skip to reach the original caller. Every
+        /// wrapper adds 1 before delegating, and the count is reset to 1 after use. The static
+        /// counter is not thread-safe.
+        /// </summary>
+        public static void ToNLog(string type, string message) {
+            try {
+                StackFrame callStack = new StackFrame(frame_count);
+                MethodBase methodInfo = callStack.GetMethod();
+
+                String source = (methodInfo.DeclaringType).ToString();
+
+                NLog.LogManager
+                            .GetLogger(source)
+                            .Log(NLog.LogLevel.FromString(type), message);
+
+                // The reset is skipped if the lookup above throws, so the next log entry may name
+                // the wrong source class.
+                Logging.frame_count = 1;
+            } catch (System.Exception e) {
+                NLog.LogManager
+                    .GetCurrentClassLogger()
+                    .Error("Error during Echo Application Logging: {0}", e.ToString());
+            }
+        }
+
+        public static void Log(string message) {
+            frame_count += 1;
+            Log("Info", message);
+        }
+
+        /// <summary>
+        /// Debug entries go only to NLog. Other levels are also kept in a per-type queue and in the
+        /// shared "All" queue, each capped at 100 entries.
+        /// </summary>
+        public static void Log(string type, string message) {
+            try {
+                frame_count += 1;
+
+                ToNLog(type, message);
+
+                if (type == "Debug") return;
+
+                Log l = new Log(type, message);
+
+                if (!Queues.ContainsKey(type)) {
+                    Queues.Add(type, new LimitedQueue<Log>(100));
+                }
+
+                LimitedQueue<Log> tQueue = Queues[type];
+                tQueue.Enqueue(l);
+
+                if (!Queues.ContainsKey("All")) {
+                    Queues.Add("All", new LimitedQueue<Log>(100));
+                }
+
+                tQueue = Queues["All"];
+                tQueue.Enqueue(l);
+
+            } catch (System.Exception e) {
+                NLog.LogManager
+                    .GetCurrentClassLogger()
+                    .Error("Error during Echo Application Logging: {0}", e.ToString());
+            }
+        }
+
+        /// <summary>
+        /// string.Format throws if the format has more placeholders than arguments. That happens
+        /// before the try block in Log, so the exception reaches the caller.
+        /// </summary>
+        public static void Log(string type, string format, params object[] strings) {
+            frame_count += 1;
+            string message = string.Format(format, strings);
+            Log(type, message);
+        }
+
+
+        public static void Info(string message) {
+            frame_count += 1;
+            Log("Info", message);
+        }
+
+        public static void Info(string format, params object[] strings) {
+            frame_count += 1;
+            Log("Info", format, strings);
+        }
+
+        public static void Warn(string message) {
+            frame_count += 1;
+            Log("Warn", message);
+        }
+
+        public static void Warn(string format, params object[] strings) {
+            frame_count += 1;
+            Log("Warn", format, strings);
+        }
+
+        public static void Error(string message) {
+            frame_count += 1;
+            Log("Error", message);
+        }
+
+        public static void Error(string format, params object[] strings) {
+            frame_count += 1;
+            Log("Error", format, strings);
+        }
+
+        public static void Debug(string message) {
+            frame_count += 1;
+            Log("Debug", message);
+        }
+
+        public static void Debug(string format, params object[] strings) {
+            frame_count += 1;
+            Log("Debug", format, strings);
+        }
+
+        public static void ErrorException(string message, Exception ex) {
+            frame_count += 1;
+            Log("Error", message + " " + ex.ToString());
+        }
+
+        public static int frame_count = 1;
+    }
+
+    public class LimitedQueue<T> : Queue<T> {
+
+        private int limit = -1;
+
+        public int Limit {
+            get { return limit; }
+            set { limit = value; }
+        }
+
+        public LimitedQueue(int limit)
+            : base(limit) {
+            this.Limit = limit;
+        }
+
+        /// <summary>
+        /// Because this hides Queue.Enqueue with new rather than overriding it, the cap only
+        /// applies through a LimitedQueue-typed reference. Once full, the oldest item is dropped.
+        /// For example, adding a 101st item removes the first.
+        /// </summary>
+        public new void Enqueue(T item) {
+
+            if (Count >= Limit) {
+                Dequeue();
+            }
+
+            base.Enqueue(item);
+        }
+
+
+    }
+}
