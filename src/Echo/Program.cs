@@ -47,7 +47,7 @@ namespace Echo
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                 // The value name includes the station key, so several stations on one machine each
                 // get their own start-up entry.
-                rk.SetValue("RENRONOR.Echo." + mainStation.old_api_key, Application.ExecutablePath.ToString());
+                rk.SetValue("RENRONOR.Echo." + mainStation.get_old_api_key(), Application.ExecutablePath.ToString());
 
                 Logging.Info("Echo set to boot on system start.");
                 MessageBox.Show("Echo set to boot on system start.");
@@ -71,8 +71,8 @@ namespace Echo
                 try
                 {
                     // Title updates are allowed to fail so that start-up continues.
-                    EchoUI.Echo.SetControlPropertyThreadSafe(EchoUI.Echo.EchoDialog, "Text", "RENRONOR.Echo - " + mainStation.old_api_key);
-                    EchoUI.Echo.EchoDialog.notifyIcon1.Text = "RENRONOR.Echo - " + mainStation.old_api_key;
+                    EchoUI.Echo.SetControlPropertyThreadSafe(EchoUI.Echo.EchoDialog, "Text", "RENRONOR.Echo - " + mainStation.get_old_api_key());
+                    EchoUI.Echo.EchoDialog.notifyIcon1.Text = "RENRONOR.Echo - " + mainStation.get_old_api_key();
                 }
                 catch (Exception e)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using Echo.Properties;
 using System.Collections.Generic;
 using Echo.RCSXml;
 

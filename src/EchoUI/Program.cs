@@ -52,7 +52,7 @@ namespace EchoUI
                 {
                     global::Echo.Station _station = global::Echo.Program.GetStationConfig();
 
-                    string key = _station.old_api_key;
+                    string key = _station.get_old_api_key();
                     // With no key, only the path mutex applies; a failed config read is also
                     // ignored and leaves createdNew true.
                     if (key != null && key != "")

@@ -5,13 +5,11 @@ using System.IO;
 using System.Threading;
 
 using Nancy;
-using Nancy.ViewEngines;
 using System.Windows.Forms;
 using EchoUI;
-using EchoUI.Echo;
+using static EchoUI.Echo;
 
 using EchoLogging;
-using EchoUI.Console;
 
 namespace GARVEVEX {
 

@@ -106,7 +106,7 @@ namespace GARVEVEX
         /// </summary>
         public override void handle()
         {
-            foreach (GARVEVEX.IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry x in this.affectedEntries.Items)
+            foreach (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry x in this.affectedEntries.Items)
             {
                 if (Schedule.schedule.entries.ContainsKey(x.id))
                 {
@@ -119,10 +119,10 @@ namespace GARVEVEX
 
     public class playlistNotificationAffectedEntries
     {
-        [System.Xml.Serialization.XmlElementAttribute("executeWorkflow", typeof(GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesExecuteWorkflow))]
-        [System.Xml.Serialization.XmlElementAttribute("memoEntry", typeof(GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesMemoEntry))]
-        [System.Xml.Serialization.XmlElementAttribute("mergePointEntry", typeof(GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesMergePointEntry))]
-        [System.Xml.Serialization.XmlElementAttribute("playableEntry", typeof(GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))]
+        [System.Xml.Serialization.XmlElementAttribute("executeWorkflow", typeof(getScheduleByDateReplyScheduleSequentialEntriesExecuteWorkflow))]
+        [System.Xml.Serialization.XmlElementAttribute("memoEntry", typeof(getScheduleByDateReplyScheduleSequentialEntriesMemoEntry))]
+        [System.Xml.Serialization.XmlElementAttribute("mergePointEntry", typeof(getScheduleByDateReplyScheduleSequentialEntriesMergePointEntry))]
+        [System.Xml.Serialization.XmlElementAttribute("playableEntry", typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))]
         public object[] Items;
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using GARVEVEX.WideOrbit;
-using GARVEVEX.VoteOption;
 using Echo;
 using System.Threading;
 using EchoLogging;

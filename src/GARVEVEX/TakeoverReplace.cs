@@ -70,12 +70,12 @@ namespace GARVEVEX
 				EchoLogging.Logging.Info("Trying to do Takeover song replacement");
 				TakeoverQueueEntry tqe = Takeover.Queue.next();
 
-                GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry check = null;
+                getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry check = null;
 
                 // The playing song is needed to avoid queueing the same cut right after itself.
-                if (Schedule.schedule.entries.ContainsKey(Schedule.currentlyPlayingId) && Schedule.schedule.entries[Schedule.currentlyPlayingId].entry is GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)
+                if (Schedule.schedule.entries.ContainsKey(Schedule.currentlyPlayingId) && Schedule.schedule.entries[Schedule.currentlyPlayingId].entry is getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)
                 {
-                    check = ((GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)Schedule.schedule.entries[Schedule.currentlyPlayingId].entry);
+                    check = ((getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)Schedule.schedule.entries[Schedule.currentlyPlayingId].entry);
                 }
 
 				// Skips queue entries matching the playing cut or the last replacement; skipped

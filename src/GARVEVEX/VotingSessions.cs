@@ -101,8 +101,8 @@ namespace GARVEVEX
         /// <summary>
         /// These casts throw if the entry is not a playable entry.
         /// </summary>
-        public String cart { get { return ((GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry).cart; } }
-        public String category { get { return ((GARVEVEX.getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry).category; } }
+        public String cart { get { return ((getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry).cart; } }
+        public String category { get { return ((getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry).category; } }
         public String cut_id { get { return String.Format("{0}/{1}", category, cart); } }
 
         public VotingSessionSong(VotingSession session, ScheduleEntry entry)

@@ -1,9 +1,7 @@
 using System;
 using System.Dynamic;
 using Nancy;
-using Nancy.Conventions;
 using Nancy.Hosting.Self;
-using Nancy.Security;
 
 namespace EchoUI.WebAPI
 {
