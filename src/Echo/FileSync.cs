@@ -346,9 +346,7 @@ namespace Echo
                     insertCommand.Parameters["@artist"].Value = song.Artist.Trim();
                     insertCommand.Parameters["@title"].Value = song.title.Trim();
                     insertCommand.Parameters["@guid"].Value = song.guid.Trim();
-                    // The cast applies before the multiply, so totalTime is truncated first; for
-                    // example, 215.7 becomes 215 * 100 = 21500.
-                    insertCommand.Parameters["@length"].Value = (int)song.totalTime * 100;
+                    insertCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
 
                     // insert this new song
                     int results = insertCommand.ExecuteNonQuery();
@@ -360,7 +358,7 @@ namespace Echo
                         updateCommand.Parameters["@artist"].Value = song.Artist.Trim();
                         updateCommand.Parameters["@title"].Value = song.title.Trim();
                         updateCommand.Parameters["@guid"].Value = song.guid.Trim();
-                        updateCommand.Parameters["@length"].Value = (int)song.totalTime * 100;
+                        updateCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
 
                         int updateResults = updateCommand.ExecuteNonQuery();
 

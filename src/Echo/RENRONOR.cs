@@ -59,9 +59,8 @@ namespace Echo
         }
 
         /// <summary>
-        /// cc_file may list several comma-separated paths, and each one is written. Only an
-        /// exception outside FileOps.sync clears the result, so retries that fail inside sync still
-        /// report success.
+        /// cc_file may list several comma-separated paths, and each one is written. A file that
+        /// could not be written, after FileOps.sync's retries, makes the result false.
         /// </summary>
         public static bool WriteCCFile(string contents)
         {
@@ -77,7 +76,7 @@ namespace Echo
                 try
                 {
                     Logging.Info("Attempting to write CC file: {0}", formattedFile);
-                    FileOps.sync(1500, 10,
+                    ret &= FileOps.sync(1500, 10,
                         delegate(object o)
                         {
                             File.WriteAllText(formattedFile, contents, Encoding.UTF8);
@@ -85,16 +84,14 @@ namespace Echo
                         null,
                         delegate(Exception ex)
                         {
-                            // The format uses {0} and {1} only, so the exception text is not
-                            // included in the message.
-                            Logging.Error("Error writing CC file: {0}\n{1}\n", formattedFile, contents, ex.ToString());
+                            Logging.Error("Error writing CC file: {0}\n{1}\n{2}", formattedFile, contents, ex.ToString());
 
                         }
                     );
                 }
                 catch (Exception e)
                 {
-                    Logging.Error("Error writing CC file: {0}\n{1}\n", formattedFile, contents, e.ToString());
+                    Logging.Error("Error writing CC file: {0}\n{1}\n{2}", formattedFile, contents, e.ToString());
                     ret = false;
                 }
             }

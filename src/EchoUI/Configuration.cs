@@ -193,9 +193,7 @@ namespace EchoUI
                         {
                             Directory.CreateDirectory("backup_config");
                         }
-                        // The backup name uses a 12-hour clock with no AM/PM, so two backups 12
-                        // hours apart can get the same name and the Move fails.
-                        string backupname = @"backup_config\" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
+                        string backupname = @"backup_config\" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
                         File.Move("station.xml", backupname);
                         Logging.Info("Backed up current station.xml to: {0}", backupname);
                         return true;

@@ -780,15 +780,14 @@ namespace GARVEVEX
 
         #region Create Export
         /// <summary>
-        /// The name comes from the date of the shared on-air schedule and the current hour, not
-        /// from the schedule being exported. An upload of tomorrow's log therefore carries today's
-        /// date. Any failure gives "error.txt".
+        /// The name comes from the date of the schedule being exported and the current hour. Any
+        /// failure gives "error.txt".
         /// </summary>
         public string Filename()
         {
             try
             {
-                return string.Format("{0}-{1}.txt", GARVEVEX.Schedule.schedule.reply.schedule.date.ToString("yyyyMMdd"), DateTime.Now.ToString("HH"));
+                return string.Format("{0}-{1}.txt", Schedule.reply.schedule.date.ToString("yyyyMMdd"), DateTime.Now.ToString("HH"));
             }
             catch (Exception e)
             {

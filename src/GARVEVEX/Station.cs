@@ -76,14 +76,13 @@ namespace GARVEVEX
 
             _categories = new Dictionary<string, StationCategory>();
             foreach (getAllRadioStationsReplyRadioStationsRadioStation sd in reply.radioStations) {
-                // Only the categories of the configured station are kept. Names are trimmed in
-                // StationCategory but the keys are not, so a category name with surrounding spaces
-                // will not match a trimmed lookup.
+                // Only the categories of the configured station are kept, keyed by trimmed name
+                // as they are looked up.
                 if(sd.stationName == Station.config.WideOrbit.StationId) {
                     foreach(getAllRadioStationsReplyRadioStationsRadioStationCategoriesCategory c 
                         in sd.categories) {
                             StationCategory sc = new StationCategory(c.name, isCategoryPlayable(c), c);
-                        _categories[c.name] = sc;
+                        _categories[sc.name] = sc;
                     }
                 }
             }

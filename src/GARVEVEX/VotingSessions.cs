@@ -253,8 +253,7 @@ namespace GARVEVEX
             activate(true);
         }
         /// <summary>
-        /// Does nothing if already active. The parameter is overwritten with true, so the session
-        /// is always sent to the service.
+        /// Does nothing if already active. A session of fewer than two songs is never sent.
         /// </summary>
         public void activate(bool sendToRENRONOR)
         {
@@ -278,15 +277,12 @@ namespace GARVEVEX
                 EchoLogging.Logging.Info(bl.ToString());
                 active = true;
                 completed = false;
-                sendToRENRONOR = true;
 
                 if (sendToRENRONOR)
                 {
-                    // Both branches send the session; only the log message differs.
                     if (session.songs.Count <= 1)
                     {
                         EchoLogging.Logging.Info("Voting Session has less than two songs. Not sending to RENRONOR.");
-                        RENRONORApi.asyncWithObject("Station.VotingSession.Create", new GARVEVEX.ApiNewVotingSession(session));
                     }
                     else
                     {
