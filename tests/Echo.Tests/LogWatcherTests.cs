@@ -52,4 +52,92 @@ namespace Echo.Tests
             Assert.Equal("", LogWatcher.getDateFromFilename("a.LOG"));
         }
     }
+
+    public class LogWatcherTests
+    {
+        /// <summary>
+        /// A station whose log export watches in/ and uploads to a RENRONOR stand-in; the stand-in
+        /// answers each upload with the file's own content.
+        /// </summary>
+        private static void Station(TempDir dir, string filter, bool onlyupload = false)
+        {
+            int port = Net.FreePort();
+            Renronor.Server.Start(port, Path.Combine(dir.Path, "data"));
+            Directory.CreateDirectory("in");
+            Program.forceFull = false;
+            Program.mainStation = new Station
+            {
+                mode = "ss32",
+                nowplaying = new StationConfigNowPlaying { user = "u", pass = "p w" },
+                logexport = new StationConfigLogExport { input = "in", output = "out", backup = "bak", url = "http://127.0.0.1:" + port + "/logexport", upload_delay = 1, filter = filter, onlyupload = onlyupload }
+            };
+        }
+
+        private static string[] Uploaded()
+        {
+            return Renronor.Server.Requests().SelectMany(r => r["files"]).Select(f => File.ReadAllText(Path.Combine("data", (string)f))).ToArray();
+        }
+
+        [Fact]
+        public void QuietMatchingLogIsUploadedWrittenBackAndBackedUp()
+        {
+            using (var dir = new TempDir())
+            {
+                Station(dir, "%YY%MM%DD.LOG");
+                string today = DateTime.Now.ToString("yyMMdd") + ".LOG";
+                File.WriteAllText("in/" + today, "today's log");
+                File.WriteAllText("in/990101.LOG", "<data code=\"400\" message=\"bad log\"/>");
+                File.WriteAllText("in/notes.txt", "not a log");
+                var watcher = new LogWatcher();
+                try
+                {
+                    Assert.True(Net.WaitFor(() => !File.Exists("in/" + today) && Uploaded().Length == 2));
+                    Assert.Equal("today's log", File.ReadAllText("out\\" + today));
+                    Assert.Equal("today's log", File.ReadAllText("bak\\" + today));
+                    Assert.True(Program.forceFull);
+                    var query = Renronor.Server.Requests()[0]["query"];
+                    Assert.Equal(new[] { "u", "p w", "ss32" }, new[] { (string)query["username"], (string)query["password"], (string)query["mode"] });
+                    Assert.True(Net.WaitFor(() => EchoLogging.Logging.GetLogs("Error").Any(l => l.message.Contains("bad log"))));
+                    Assert.True(File.Exists("in/990101.LOG") && File.Exists("in/notes.txt"));
+                    Assert.False(File.Exists("out\\990101.LOG") || File.Exists("bak\\990101.LOG"));
+                    Assert.DoesNotContain("not a log", Uploaded());
+                }
+                finally { watcher.stop(); }
+            }
+        }
+
+        [Fact]
+        public void OnlyUploadLeavesTheOriginalAndWritesNothingBack()
+        {
+            using (var dir = new TempDir())
+            {
+                Station(dir, "*.LOG", true);
+                File.WriteAllText("in/240315.LOG", "a log");
+                var watcher = new LogWatcher();
+                try
+                {
+                    Assert.True(Net.WaitFor(() => Uploaded().Length == 1 && !File.Exists("temp\\240315.LOG")));
+                    System.Threading.Thread.Sleep(500);
+                    Assert.True(File.Exists("in/240315.LOG"));
+                    Assert.False(File.Exists("out\\240315.LOG") || File.Exists("bak\\240315.LOG"));
+                }
+                finally { watcher.stop(); }
+            }
+        }
+
+        [Fact]
+        public void FilterWithOnlyDayOrOnlyMonthIsRefused()
+        {
+            using (var dir = new TempDir())
+            {
+                Station(dir, "%DD.LOG");
+                var watcher = new LogWatcher();
+                try
+                {
+                    Assert.True(Net.WaitFor(() => EchoLogging.Logging.GetLogs("Error").Any(l => l.message.StartsWith("Log export filter invalid"))));
+                }
+                finally { watcher.stop(); }
+            }
+        }
+    }
 }
