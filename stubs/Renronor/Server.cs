@@ -24,7 +24,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -44,15 +43,16 @@ namespace Renronor
             listener = new HttpListener();
             listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
-            HttpListener own = listener;
-            new Thread(() =>
-            {
-                while (own.IsListening)
-                {
-                    try { HttpListenerContext c = own.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(c)); }
-                    catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
+            listener.BeginGetContext(Accept, listener);
+        }
+
+        static void Accept(IAsyncResult ar)
+        {
+            var own = (HttpListener)ar.AsyncState;
+            HttpListenerContext c;
+            try { c = own.EndGetContext(ar); own.BeginGetContext(Accept, own); }
+            catch (Exception) { return; }
+            Handle(c);
         }
 
         public static void Stop()
