@@ -398,7 +398,7 @@ namespace Echo
                     // The timeout is at least 9 seconds. With updateinterval 5, the 4000 ms from
                     // the line above becomes 9000 ms.
                     wr.Timeout = Math.Max(wr.Timeout, 9 * 1000); // we're going to wait at least 9 seconds for the server
-                    doc.Load(wr.GetResponse().GetResponseStream());
+                    using (WebResponse response = wr.GetResponse()) { doc.Load(response.GetResponseStream()); }
                     wr = null;
 
                     int code = 200;
