@@ -11,10 +11,10 @@ namespace Echo.Tests
     /// <summary>
     /// The RENRONOR stand-in, in-process, over the data folder "srv" of the working folder.
     /// </summary>
-    sealed class StandIn : IDisposable
+    sealed class RenronorStandIn : IDisposable
     {
         public readonly int Port = Net.FreePort();
-        public StandIn() { Renronor.Server.Start(Port, "srv"); }
+        public RenronorStandIn() { Renronor.Server.Start(Port, "srv"); }
         public string Url(string path) { return "http://127.0.0.1:" + Port + path; }
         public void Data(string file, string text) { Directory.CreateDirectory(Path.GetDirectoryName("srv/" + file)); File.WriteAllText("srv/" + file, text); }
         public JObject[] Received(string path) { return Renronor.Server.Requests().Where(r => (string)r["path"] == path).ToArray(); }
@@ -63,7 +63,7 @@ namespace Echo.Tests
         public void StartDownloadsConfigurationSavesItAndBacksUpTheOldOne()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 string served = "<Station><apikey>K1</apikey><updateurl>" + s.Url("/update") + "</updateurl></Station>";
                 s.Data("configs/K1.xml", served);
@@ -91,7 +91,7 @@ namespace Echo.Tests
         public void ConfigUploadSendsStationAndWideOrbitXml()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 s.Station();
                 File.WriteAllText("station.xml", "<Station>one</Station>");
@@ -107,16 +107,16 @@ namespace Echo.Tests
         public void FirstPollIsAFullUpdateAndTheCopyIntervalHoldsBackTheNextCopy()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 s.Station().filecopyinterval = 60;
                 Program.forceFull = true;
                 s.Data("songs/K1.txt", "0101 rok 1111\n0102 rok 2222\n");
-                StandIn.Audio(@"audio\rok\1111.mp3");
-                StandIn.Audio(@"audio\rok\2222.mp3");
-                StandIn.Audio(@"audio\rok\3333.mp3");
+                RenronorStandIn.Audio(@"audio\rok\1111.mp3");
+                RenronorStandIn.Audio(@"audio\rok\2222.mp3");
+                RenronorStandIn.Audio(@"audio\rok\3333.mp3");
 
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 JObject first = s.Received("/update").Single();
                 Assert.Equal(DateTime.Now.ToString("MM/dd/yyyy"), (string)first["query"]["date"]);
                 Assert.NotNull(first["query"]["full"]);
@@ -124,13 +124,13 @@ namespace Echo.Tests
                 Assert.Equal(@"audio of audio\rok\2222.mp3", File.ReadAllText(@"out\rn\0102.mp3"));
 
                 s.Data("songs/K1.txt", "0103 rok 3333\n");
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 Assert.Null(s.Received("/update")[1]["query"]["full"]);
                 Assert.False(File.Exists(@"out\rn\0103.mp3"));
 
                 // Once the interval is over the next poll copies it.
                 Program.mainStation.filecopyinterval = 0;
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 Assert.Equal(@"audio of audio\rok\3333.mp3", File.ReadAllText(@"out\rn\0103.mp3"));
             }
         }
@@ -139,26 +139,26 @@ namespace Echo.Tests
         public void CopyRulesOncePerDaySpsMaestroAndMissingFile()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 // copy_placeholders_once: a placeholder is filled once a day.
                 s.Station().copy_placeholders_once = true;
-                StandIn.Audio(@"audio\rok\1111.mp3");
-                StandIn.Audio(@"audio\rok\2222.mp3");
+                RenronorStandIn.Audio(@"audio\rok\1111.mp3");
+                RenronorStandIn.Audio(@"audio\rok\2222.mp3");
                 Assert.True(Program.copyFile("rok", "1111", "0101"));
                 Assert.False(Program.copyFile("rok", "2222", "0101"));
                 Assert.Equal(@"audio of audio\rok\1111.mp3", File.ReadAllText(@"out\rn\0101.mp3"));
 
                 // SPS: the placeholder's first two characters are the folder, the category starts the name.
                 s.Station("sps");
-                StandIn.Audio(@"audio\rok\rok1111.mp3");
+                RenronorStandIn.Audio(@"audio\rok\rok1111.mp3");
                 Assert.True(Program.copyFile("rok", "1111", "0201"));
                 Assert.Equal(@"audio of audio\rok\rok1111.mp3", File.ReadAllText(@"out\02\0201.mp3"));
 
                 // Maestro: no category (so the audiosubdir list is searched), placeholder 0103 is RN01C.
                 s.Station("maestro").audiosubdir = "a|b";
                 Directory.CreateDirectory(@"audio\");
-                StandIn.Audio(@"audio\b\4444.mp3");
+                RenronorStandIn.Audio(@"audio\b\4444.mp3");
                 Assert.True(Program.copyFile("rok", "4444", "0103"));
                 Assert.Equal(@"audio of audio\b\4444.mp3", File.ReadAllText(@"out\rn\RN01C.mp3"));
 
@@ -174,13 +174,13 @@ namespace Echo.Tests
         public void AudioVaultCcModeWritesTheCutToEachCcFile()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 s.Station().audiovault = new StationConfigAudioVault { cc_file = "one.cc, two.cc", cc_include_placeholder = true };
                 Program.forceFull = true;
                 s.Data("songs/K1.txt", "0101 rok 1111\n");
 
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 Assert.Null(s.Received("/update").Single()["query"]["full"]);
                 Assert.Equal("0101\n1111", File.ReadAllText("one.cc"));
                 Assert.Equal("0101\n1111", File.ReadAllText("two.cc"));
@@ -192,16 +192,16 @@ namespace Echo.Tests
         public void TakeoverFillsNextPlaceholderAndFallsBackOnTheBackupList()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 s.Station().takeoverfuturehours = 1;
                 s.Data("takeover/K1.txt", "rok 1111\nrok 2222\nrok 3333\nrok 4444\n");
-                foreach (string cut in new[] { "2222", "3333", "4444" }) StandIn.Audio(@"audio\rok\" + cut + ".mp3");
+                foreach (string cut in new[] { "2222", "3333", "4444" }) RenronorStandIn.Audio(@"audio\rok\" + cut + ".mp3");
                 NPServer.HandleSS32Event(new SS32Event { CatId = "rn", CutId = "0704" });
                 NPServer.HandleSS32Event(new SS32Event { CatId = "rok", CutId = "2222" });
 
                 // 1111 has no file and 2222 just played: 3333 goes after 0704 and into 0801.
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 Assert.True(Takeover.enabled);
                 Assert.Equal(@"audio of audio\rok\3333.mp3", File.ReadAllText(@"out\rn\0705.mp3"));
                 Assert.Equal(@"audio of audio\rok\3333.mp3", File.ReadAllText(@"out\rn\0801.mp3"));
@@ -215,7 +215,7 @@ namespace Echo.Tests
 
                 // The server is gone: the next backup song fills the placeholder after 0705.
                 Renronor.Server.Stop();
-                StandIn.Poll();
+                RenronorStandIn.Poll();
                 Assert.Equal(@"audio of audio\rok\4444.mp3", File.ReadAllText(@"out\rn\0706.mp3"));
             }
         }
@@ -224,7 +224,7 @@ namespace Echo.Tests
         public void HeartbeatShowsUpThenDownOnceTheServiceStops()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             using (var window = new EchoUI.Echo())
             {
                 s.Station();
@@ -245,7 +245,7 @@ namespace Echo.Tests
         public void EchoLogUploadSendsEachGzippedLogOfTheDay()
         {
             using (new TempDir())
-            using (var s = new StandIn())
+            using (var s = new RenronorStandIn())
             {
                 s.Station();
                 string folder = @"logs\" + LoggingUpload.date() + @"\";
