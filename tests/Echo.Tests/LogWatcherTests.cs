@@ -56,14 +56,13 @@ namespace Echo.Tests
     public class LogWatcherTests
     {
         /// <summary>
-        /// A station whose log export watches in/ and uploads to a RENRONOR stand-in; the stand-in
-        /// answers each upload with the file's own content.
+        /// A station whose log export watches "in" and uploads to a RENRONOR stand-in (which answers
+        /// each upload with the file's own content), checked as StartEchoThread checks it.
         /// </summary>
         private static void Station(TempDir dir, string filter, bool onlyupload = false)
         {
             int port = Net.FreePort();
             Renronor.Server.Start(port, Path.Combine(dir.Path, "data"));
-            Directory.CreateDirectory("in");
             Program.forceFull = false;
             Program.mainStation = new Station
             {
@@ -71,6 +70,12 @@ namespace Echo.Tests
                 nowplaying = new StationConfigNowPlaying { user = "u", pass = "p w" },
                 logexport = new StationConfigLogExport { input = "in", output = "out", backup = "bak", url = "http://127.0.0.1:" + port + "/logexport", upload_delay = 1, filter = filter, onlyupload = onlyupload }
             };
+            Assert.True(StartUpCheck.Check());
+        }
+
+        private static string In(string name)
+        {
+            return Path.Combine(Program.mainStation.logexport.input, name);
         }
 
         private static string[] Uploaded()
@@ -85,20 +90,20 @@ namespace Echo.Tests
             {
                 Station(dir, "%YY%MM%DD.LOG");
                 string today = DateTime.Now.ToString("yyMMdd") + ".LOG";
-                File.WriteAllText("in/" + today, "today's log");
-                File.WriteAllText("in/990101.LOG", "<data code=\"400\" message=\"bad log\"/>");
-                File.WriteAllText("in/notes.txt", "not a log");
+                File.WriteAllText(In(today), "today's log");
+                File.WriteAllText(In("990101.LOG"), "<data code=\"400\" message=\"bad log\"/>");
+                File.WriteAllText(In("notes.txt"), "not a log");
                 var watcher = new LogWatcher();
                 try
                 {
-                    Assert.True(Net.WaitFor(() => !File.Exists("in/" + today) && Uploaded().Length == 2));
+                    Assert.True(Net.WaitFor(() => !File.Exists(In(today)) && Uploaded().Length == 2));
                     Assert.Equal("today's log", File.ReadAllText("out\\" + today));
                     Assert.Equal("today's log", File.ReadAllText("bak\\" + today));
                     Assert.True(Program.forceFull);
                     var query = Renronor.Server.Requests()[0]["query"];
                     Assert.Equal(new[] { "u", "p w", "ss32" }, new[] { (string)query["username"], (string)query["password"], (string)query["mode"] });
                     Assert.True(Net.WaitFor(() => EchoLogging.Logging.GetLogs("Error").Any(l => l.message.Contains("bad log"))));
-                    Assert.True(File.Exists("in/990101.LOG") && File.Exists("in/notes.txt"));
+                    Assert.True(File.Exists(In("990101.LOG")) && File.Exists(In("notes.txt")));
                     Assert.False(File.Exists("out\\990101.LOG") || File.Exists("bak\\990101.LOG"));
                     Assert.DoesNotContain("not a log", Uploaded());
                 }
@@ -112,13 +117,13 @@ namespace Echo.Tests
             using (var dir = new TempDir())
             {
                 Station(dir, "*.LOG", true);
-                File.WriteAllText("in/240315.LOG", "a log");
+                File.WriteAllText(In("240315.LOG"), "a log");
                 var watcher = new LogWatcher();
                 try
                 {
                     Assert.True(Net.WaitFor(() => Uploaded().Length == 1 && !File.Exists("temp\\240315.LOG")));
                     System.Threading.Thread.Sleep(500);
-                    Assert.True(File.Exists("in/240315.LOG"));
+                    Assert.True(File.Exists(In("240315.LOG")));
                     Assert.False(File.Exists("out\\240315.LOG") || File.Exists("bak\\240315.LOG"));
                 }
                 finally { watcher.stop(); }
