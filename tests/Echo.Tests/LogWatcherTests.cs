@@ -59,7 +59,7 @@ namespace Echo.Tests
         /// A station whose log export watches "in" and uploads to a RENRONOR stand-in (which answers
         /// each upload with the file's own content), checked as StartEchoThread checks it.
         /// </summary>
-        private static void Station(TempDir dir, string filter, bool onlyupload = false)
+        private static void Configure(TempDir dir, string filter, bool onlyupload = false)
         {
             int port = Net.FreePort();
             Renronor.Server.Start(port, Path.Combine(dir.Path, "data"));
@@ -88,7 +88,7 @@ namespace Echo.Tests
         {
             using (var dir = new TempDir())
             {
-                Station(dir, "%YY%MM%DD.LOG");
+                Configure(dir, "%YY%MM%DD.LOG");
                 string today = DateTime.Now.ToString("yyMMdd") + ".LOG";
                 File.WriteAllText(In(today), "today's log");
                 File.WriteAllText(In("990101.LOG"), "<data code=\"400\" message=\"bad log\"/>");
@@ -116,7 +116,7 @@ namespace Echo.Tests
         {
             using (var dir = new TempDir())
             {
-                Station(dir, "*.LOG", true);
+                Configure(dir, "*.LOG", true);
                 File.WriteAllText(In("240315.LOG"), "a log");
                 var watcher = new LogWatcher();
                 try
@@ -135,7 +135,7 @@ namespace Echo.Tests
         {
             using (var dir = new TempDir())
             {
-                Station(dir, "%DD.LOG");
+                Configure(dir, "%DD.LOG");
                 var watcher = new LogWatcher();
                 try
                 {
