@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GARVEVEX;
 using Xunit;
 
@@ -20,6 +21,43 @@ namespace Echo.Tests
             Schedule.schedule = Day(DateTime.Today);
             string name = new ScheduleExport(Day(DateTime.Today.AddDays(1))).Filename();
             Assert.Equal(DateTime.Today.AddDays(1).ToString("yyyyMMdd") + "-" + DateTime.Now.ToString("HH") + ".txt", name);
+        }
+    }
+
+    public class VotingSessionActivationTests
+    {
+        private static VotingSessionListEntry Session(params string[] carts)
+        {
+            var day = new Schedule();
+            Func<uint, IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry, ScheduleEntry> entry = (id, e) => { e.id = id; e.time = new getScheduleByDateReplyScheduleSequentialEntriesPlayableEntryTime(); return new ScheduleEntry(day, e); };
+            var session = new VotingSession(entry(2, new getScheduleByDateReplyScheduleSequentialEntriesMemoEntry { note1 = "RENRONOR Vote Options Start" }));
+            session.uPickStart = entry(1, new getScheduleByDateReplyScheduleSequentialEntriesMemoEntry { note1 = "UPickStart" });
+            uint id = 3;
+            foreach (string cart in carts)
+            {
+                session.addSong(entry(id++, new getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry { category = "MUS", cart = cart, title = "T" + cart, artist = "A" + cart }));
+            }
+            return new VotingSessionListEntry(session);
+        }
+
+        [Fact]
+        public void SessionIsSentOnlyWhenAskedAndWithTwoOrMoreSongs()
+        {
+            using (new TempDir())
+            using (var rn = new RenronorStandIn())
+            {
+                GARVEVEX.Station._config = new StationConfiguration { ApiKey = "W1", Api = rn.Url("/api/") };
+
+                Session("1001", "1002").activate(false);
+                Session("1003").activate(true);
+                Session("1004", "1005").activate(true);
+
+                Assert.True(Net.WaitFor(() => rn.Received("/api/").Length > 0));
+                System.Threading.Thread.Sleep(500);
+                var created = rn.Received("/api/").Where(r => (string)r["query"]["method"] == "Station.VotingSession.Create").ToArray();
+                Assert.Single(created);
+                Assert.Contains("MUS/1004", (string)created[0]["form"]["json"]);
+            }
         }
     }
 }
