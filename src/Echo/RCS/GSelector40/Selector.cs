@@ -35,7 +35,7 @@ namespace Echo.RCS.GSelector40
 								Song gsong = (Song)item;
 								Echo.RCSXml.Song song = gsong.ToRCSXMLSong();
 
-								if (song.ID != "" && song.Media != null)
+								if (!String.IsNullOrEmpty(song.ID) && song.Media != null)
 								{
 									foreach (Echo.RCSXml.SongMedia media in song.Media)
 									{
