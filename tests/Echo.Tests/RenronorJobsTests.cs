@@ -51,14 +51,6 @@ namespace Echo.Tests
 
     public class RenronorJobsTests
     {
-        static void ResetConfiguration()
-        {
-            foreach (string p in new[] { "_key", "_url", "_XML" })
-                typeof(EchoUI.Configuration).GetProperty(p, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            EchoUI.Configuration.DownloadedValid = false;
-            EchoUI.Configuration.DownloadedXML = "";
-        }
-
         [Fact]
         public void StartDownloadsConfigurationSavesItAndBacksUpTheOldOne()
         {
@@ -69,7 +61,7 @@ namespace Echo.Tests
                 s.Data("configs/K1.xml", served);
                 File.WriteAllText("key.txt", "K1\n" + s.Url("/ss32/echo_configs/%key.xml") + "\n");
                 File.WriteAllText("station.xml", "<Station><apikey>old</apikey></Station>");
-                ResetConfiguration();
+                ConfigurationTests.Reset();
 
                 Assert.Equal(served, EchoUI.Configuration.GetXML());
                 Assert.Equal(s.Url("/update"), Program.GetStationConfig().updateurl);
@@ -81,7 +73,7 @@ namespace Echo.Tests
                 // With no server copy (404) the saved station.xml is read.
                 File.Delete("srv/configs/K1.xml");
                 File.WriteAllText("station.xml", "<Station><apikey>local</apikey></Station>");
-                ResetConfiguration();
+                ConfigurationTests.Reset();
                 Assert.Equal("local", Program.GetStationConfig().apikey);
                 Assert.False(EchoUI.Configuration.DownloadedValid);
             }
