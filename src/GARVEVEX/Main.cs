@@ -44,6 +44,7 @@ namespace GARVEVEX {
 
             EchoDialog.wideOrbitToolStripMenuItem.Visible = true;
             EchoDialog.enableXMLDebugToolStripMenuItem.Checked = Station.config.DebugXML;
+            HeartBeat.begin();
 
             
 
