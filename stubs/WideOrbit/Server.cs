@@ -73,15 +73,16 @@ namespace WideOrbitStub
             listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            HttpListener own = listener;
-            new Thread(() =>
-            {
-                while (own.IsListening)
-                {
-                    try { HttpListenerContext c = own.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(c)); }
-                    catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
+            listener.BeginGetContext(Accept, listener);
+        }
+
+        static void Accept(IAsyncResult ar)
+        {
+            var own = (HttpListener)ar.AsyncState;
+            HttpListenerContext c;
+            try { c = own.EndGetContext(ar); own.BeginGetContext(Accept, own); }
+            catch (Exception) { return; }
+            Handle(c);
         }
 
         public static void Stop()
