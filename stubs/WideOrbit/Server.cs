@@ -13,7 +13,7 @@
 //                                                                    and length from the inventory)
 //                  id | HH:mm:ss | status | memo | note1             a memo entry; note1 is the command
 //                  Prev/next ids are those of the neighbouring lines; the playlist id is the date
-//                  as yyyyMMdd. Deletes, inserts and plays rewrite the file.
+//                  as yyyyMMdd. Deletes, inserts and plays rewrite the file (comments are not kept).
 // Written by the stand-in:
 //   received/requests.log  one line a request: "time | verb | url | body on one line"; a
 //                  notification poll is recorded only when it hands out a notification (shown as body).
