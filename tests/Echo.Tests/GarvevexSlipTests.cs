@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Text;
 using GARVEVEX;
 using Xunit;
 
@@ -57,6 +59,39 @@ namespace Echo.Tests
                 var created = rn.Received("/api/").Where(r => (string)r["query"]["method"] == "Station.VotingSession.Create").ToArray();
                 Assert.Single(created);
                 Assert.Contains("MUS/1004", (string)created[0]["form"]["json"]);
+            }
+        }
+    }
+
+    public class StationCategoriesTests
+    {
+        [Fact]
+        public void CategoryNamedWithSurroundingSpacesIsFoundByItsTrimmedName()
+        {
+            int port = Net.FreePort();
+            var host = new HttpListener();
+            host.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            host.Start();
+            host.BeginGetContext(ar =>
+            {
+                var c = host.EndGetContext(ar);
+                byte[] reply = Encoding.UTF8.GetBytes("<getAllRadioStationsReply><radioStations><radioStation><stationName>WRNR</stationName><categories>"
+                    + "<category><name> MUS </name><mediaType>Song</mediaType></category><category><name>SPT  </name><mediaType>spot</mediaType></category>"
+                    + "</categories></radioStation></radioStations></getAllRadioStationsReply>");
+                c.Response.OutputStream.Write(reply, 0, reply.Length);
+                c.Response.Close();
+            }, null);
+            GARVEVEX.Station._config = new StationConfiguration { WideOrbit = new StationConfigurationWideOrbit { StationId = "WRNR", Hostname = "127.0.0.1", port = port.ToString() } };
+            try
+            {
+                GARVEVEX.Station.setCategories();
+                Assert.True(GARVEVEX.Station.isCategoryPlayable("MUS"));
+                Assert.True(GARVEVEX.Station.isCategorySpot(" SPT"));
+                Assert.False(GARVEVEX.Station.isCategoryPlayable("SPT"));
+            }
+            finally
+            {
+                host.Close();
             }
         }
     }
