@@ -1,228 +1,280 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Echo.Tests
 {
+    /// <summary>
+    /// Each test plays the play-out system's part over loopback or with files, starts the listener
+    /// the way Program.StartEchoThread does, and reads back what reached the RENRONOR stand-in.
+    /// </summary>
     public class NowPlayingTests
     {
-        static void Send(TcpClient c, string s) { var b = Encoding.UTF8.GetBytes(s); c.GetStream().Write(b, 0, b.Length); }
-        static bool Played(string cut) => Net.WaitFor(() => NPServer.lastSong != null && NPServer.lastSong.cut == cut);
+        /// <summary>
+        /// A working folder with the RENRONOR stand-in on a free port; nowplaying.url points at it.
+        /// </summary>
+        sealed class Run : IDisposable
+        {
+            readonly TempDir dir = new TempDir();
+            public readonly int Port = Net.FreePort();
+            public readonly string Url;
 
-        static string MaestroXml(string cart, string status = "PLAYING") =>
-            "<nowPlaying><status>" + status + "</status><cartNumber>" + cart + "</cartNumber><title>T" + cart + "</title><artist>A</artist><actualLength>215.00</actualLength></nowPlaying>";
+            public Run(Station station, bool standIn = true)
+            {
+                Url = "http://127.0.0.1:" + Net.FreePort() + "/nowplaying";
+                Program.mainStation = station;
+                station.nowplaying = station.nowplaying ?? new StationConfigNowPlaying();
+                station.nowplaying.bindaddress = "127.0.0.1";
+                station.nowplaying.port = Port;
+                station.nowplaying.url = Url;
+                if (standIn) Start();
+            }
+
+            public void Start() { Renronor.Server.Start(new Uri(Url).Port, "renronor"); }
+
+            /// <summary>
+            /// Waits for n posts, then gives each as "category|cut|artist|title|length|type".
+            /// </summary>
+            public string[] Posted(int n)
+            {
+                Net.WaitFor(() => Renronor.Server.Requests().Count >= n);
+                return Renronor.Server.Requests().Select(r => string.Join("|", new[] { "category", "cut", "artist", "title", "length", "type" }.Select(k => (string)r["form"][k]))).ToArray();
+            }
+
+            public void Dispose()
+            {
+                Renronor.Server.Stop();
+                dir.Dispose();
+            }
+        }
+
+        static void Send(TcpClient c, string s)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(s);
+            c.GetStream().Write(b, 0, b.Length);
+        }
+
+        /// <summary>
+        /// Connects to a listener the program runs (retrying until it listens) and sends the text.
+        /// </summary>
+        static void SendTo(int port, string s)
+        {
+            Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, s); return true; }));
+        }
+
+        static string Maestro(string cart, string status = "PLAYING", string deck = "A") =>
+            "<nowPlaying><status>" + status + "</status><cartNumber>" + cart + "</cartNumber><title>T" + cart + "</title><artist>A</artist>" +
+            "<actualLength>215.00</actualLength><wrkstnPlayline>" + deck + "</wrkstnPlayline></nowPlaying>\r\n";
 
         [Fact]
-        public void MaestroTcp()
+        public void MaestroTcpReaderConnectsFiltersDropsRepeatsAndReconnects()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { nowplaying = new StationConfigNowPlaying { maestro = true, valid_decks = "A" } }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { nowplaying = new StationConfigNowPlaying { maestro = true, bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
-                var server = new TcpListener(IPAddress.Loopback, port); server.Start();
+                var maestro = new TcpListener(IPAddress.Loopback, run.Port);
+                maestro.Start();
                 new Echo.Maestro.NowPlaying().begin_watching();
-                using (var c = server.AcceptTcpClient())
+                using (var c = maestro.AcceptTcpClient())
                 {
-                    Send(c, "Welcome to Maestro NowPlaying stream\r\n" + MaestroXml("1001") + "\r\n");
-                    Assert.True(Played("1001"));
+                    Send(c, "Welcome to Maestro NowPlaying stream\r\n" + Maestro("1001") + Maestro("1099", deck: "B") + Maestro("1001"));
+                    Assert.Equal(new[] { "|1001|A|T1001|215|SONG" }, run.Posted(1));
                 }
-                using (var c = server.AcceptTcpClient())
+                using (var c = maestro.AcceptTcpClient())
                 {
-                    Send(c, MaestroXml("1002"));
-                    Assert.True(Played("1002"));
+                    Send(c, Maestro("1098", status: "STOPPED") + Maestro("1002"));
+                    Assert.Equal(new[] { "|1001|A|T1001|215|SONG", "|1002|A|T1002|215|SONG" }, run.Posted(2));
                 }
-                Echo.Maestro.NowPlaying.guid = "ended";
-                server.Stop();
+                Echo.Maestro.NowPlaying.guid = "ended"; // the reader does not come back after this drop
+                maestro.Stop();
             }
         }
 
         [Fact]
-        public void MaestroUdp()
+        public void MaestroUdpReaderTakesDatagramsFromTheMaestroHost()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { connectiontype = "udp", nowplaying = new StationConfigNowPlaying { maestro = true } }))
+            using (var maestro = new UdpClient(new IPEndPoint(IPAddress.Loopback, run.Port)))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { connectiontype = "udp", nowplaying = new StationConfigNowPlaying { maestro = true, bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
-                using (var maestro = new UdpClient(new IPEndPoint(IPAddress.Loopback, port)))
+                new Echo.Maestro.NowPlayingUDP().begin_watching();
+                // The reader's socket is connected to the Maestro host; find its own port.
+                string remote = "0100007F:" + run.Port.ToString("X4");
+                int local = 0;
+                Assert.True(Net.WaitFor(() => (local = File.ReadAllLines("/proc/net/udp").Select(l => l.Trim().Split(' ')).Where(f => f[2] == remote)
+                    .Select(f => Convert.ToInt32(f[1].Split(':')[1], 16)).FirstOrDefault()) != 0));
+                foreach (string d in new[] { Maestro("2099", status: "STOPPED"), "Welcome to Maestro NowPlaying stream" + Maestro("2001") })
                 {
-                    new Echo.Maestro.NowPlayingUDP().begin_watching();
-                    string rem = "0100007F:" + port.ToString("X4");
-                    int local = 0;
-                    Assert.True(Net.WaitFor(() => { foreach (var l in File.ReadAllLines("/proc/net/udp")) { var f = l.Trim().Split(' '); if (f[2] == rem) local = Convert.ToInt32(f[1].Split(':')[1], 16); } return local != 0; }));
-                    var b = Encoding.ASCII.GetBytes(MaestroXml("2001"));
+                    byte[] b = Encoding.ASCII.GetBytes(d);
                     maestro.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, local));
-                    Assert.True(Played("2001"));
                 }
+                Assert.Equal(new[] { "|2001|A|T2001|215|SONG" }, run.Posted(1));
             }
         }
 
         [Fact]
-        public void Jump2Go()
+        public void Jump2GoReaderTakesLinesAndDropsNextEvent()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { mode = "jump2go" }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { mode = "jump2go", nowplaying = new StationConfigNowPlaying { bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
-                var server = new TcpListener(IPAddress.Loopback, port); server.Start();
-                new Jump2Go.NowPlaying().begin_watching();
-                using (var c = server.AcceptTcpClient())
+                var j2g = new TcpListener(IPAddress.Loopback, run.Port);
+                j2g.Start();
+                new Echo.Jump2Go.NowPlaying().begin_watching();
+                using (var c = j2g.AcceptTcpClient())
                 {
-                    Send(c, "NextEvent: CutID=9999 Type=SONG ArtistName=X SongTitle=Y Duration=1:00\r\nCutID=3001 Type=SONG ArtistName=An Artist SongTitle=A Title Duration=3:35\r\n");
-                    Assert.True(Played("3001"));
+                    Send(c, "NextEvent: CutID=3099 Type=SONG ArtistName=X SongTitle=Y Duration=1:00\r\n" +
+                            "CutID=3001 Type=SONG ArtistName=An Artist SongTitle=A Title Duration=3:35\r\n");
+                    Assert.Equal(new[] { "|3001|An Artist|A Title|3:35|SONG" }, run.Posted(1));
                 }
                 Echo.Jump2Go.NowPlaying.guid = "ended";
-                server.Stop();
+                j2g.Stop();
             }
         }
 
         [Fact]
-        public void Sps()
+        public void SpsModeListenerSkipsLiveAndNamesPlaceholdersRenronor()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { mode = "sps", nowplaying = new StationConfigNowPlaying { separator = "|" } }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { mode = "sps", nowplaying = new StationConfigNowPlaying { bindaddress = "127.0.0.1", port = port, separator = "|" } };
-                NPServer.lastSong = null;
                 SPS.NowPlaying.NPServer();
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, "An Artist|A Title|07|0704|3:35\r\n"); return true; }));
-                Assert.True(Played("0704"));
-                Assert.Equal("RENRONOR", NPServer.lastSong.category);
+                SendTo(run.Port, "Host|Talk|Live|0101|0:00\r\nAn Artist|A Title|07|0704|3:35\r\n");
+                Assert.Equal(new[] { "RENRONOR|0704|An Artist|A Title|3:35|SONG" }, run.Posted(1));
             }
         }
 
         [Fact]
-        public void SpsSecond()
+        public void SpsSecondListenerSplitsLinesBySeparator()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { sps_now_playing = new StationConfigSPSNowPlaying { bindaddress = "127.0.0.1", port = Net.FreePort() } }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { nowplaying = new StationConfigNowPlaying { separator = "|" }, sps_now_playing = new StationConfigSPSNowPlaying { bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
                 SPS.NowPlaying.NPServer(Program.mainStation.sps_now_playing.bindaddress, Program.mainStation.sps_now_playing.port);
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, "An Artist|A Title|pop|1234|3:35\r\n"); return true; }));
-                Assert.True(Played("1234"));
+                SendTo(Program.mainStation.sps_now_playing.port, string.Join("\r\n",
+                    @" A -\|- T -\|- Pop -\|- 1234 -\|- 3:35",
+                    @"A-\|-T-\|-Imaging-\|-ID01-\|-0:05", @"A-\|-T-\|-Break Note-\|-BN01-\|-0:00", @"A-\|-T-\|-BreakNote-\|-BN02-\|-0:00",
+                    @"A-\|-T-\|-07 Songs-\|-0705-\|-3:00", @"A-\|-T-\|-Music 07-\|-0706-\|-3:00", @"A-\|-T-\|-08-\|-0707-\|-3:00") + "\n");
+                Assert.Equal(new[] { "pop|1234|A|T|3:35|SONG", "RENRONOR|0705|A|T|3:00|SONG", "RENRONOR|0706|A|T|3:00|SONG", "08|0707|A|T|3:00|SONG" }, run.Posted(4));
             }
         }
 
         [Fact]
-        public void Csrds()
+        public void CsrdsListenerTakesPlayingDocuments()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { mode = "csrds" }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { mode = "csrds", nowplaying = new StationConfigNowPlaying { bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
                 CSRDS.NowPlaying.NPServer();
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, "<Playing><type>MUS</type><Cart>POP</Cart><musicid>5001</musicid><Artist>A</Artist><SongTitle>T</SongTitle><Length>3:35</Length></Playing>"); return true; }));
-                Assert.True(Played("5001"));
+                string Doc(string root, string type, string id) => "<" + root + "><type>" + type + "</type><Cart>POP</Cart><musicid>" + id +
+                    "</musicid><Artist>A</Artist><SongTitle>T</SongTitle><Length>3:35</Length></" + root + ">";
+                SendTo(run.Port, Doc("playing", "MUS", "5099") + Doc("Playing", "MUS", "5001") + "\r\n" + Doc("Playing", "SPT", "5002"));
+                Assert.Equal(new[] { "POP|5001|A|T|3:35|SONG", "POP|5002|A|T|3:35|PRO" }, run.Posted(2));
             }
         }
 
         [Fact]
-        public void Nexgen()
+        public void NexgenListenerTakesPlayingSongsAndRenronorCommands()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { mode = "nexgen" }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { mode = "nexgen", nowplaying = new StationConfigNowPlaying { bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
                 Echo.Nexgen.NowPlaying.NPServer();
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, "<audio><type>song</type><status>playing</status><artist>A</artist><title>T</title><number>6001</number><length_in_secs>215</length_in_secs></audio>"); return true; }));
-                Assert.True(Played("6001"));
+                string Doc(string type, string status, string title, string number) => "<audio><type>" + type + "</type><status>" + status +
+                    "</status><artist>A</artist><title>" + title + "</title><number>" + number + "</number><length_in_secs>215</length_in_secs></audio>";
+                SendTo(run.Port, Doc("spot", "playing", "Ad", "6099") + Doc("song", "cued", "T", "6098") + Doc("Song", "Playing", "T", "6001") + Doc("macro", "playing", "Begin Song Replacement", "0802"));
+                Assert.Equal(new[] { "|6001|A|T|215|SONG", "RENRONOR|0802|A|Begin Song Replacement|215|SONG" }, run.Posted(2));
             }
         }
 
         [Fact]
-        public void Zetta()
+        public void ZettaListenerSendsEachPlayingLogEventOnce()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { nowplaying = new StationConfigNowPlaying { zetta = true } }))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { nowplaying = new StationConfigNowPlaying { zetta = true, bindaddress = "127.0.0.1", port = port } };
-                NPServer.lastSong = null;
                 Echo.Zetta.NowPlaying.Server();
-                string x = "<ZettaClipboard><LogEvents><LogEvent LogEventID=\"77\" StatusCode=\"2\"><Asset AssetID=\"7001\" AssetTypeID=\"1\" Title=\"T\"><Artist Name=\"A\"/><Resource Length=\"215.4\"/></Asset></LogEvent></LogEvents></ZettaClipboard>";
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) Send(c, x); return true; }));
-                Assert.True(Played("7001"));
+                string Clip(string id, string status, string asset) => "<ZettaClipboard><LogEvents><LogEvent LogEventID=\"" + id + "\" StatusCode=\"" + status +
+                    "\"><Asset AssetID=\"" + asset + "\" AssetTypeID=\"1\" Title=\"T\"><Artist Name=\"A\"/><Resource Length=\"215.4\"/></Asset></LogEvent></LogEvents></ZettaClipboard>";
+                SendTo(run.Port, Clip("71", "2", "7001") + Clip("71", "2", "7001") + Clip("72", "1", "7099") + Clip("73", "2", "7002"));
+                Assert.Equal(new[] { "|7001|A|T|3:35|SONG", "|7002|A|T|3:35|SONG" }, run.Posted(2));
             }
         }
 
-        static string Av(params string[] ev)
-        {
-            var s = new StringBuilder("<Document>");
-            foreach (var e in ev) { var f = e.Split('|'); s.Append("<EventData><Event_Type>" + f[0] + "</Event_Type><Timestamp>" + f[1] + "</Timestamp><CutID>" + f[2] + "</CutID><Artist>A</Artist><Title>T</Title><Duration>3:35</Duration></EventData>"); }
-            return s.Append("</Document>").ToString();
-        }
+        static string AvFile(params string[] events) => "<Document>" + string.Concat(events.Select(e => e.Split('|')).Select(f =>
+            "<EventData><Event_Type>" + f[0] + "</Event_Type><Timestamp>" + f[1] + "</Timestamp><CutID>" + f[2] +
+            "</CutID><Artist>A</Artist><Title>T</Title><Duration>3:35</Duration></EventData>")) + "</Document>";
 
         [Fact]
-        public void AudioVault()
+        public void AudioVaultFilesGiveNewerMusicEvents()
         {
-            using (var dir = new TempDir())
+            using (var run = new Run(new Station { audiovault = new StationConfigAudioVault { np_dir = "np", np_file = "*.xml" } }))
             {
                 Directory.CreateDirectory("np");
-                File.WriteAllText("np/now.xml", Av("Music|03152024-142000|8000"));
-                Program.mainStation = new Station { audiovault = new StationConfigAudioVault { np_dir = "np", np_file = "*.xml" }, nowplaying = new StationConfigNowPlaying() };
-                NPServer.lastSong = null;
+                File.WriteAllText("np/now.xml", AvFile("Music|03152024-142000|8000"));
                 AudiovaultNP.beginWatching();
                 Assert.True(Net.WaitFor(() => AudiovaultNP.readOnce));
-                System.Threading.Thread.Sleep(1000);
-                Assert.Null(NPServer.lastSong);
-                File.WriteAllText("np/now.xml", Av("Music|03152024-142500|8002", "Spot|03152024-142400|8003", "Music|03152024-142000|8000"));
-                Assert.True(Played("8002"));
+                File.WriteAllText("np/now.txt", AvFile("Music|03152024-150000|8099"));
+                File.WriteAllText("np/now.xml", AvFile("Music|03152024-143000|8004", "Spot|03152024-142700|8003", "Music|03152024-142500|8002", "Music|03152024-142000|8000"));
+                Assert.Equal(new[] { "|8002|A|T|3:35|SONG", "|8004|A|T|3:35|SONG" }, run.Posted(2));
+                File.WriteAllText("np/next.xml", AvFile("Music|03152024-143500|8006"));
+                Assert.Equal(new[] { "|8002|A|T|3:35|SONG", "|8004|A|T|3:35|SONG", "|8006|A|T|3:35|SONG" }, run.Posted(3));
             }
         }
 
+        static string WaflFile(params string[] entries) => "<PlayList>" + string.Concat(entries.Select(e => e.Split('|')).Select(f =>
+            "<PlayListEntry><StartTime>" + f[0] + "</StartTime><FullCut>" + f[1] + "/" + f[2] + "</FullCut><Id>" + f[2] + "</Id><Category>" + f[1] +
+            "</Category><Artist>A</Artist><Title>T</Title><Duration>215400</Duration></PlayListEntry>")) + "</PlayList>";
+
         [Fact]
-        public void Wafl()
+        public void WaflFileGivesNewerEntriesInItsCategories()
         {
-            using (var dir = new TempDir())
+            using (var run = new Run(new Station { wafl = new StationConfigWAFL { np_file = "np.xml", category = "mus, Gold" } }))
             {
-                string Pl(params string[] ev) { var s = new StringBuilder("<PlayList>"); foreach (var e in ev) { var f = e.Split('|'); s.Append("<PlayListEntry><StartTime>" + f[0] + "</StartTime><FullCut>" + f[2] + "</FullCut><Id>" + f[2] + "</Id><Category>" + f[1] + "</Category><Artist>A</Artist><Title>T</Title><Duration>215000</Duration></PlayListEntry>"); } return s.Append("</PlayList>").ToString(); }
-                File.WriteAllText("np.xml", Pl("Fri Mar 15 14:20:00 2024|MUS|9000"));
-                Program.mainStation = new Station { wafl = new StationConfigWAFL { np_file = "np.xml", category = "mus, gold" }, nowplaying = new StationConfigNowPlaying() };
-                NPServer.lastSong = null;
+                File.WriteAllText("np.xml", WaflFile("Fri Mar 15 14:20:00 2024|MUS|9000"));
                 WAFL.beginWatching();
                 Assert.True(Net.WaitFor(() => WAFL.readOnce));
-                System.Threading.Thread.Sleep(1000);
-                Assert.Null(NPServer.lastSong);
-                File.WriteAllText("np.xml", Pl("Fri Mar 15 14:20:00 2024|MUS|9000", "Fri Mar 15 14:24:00 2024|SPOT|9003", "Fri Mar 15 14:25:00 2024|Gold|9002"));
-                Assert.True(Played("9002"));
+                File.WriteAllText("np.xml", WaflFile("Fri Mar 15 14:25:00 2024| Gold |9002", "Fri Mar 15 14:24:00 2024|SPOT|9003", "Fri Mar 15 14:20:00 2024|MUS|9000"));
+                Assert.Equal(new[] { "gold|9002|A|T|215|SONG" }, run.Posted(1));
             }
         }
 
         [Fact]
-        public void Forwarding()
+        public void PostsReachRenronorInOrderOnceItIsUp()
         {
-            using (new TempDir())
+            using (var run = new Run(new Station { apikey = "K1", nowplaying = new StationConfigNowPlaying { user = "u", pass = "p" } }, standIn: false))
             {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { nowplaying = new StationConfigNowPlaying { forwarding = new StationConfigNowPlayingForwarding { bindaddress = "127.0.0.1", port = port } } };
+                NPServer.HandleSS32Event(new SS32Event { CatId = "POP", CutId = "1234", Artist = "A", Title = "T", Len = "3:35", Type = "SONG" });
+                NPServer.HandleSS32Event(new SS32Event { CatId = "RENRONOR", CutId = "0802", Artist = "B", Title = "U", Len = "180", Type = "SONG" });
+                Thread.Sleep(1000);
+                run.Start();
+                Assert.Equal(new[] { "POP|1234|A|T|3:35|SONG", "RENRONOR|0802|B|U|180|SONG" }, run.Posted(2));
+                var r = Renronor.Server.Requests()[0];
+                Assert.Equal(new[] { "POST", run.Url, "K1", "u", "p" }, new[] { (string)r["verb"], (string)r["url"], (string)r["form"]["key"], (string)r["form"]["username"], (string)r["form"]["password"] });
+            }
+        }
+
+        [Fact]
+        public void ForwardingClientsGetTheRecordOfEachPlay()
+        {
+            using (var run = new Run(new Station { nowplaying = new StationConfigNowPlaying { forwarding = new StationConfigNowPlayingForwarding { bindaddress = "127.0.0.1", port = Net.FreePort() } } }, standIn: false))
+            using (var client = new TcpClient())
+            {
+                Program.mainStation.nowplaying.url = "";
                 new ForwardingServer();
+                Assert.True(Net.WaitFor(() => { client.Connect("127.0.0.1", Program.mainStation.nowplaying.forwarding.port); return true; }));
+                Thread.Sleep(500); // the server adds the client on its own thread
                 var song = new SS32Event { CatId = "POP", CutId = "1234", Title = "A Title", Artist = "An Artist", Len = "3:35" };
                 var slot = new SS32Event { CatId = "RENRONOR", CutId = "0802", Title = "Slot", Artist = "Echo", Len = "180" };
-                using (var c = new TcpClient()) 
-                {
-                    Assert.True(Net.WaitFor(() => { c.Connect("127.0.0.1", port); return true; }));
-                    System.Threading.Thread.Sleep(500); // the server adds the client on its own thread
-                    var r = new BinaryReader(c.GetStream());
-                    NPServer.HandleSS32Event(song);
-                    Assert.Equal(ForwardingServer.get_message_from_song(song), Encoding.UTF8.GetString(r.ReadBytes(132)));
-                    Program.mainStation.nowplaying.forwarding.only_renronor_songs = true;
-                    NPServer.HandleSS32Event(song);
-                    NPServer.HandleSS32Event(slot);
-                    Assert.Equal(ForwardingServer.get_message_from_song(slot), Encoding.UTF8.GetString(r.ReadBytes(132)));
-                }
+                var reader = new BinaryReader(client.GetStream());
+                NPServer.HandleSS32Event(song);
+                Assert.Equal(ForwardingServer.get_message_from_song(song), Encoding.UTF8.GetString(reader.ReadBytes(132)));
+                Program.mainStation.nowplaying.forwarding.only_renronor_songs = true;
+                NPServer.HandleSS32Event(song);
+                NPServer.HandleSS32Event(slot);
+                Assert.Equal(ForwardingServer.get_message_from_song(slot), Encoding.UTF8.GetString(reader.ReadBytes(132)));
             }
         }
 
         [Fact]
-        public void LastPlaceholderIsLoadedAtNextStart()
+        public void LastPlaceholderIsSavedAndLoadedAtNextStart()
         {
             using (new TempDir())
             {
@@ -275,8 +327,8 @@ namespace Echo.Tests
         [Fact]
         public void Jump2GoFieldsSpanToTheNextKey()
         {
-            var e = new Echo.Jump2Go.NowPlayingEntry("CutID=3001 Type=SONG ArtistName=An Artist SongTitle=A Title Duration=3:35").getSS32Event();
-            Assert.Equal(new[] { "3001", "SONG", "An Artist", "A Title", "3:35", "" }, new[] { e.CutId, e.Type, e.Artist, e.Title, e.Len, e.CatId });
+            var e = new Echo.Jump2Go.NowPlayingEntry("CutID=3001\tType=SONG ArtistName=An Artist  SongTitle=A Title (Live) Duration=3:35 ").getSS32Event();
+            Assert.Equal(new[] { "3001", "SONG", "An Artist", "A Title (Live)", "3:35", "" }, new[] { e.CutId, e.Type, e.Artist, e.Title, e.Len, e.CatId });
             Assert.False(new Echo.Jump2Go.NowPlayingEntry("CutID=3001 Type=SONG ArtistName=An Artist SongTitle=A Title").isValid());
         }
     }
