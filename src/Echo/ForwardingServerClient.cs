@@ -51,8 +51,8 @@ namespace Echo
         {
             try
             {
-                writer.Write(message);
-                writer.Flush();
+                // Broadcast sends from thread-pool threads; one record at a time keeps each whole.
+                lock (writer) { writer.Write(message); writer.Flush(); }
             }
             catch (Exception)
             {

@@ -264,12 +264,15 @@ namespace Echo.Tests
                 var song = new SS32Event { CatId = "POP", CutId = "1234", Title = "A Title", Artist = "An Artist", Len = "3:35" };
                 var slot = new SS32Event { CatId = "RENRONOR", CutId = "0802", Title = "Slot", Artist = "Echo", Len = "180" };
                 var reader = new BinaryReader(client.GetStream());
+                Func<string> next = () => Encoding.UTF8.GetString(reader.ReadBytes(132));
                 NPServer.HandleSS32Event(song);
-                Assert.Equal(ForwardingServer.get_message_from_song(song), Encoding.UTF8.GetString(reader.ReadBytes(132)));
+                NPServer.HandleSS32Event(slot);
+                // Plays that follow at once each arrive whole, in either order.
+                Assert.Equal(new[] { song, slot }.Select(ForwardingServer.get_message_from_song).OrderBy(r => r), new[] { next(), next() }.OrderBy(r => r));
                 Program.mainStation.nowplaying.forwarding.only_renronor_songs = true;
                 NPServer.HandleSS32Event(song);
                 NPServer.HandleSS32Event(slot);
-                Assert.Equal(ForwardingServer.get_message_from_song(slot), Encoding.UTF8.GetString(reader.ReadBytes(132)));
+                Assert.Equal(ForwardingServer.get_message_from_song(slot), next());
             }
         }
 
