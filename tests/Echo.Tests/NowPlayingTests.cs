@@ -16,7 +16,8 @@ namespace Echo.Tests
     public class NowPlayingTests
     {
         /// <summary>
-        /// A working folder with the RENRONOR stand-in on a free port; nowplaying.url points at it.
+        /// A working folder and the RENRONOR stand-in on a free port; nowplaying.url points at it and
+        /// nowplaying.bindaddress:port is loopback on a free port.
         /// </summary>
         sealed class Run : IDisposable
         {
@@ -88,8 +89,8 @@ namespace Echo.Tests
                 {
                     Send(c, Maestro("1098", status: "STOPPED") + Maestro("1002"));
                     Assert.Equal(new[] { "|1001|A|T1001|215|SONG", "|1002|A|T1002|215|SONG" }, run.Posted(2));
+                    Echo.Maestro.NowPlaying.guid = "ended"; // the reader does not come back after this drop
                 }
-                Echo.Maestro.NowPlaying.guid = "ended"; // the reader does not come back after this drop
                 maestro.Stop();
             }
         }
@@ -128,8 +129,8 @@ namespace Echo.Tests
                     Send(c, "NextEvent: CutID=3099 Type=SONG ArtistName=X SongTitle=Y Duration=1:00\r\n" +
                             "CutID=3001 Type=SONG ArtistName=An Artist SongTitle=A Title Duration=3:35\r\n");
                     Assert.Equal(new[] { "|3001|An Artist|A Title|3:35|SONG" }, run.Posted(1));
+                    Echo.Jump2Go.NowPlaying.guid = "ended"; // the reader does not come back after this drop
                 }
-                Echo.Jump2Go.NowPlaying.guid = "ended";
                 j2g.Stop();
             }
         }
