@@ -7,7 +7,7 @@ namespace Echo.Tests
 {
     public class ConfigurationTests
     {
-        public static void Reset()
+        internal static void Reset()
         {
             foreach (string name in new[] { "_key", "_url", "_XML" })
             {
