@@ -161,6 +161,19 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void Ss32RecordsBecomeEventsAndAPlaceholderPlayIsSaved()
+        {
+            using (var run = new Run(new Station { inboxpath = "RN" }))
+            {
+                new NPServer();
+                Func<string, string, string> record = (cat, cut) => ForwardingServer.get_message_from_song(new SS32Event { CatId = cat, CutId = cut, Title = "A Title", Artist = "An Artist", Len = "215" });
+                SendTo(run.Port, record("POP", "0704") + record("rn", "0802"));
+                Assert.Equal(new[] { "POP|0704|An Artist|A Title|215|SONG", "rn|0802|An Artist|A Title|215|SONG" }, run.Posted(2));
+                Assert.True(Net.WaitFor(() => File.ReadAllText(LastPlaceholder.filename) == "0802"));
+            }
+        }
+
+        [Fact]
         public void CsrdsListenerTakesPlayingDocuments()
         {
             using (var run = new Run(new Station { mode = "csrds" }))

@@ -1,43 +1,10 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
 namespace Echo.Tests
 {
-    public class NPServerTests
-    {
-        [Fact]
-        public void Ss32RecordOverLoopbackBecomesEventAndPlaceholderIsSaved()
-        {
-            using (new TempDir())
-            {
-                int port = Net.FreePort();
-                Program.mainStation = new Station { inboxpath = "RN", nowplaying = new StationConfigNowPlaying { bindaddress = "127.0.0.1", port = port } };
-                new NPServer();
-
-                string record = ForwardingServer.get_message_from_song(new SS32Event { CatId = "REN", CutId = "0704", Title = "A Title", Artist = "An Artist", Len = "215" });
-                string placeholder = ForwardingServer.get_message_from_song(new SS32Event { CatId = "rn", CutId = "0802", Title = "Slot", Artist = "Echo", Len = "180" });
-                Assert.True(Net.WaitFor(() => { using (var c = new TcpClient("127.0.0.1", port)) { var b = Encoding.ASCII.GetBytes(record + placeholder); c.GetStream().Write(b, 0, b.Length); } return true; }));
-
-                Assert.True(Net.WaitFor(() => File.Exists(LastPlaceholder.filename) && File.ReadAllText(LastPlaceholder.filename) == "0802"));
-                Assert.Equal("rn", NPServer.lastSong.category);
-                Assert.Equal("0802", NPServer.lastSong.cut);
-                Assert.Equal(8, NPServer.lastPlaceholder._hour);
-                Assert.Equal(2, NPServer.lastPlaceholder._seq);
-            }
-        }
-
-        [Fact]
-        public void ParseRecordTrimsEachFixedWidthField()
-        {
-            string record = ForwardingServer.get_message_from_song(new SS32Event { CatId = "REN", CutId = "0704", Title = "A Title", Artist = "An Artist", Len = "215" });
-            SS32Event e = NPServer.ParseRecord(record.TrimEnd('\0', '\r'));
-            Assert.Equal(new[] { "REN", "0704", "SONG", "A Title", "An Artist", "215" }, new[] { e.CatId, e.CutId, e.Type, e.Title, e.Artist, e.Len });
-        }
-    }
-
     public class RiffParserTests
     {
         [Fact]
