@@ -20,8 +20,11 @@ namespace Echo
         /// </summary>
         public static void postNP(NameValueCollection data)
         {
-            dataQueue.Enqueue(data);
-            beginProcessingQueue();
+            lock (dataQueue)
+            {
+                dataQueue.Enqueue(data);
+                beginProcessingQueue();
+            }
         }
 
         /// <summary>
@@ -52,11 +55,16 @@ namespace Echo
 
         public static void processQueue()
         {
-            while (dataQueue.Count > 0)
+            while (true)
             {
                 try
                 {
-                    NameValueCollection data = dataQueue.Dequeue();
+                    NameValueCollection data;
+                    lock (dataQueue)
+                    {
+                        if (dataQueue.Count == 0) { processingQueue = false; return; }
+                        data = dataQueue.Dequeue();
+                    }
                     byte[] response = null;
                     bool sent = false;
 
@@ -113,8 +121,6 @@ namespace Echo
                         .Debug("Error while trying to process NP data queue: {0}", e.ToString());
                 }
             }
-
-            processingQueue = false;
         }
 
         /// <summary>
