@@ -31,10 +31,12 @@ namespace EchoLogging
 
         public static Log[] GetLogs(string type) {
             try {
-                if (Queues.ContainsKey(type)) {
-                    return Queues[type].ToArray();
-                } else {
-                    return new Log[] { };
+                lock (Queues) {
+                    if (Queues.ContainsKey(type)) {
+                        return Queues[type].ToArray();
+                    } else {
+                        return new Log[] { };
+                    }
                 }
             } catch (System.Exception e) {
                 NLog.LogManager
@@ -45,13 +47,14 @@ namespace EchoLogging
         }
 
         /// <summary>
-        /// frame_count says how many stack frames to skip to reach the original caller. Every
-        /// wrapper adds 1 before delegating, and the count is reset to 1 after use. The static
-        /// counter is not thread-safe.
+        /// frame_count says how many wrapper frames lie between ToNLog and the original caller;
+        /// the frame of ToNLog itself is skipped as well. Every wrapper adds 1 before delegating,
+        /// and the count is reset to 0 after use, even if the lookup throws. Each thread keeps its
+        /// own count, so threads logging at the same time do not add to each other's.
         /// </summary>
         public static void ToNLog(string type, string message) {
             try {
-                StackFrame callStack = new StackFrame(frame_count);
+                StackFrame callStack = new StackFrame(frame_count + 1);
                 MethodBase methodInfo = callStack.GetMethod();
 
                 String source = (methodInfo.DeclaringType).ToString();
@@ -59,14 +62,12 @@ namespace EchoLogging
                 NLog.LogManager
                             .GetLogger(source)
                             .Log(NLog.LogLevel.FromString(type), message);
-
-                // The reset is skipped if the lookup above throws, so the next log entry may name
-                // the wrong source class.
-                Logging.frame_count = 1;
             } catch (System.Exception e) {
                 NLog.LogManager
                     .GetCurrentClassLogger()
                     .Error("Error during Echo Application Logging: {0}", e.ToString());
+            } finally {
+                Logging.frame_count = 0;
             }
         }
 
@@ -89,19 +90,21 @@ namespace EchoLogging
 
                 Log l = new Log(type, message);
 
-                if (!Queues.ContainsKey(type)) {
-                    Queues.Add(type, new LimitedQueue<Log>(100));
+                lock (Queues) {
+                    if (!Queues.ContainsKey(type)) {
+                        Queues.Add(type, new LimitedQueue<Log>(100));
+                    }
+
+                    LimitedQueue<Log> tQueue = Queues[type];
+                    tQueue.Enqueue(l);
+
+                    if (!Queues.ContainsKey("All")) {
+                        Queues.Add("All", new LimitedQueue<Log>(100));
+                    }
+
+                    tQueue = Queues["All"];
+                    tQueue.Enqueue(l);
                 }
-
-                LimitedQueue<Log> tQueue = Queues[type];
-                tQueue.Enqueue(l);
-
-                if (!Queues.ContainsKey("All")) {
-                    Queues.Add("All", new LimitedQueue<Log>(100));
-                }
-
-                tQueue = Queues["All"];
-                tQueue.Enqueue(l);
 
             } catch (System.Exception e) {
                 NLog.LogManager
@@ -166,7 +169,8 @@ namespace EchoLogging
             Log("Error", message + " " + ex.ToString());
         }
 
-        public static int frame_count = 1;
+        [ThreadStatic]
+        public static int frame_count;
     }
 
     public class LimitedQueue<T> : Queue<T> {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace Echo.Tests
@@ -93,6 +95,28 @@ namespace Echo.Tests
                 Program.mainStation = new Station { audiodir = "audio", outputdir = "out" };
                 StartUpCheck.Check();
                 Assert.Equal("ss32", Program.mainStation.mode);
+            }
+        }
+
+        [Fact]
+        public void LoggingFromSeveralThreadsAtOnceNamesEachCallerAndKeepsLogging()
+        {
+            var memory = new NLog.Targets.MemoryTarget { Layout = "${logger} ${message}" };
+            NLog.Config.LoggingConfiguration previous = NLog.LogManager.Configuration;
+            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(memory, NLog.LogLevel.Debug);
+            try
+            {
+                var threads = Enumerable.Range(0, 8).Select(n => new Thread(() => { for (int i = 0; i < 200; i++) EchoLogging.Logging.Info("thread {0}", n); })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                EchoLogging.Logging.Info("after");
+
+                Assert.Equal(typeof(StartUpCheckTests).FullName + " after", memory.Logs.Last());
+                Assert.All(memory.Logs, l => Assert.StartsWith(typeof(StartUpCheckTests).FullName, l));
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = previous;
             }
         }
     }
