@@ -49,11 +49,12 @@ namespace EchoUI
             {
                 if (File.Exists("key.txt"))
                 {
-                    StreamReader keyReader = new StreamReader("key.txt");
-                    // Line 1 of key.txt is the key. An empty file makes ReadLine return null, the
-                    // exception is swallowed and the key is empty.
-                    _keystr = keyReader.ReadLine().Trim();
-                    keyReader.Close();
+                    using (StreamReader keyReader = new StreamReader("key.txt"))
+                    {
+                        // Line 1 of key.txt is the key. An empty file makes ReadLine return null, the
+                        // exception is swallowed and the key is empty.
+                        _keystr = keyReader.ReadLine().Trim();
+                    }
                 }
             }
             catch (Exception e) { }
@@ -67,13 +68,14 @@ namespace EchoUI
             {
                 if (File.Exists("key.txt"))
                 {
-                    StreamReader keyReader = new StreamReader("key.txt");
-                    keyReader.ReadLine();
-                    // Line 2 of key.txt is the URL. If the line is missing the exception is
-                    // swallowed and DEFAULT_URL is kept.
-                    _urlstr = keyReader.ReadLine().Trim();
-                    if (_urlstr == "") _urlstr = DEFAULT_URL;
-                    keyReader.Close();
+                    using (StreamReader keyReader = new StreamReader("key.txt"))
+                    {
+                        keyReader.ReadLine();
+                        // Line 2 of key.txt is the URL. If the line is missing the exception is
+                        // swallowed and DEFAULT_URL is kept.
+                        _urlstr = keyReader.ReadLine().Trim();
+                        if (_urlstr == "") _urlstr = DEFAULT_URL;
+                    }
                 }
             }
             catch (Exception e) {}

@@ -162,7 +162,7 @@ namespace EchoUI
                 }
                 catch (Exception) { }
 
-                c.UploadValues("http://crash-reports.example/ss32/crash.php", data);
+                c.UploadValues("https://crash-reports.example/ss32/crash.php", data);
             }
             catch (Exception)
             {

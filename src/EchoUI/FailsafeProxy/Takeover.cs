@@ -105,7 +105,7 @@ namespace EchoUI.FailsafeProxy
                         // A null or empty queue throws here; the catch logs it and returns false,
                         // so Update goes on to fetch.
                         Song song = CurrentQueue.Songs[0];
-                        EchoLogging.Logging.Warn("No Now Playing data for {0}m{1}s. Auto-rotating out Takeover Song '{2}'  to avoid duplicate playback", timeSinceNowPlaying.Minutes, timeSinceNowPlaying.Seconds, song.CutID);
+                        EchoLogging.Logging.Warn("No Now Playing data for {0}m{1}s. Auto-rotating out Takeover Song '{2}'  to avoid duplicate playback", (int)timeSinceNowPlaying.TotalMinutes, timeSinceNowPlaying.Seconds, song.CutID);
 
 
                         CurrentQueue.Songs.RemoveAt(0);
