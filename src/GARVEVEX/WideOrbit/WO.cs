@@ -19,8 +19,9 @@ namespace GARVEVEX.WideOrbit {
         public static DateTime waitingStart = new DateTime();
 
         /// <summary>
-        /// Retries forever on any WebException, sleeping 2 seconds between tries, so the caller
-        /// blocks until the server answers. Any other exception gives up and returns null.
+        /// Retries on any WebException, sleeping 2 seconds between tries, so the caller blocks
+        /// until the server answers. A client error that cannot succeed on a retry (a 4xx status
+        /// other than 408 and 429) and any other exception give up and return null.
         /// </summary>
         public static string httpPost(string url, string data) {
             HttpWebRequest request;
@@ -43,25 +44,32 @@ namespace GARVEVEX.WideOrbit {
                     // ContentLength must be the UTF-8 byte count, not the character count. For
                     // example "é" is 1 character but 2 bytes.
                     request.ContentLength = postdataStream.Length;
-                    Stream stream = request.GetRequestStream();
-                    stream.Write(postdataStream, 0, postdataStream.Length);
-                    stream.Close();
-
-                    //read the response stream
-                    StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
-
-                    resp = reader.ReadToEnd();
-
-                    //log the xml if it's turned on
-                    if (Station.config.DebugXML) {
-                        Logging.Debug(resp);
+                    using (Stream stream = request.GetRequestStream()) {
+                        stream.Write(postdataStream, 0, postdataStream.Length);
                     }
 
-                    reader.Close();
+                    //read the response stream
+                    using (WebResponse response = request.GetResponse())
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
+                        resp = reader.ReadToEnd();
+
+                        //log the xml if it's turned on
+                        if (Station.config.DebugXML) {
+                            Logging.Debug(resp);
+                        }
+                    }
 
                 } catch (Exception e) {
                     if (e is WebException) {
                         WebException error = (WebException)e;
+                        int status = error.Response is HttpWebResponse ? (int)((HttpWebResponse)error.Response).StatusCode : 0;
+                        if (error.Response != null) {
+                            error.Response.Close();
+                        }
+                        if (status >= 400 && status < 500 && status != 408 && status != 429) {
+                            Logging.Error("WideOrbit server refused the POST to {0} with status {1}. Not trying again.", url, status);
+                            return null;
+                        }
                         Logging.Info("Couldn't connect to WideOrbit server to POST information. Trying again in 2 seconds.");
                         Thread.Sleep(2000);
                         // Retries the same payload with a fresh request.
@@ -85,18 +93,21 @@ namespace GARVEVEX.WideOrbit {
             string resp = null;
 
             try {
-                StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
+                    resp = reader.ReadToEnd();
 
-                resp = reader.ReadToEnd();
-
-                //log the xml if it's turned on
-                if (Station.config.DebugXML) {
-                    Logging.Debug(resp);
+                    //log the xml if it's turned on
+                    if (Station.config.DebugXML) {
+                        Logging.Debug(resp);
+                    }
                 }
 
-                reader.Close();
-
             } catch (Exception e) {
+                WebException error = e as WebException;
+                if (error != null && error.Response != null) {
+                    error.Response.Close();
+                }
                 if (!(e is WebException)) {
                     Logging.Error("Error making HTTP request: {0}", e.ToString());
                 }
@@ -325,6 +336,8 @@ namespace GARVEVEX.WideOrbit {
                     Logging.Error("Error while listening to WideOrbit for events or processing events: {0}", e.ToString());
                     Logging.Error("XML from Error: {0}", xml);
                 }
+            } finally {
+                client.Dispose();
             }
         }
 
