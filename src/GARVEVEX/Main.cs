@@ -117,8 +117,9 @@ namespace GARVEVEX {
 
                         VotingSessionListEntry restartEntry;
                         // Restarts voting only if a session was deactivated above and the
-                        // currently playing entry falls inside another session.
-                        if (hadEnabledVoteOptions && Schedule.schedule != null && newSchedule.entries[lastID].inMiddleOfVotingSession(out restartEntry)) {
+                        // currently playing entry is in the new playlist and falls inside another
+                        // session.
+                        if (hadEnabledVoteOptions && Schedule.schedule != null && newSchedule.entries.ContainsKey(lastID) && newSchedule.entries[lastID].inMiddleOfVotingSession(out restartEntry)) {
                             if (restartEntry != null) {
                                 Logging.Info("Re-activating voting session after new playlist");
                                 restartEntry.activate(false);
@@ -223,7 +224,7 @@ namespace GARVEVEX {
                         "artist", entry.artist,
                         "title", entry.title,
                         "cut_id", ent.category + "/" + ent.cart,
-                        "timestamp", DateTime.Now.ToString("yyyy-MM-dd: HH:mm:ss"),
+                        "timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                         "length", Math.Round((double)(ent.scheduledLength / 1000)).ToString()
                     );
                 } catch (Exception e) {
