@@ -49,8 +49,9 @@ namespace GARVEVEX
                     XmlSerializer serializer = new XmlSerializer(typeof(StationConfiguration));
                     System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
                     settings.IgnoreWhitespace = true;
-                    System.Xml.XmlReader reader = System.Xml.XmlReader.Create("wideorbit.xml", settings);
-                    _config = (StationConfiguration)serializer.Deserialize(reader);
+                    using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create("wideorbit.xml", settings)) {
+                        _config = (StationConfiguration)serializer.Deserialize(reader);
+                    }
                     cleanConfig();
                 }
                 return _config;
@@ -63,9 +64,9 @@ namespace GARVEVEX
             get
             {
                 // When the station request returns null, _categories stays null, so every access
-                // asks again and this getter can return null. The lookups below then throw.
+                // asks again and this getter gives an empty set, in which no category is found.
                 if (_categories == null) setCategories();
-                return _categories; 
+                return _categories ?? new Dictionary<string, StationCategory>(); 
             }
         }
 
