@@ -58,7 +58,8 @@ namespace GARVEVEX {
         }
 
         /// <summary>
-        /// Completion handler for the async posts; errors are only logged, never retried.
+        /// Completion handler for the async posts; errors are only logged, never retried. The
+        /// finished WebClient is disposed here.
         /// </summary>
         public static void async_finished (object sender, UploadValuesCompletedEventArgs e) {
             try {
@@ -67,6 +68,8 @@ namespace GARVEVEX {
                 if (e.Error != null) {
                     Logging.Error("Error calling RENRONOR API: {0}", e.Error.ToString());
                 }
+
+                wc.Dispose();
 
             } catch (Exception except) {
                 Logging.Error("Error logging RENRONOR API Error: {0}", except.ToString());
@@ -115,10 +118,11 @@ namespace GARVEVEX {
         public static VotingSessionResponse getVotingSession () {
             VotingSessionResponse response = null;
             try {
-                WebClient wc = new WebClient();
-                string data = wc.DownloadString(RENRONORApi.getMethodUrl("Station.VotingSession.LastActive"));
+                using (WebClient wc = new WebClient()) {
+                    string data = wc.DownloadString(RENRONORApi.getMethodUrl("Station.VotingSession.LastActive"));
 
-                response = JsonConvert.DeserializeObject<VotingSessionResponse>(data);
+                    response = JsonConvert.DeserializeObject<VotingSessionResponse>(data);
+                }
             } catch (Exception e) {
                 Logging.ErrorException("Error downloading/deserializing voting session response from RENRONOR", e);
             }
@@ -131,21 +135,22 @@ namespace GARVEVEX {
         public static TakeoverResponse getTakeoverQueue (int count = -1) {
             TakeoverResponse response = null;
             try {
-                WebClient wc = new WebClient();
-                NameValueCollection post_data = new NameValueCollection();
-                post_data.Add("m", "1");
+                using (WebClient wc = new WebClient()) {
+                    NameValueCollection post_data = new NameValueCollection();
+                    post_data.Add("m", "1");
 
-                if (count == -1) {
-                    count = (int)Station.config.Takeover.QueueSongsToPull;
+                    if (count == -1) {
+                        count = (int)Station.config.Takeover.QueueSongsToPull;
+                    }
+
+                    post_data.Add("count", count.ToString());
+                    string data = System.Text.Encoding.UTF8.GetString(
+                        wc.UploadValues(RENRONORApi.getMethodUrl("Station.Takeover.QueueAutomation"), post_data)
+                    );
+
+
+                    response = JsonConvert.DeserializeObject<TakeoverResponse>(data);
                 }
-
-                post_data.Add("count", count.ToString());
-                string data = System.Text.Encoding.UTF8.GetString(
-                    wc.UploadValues(RENRONORApi.getMethodUrl("Station.Takeover.QueueAutomation"), post_data)
-                );
-
-
-                response = JsonConvert.DeserializeObject<TakeoverResponse>(data);
             } catch (Exception e) {
                 Logging.ErrorException("Error downloading/deserializing Takeover Queue response from RENRONOR " + e.ToString(), e);
             }
