@@ -14,6 +14,8 @@ namespace GARVEVEX {
 
         public static Clock clock;
 
+        public static readonly object sync = new object();
+
         public Clock () {
             time = DateTime.Now;
             // First tick fires one second after construction, then every second, each advancing
@@ -29,12 +31,14 @@ namespace GARVEVEX {
 
 
         /// <summary>
-        /// Runs on a thread-pool thread; time and ticksSinceNewSong are written here without
-        /// locking.
+        /// Runs on a thread-pool thread; time and ticksSinceNewSong are written under sync, as in
+        /// the updates below, so a new time or tick count is not overwritten by an older one.
         /// </summary>
         public static void Tick(object ob) {
-            time = time.AddSeconds(1);
-            ticksSinceNewSong++;
+            lock (sync) {
+                time = time.AddSeconds(1);
+                ticksSinceNewSong++;
+            }
 
         }
 
@@ -43,15 +47,19 @@ namespace GARVEVEX {
         /// with 7 ticks sets 12:00:07.
         /// </summary>
         public static void UpdateTimeWithTicks(DateTime time) {
-            UpdateTime(time.AddSeconds(ticksSinceNewSong));
+            lock (sync) {
+                UpdateTime(time.AddSeconds(ticksSinceNewSong));
+            }
         }
         public static void UpdateTime (DateTime time) {
             // The first update creates the clock, and its timer, instead of only setting the time.
-            if (clock == null) {
-                new Clock(time);
-                return;
+            lock (sync) {
+                if (clock == null) {
+                    new Clock(time);
+                    return;
+                }
+                Clock.time = time;
             }
-            Clock.time = time;
         }
         /// <summary>
         /// Unparseable strings are ignored and the clock keeps its current time.

@@ -48,7 +48,7 @@ namespace GARVEVEX
                 // others are ignored.
                 if (Schedule.schedule.entries.ContainsKey(this.playlistEntryId) && this.newStatus == "Started")
                 {
-                    Clock.ticksSinceNewSong = 0;
+                    lock (Clock.sync) Clock.ticksSinceNewSong = 0;
                     //check to see if this is a new voting session
                     if (!Schedule.schedule.entries[playlistEntryId].entry.isCommand)
                     {
