@@ -223,9 +223,14 @@ namespace GARVEVEX
         {
             try
             {
-                // If the load fails, the reply is null, the constructor only logs, and the shared
-                // schedule becomes an empty one.
-                schedule = new Schedule(Schedule.loadFromWO());
+                // If the load fails, the reply is null and a schedule already loaded is kept;
+                // only when there is none yet does the shared schedule become an empty one.
+                getScheduleByDateReply reply = Schedule.loadFromWO();
+                if (reply == null && schedule != null)
+                {
+                    return;
+                }
+                schedule = new Schedule(reply);
 
                 if (currentlyPlayingId == 0)
                 {
@@ -369,10 +374,10 @@ namespace GARVEVEX
             uint untilBreaknote;
             if(curr.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
             {   getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)curr.entry;
-                // This is unsigned arithmetic: a song that runs past its scheduled length makes
-                // the subtraction wrap to a very large value. For example, a 180,000 ms song 60 s
+                // This is unsigned arithmetic, so the time played is capped at the scheduled
+                // length: a song that runs past it leaves 0. For example, a 180,000 ms song 60 s
                 // in leaves 120,000 ms.
-                untilBreaknote = currEntry.scheduledLength - (Clock.ticksSinceNewSong * 1000);
+                untilBreaknote = currEntry.scheduledLength - Math.Min(currEntry.scheduledLength, Clock.ticksSinceNewSong * 1000);
             }
             else
             {
@@ -431,7 +436,7 @@ namespace GARVEVEX
             if (curr.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
             {
                 getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)curr.entry;
-                untilBreaknote = currEntry.scheduledLength - (Clock.ticksSinceNewSong * 1000);
+                untilBreaknote = currEntry.scheduledLength - Math.Min(currEntry.scheduledLength, Clock.ticksSinceNewSong * 1000);
             }
             else
             {
@@ -505,9 +510,9 @@ namespace GARVEVEX
                     for (uint a = 1; a < 6; a++)
                     {
                         ulong span = fiveMins * a;
-                        // Near midnight the unsigned subtraction wraps, so p1 becomes huge and the
-                        // first windows match nothing.
-                        ulong p1 = pe.time.value - span;
+                        // Near midnight the window starts at midnight, as the unsigned
+                        // subtraction would wrap.
+                        ulong p1 = pe.time.value > span ? pe.time.value - span : 0;
                         ulong p2 = pe.time.value + span;
 
                         foreach (ScheduleEntry entrycand in entries)
@@ -651,7 +656,7 @@ namespace GARVEVEX
             if (curr.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
             {
                 getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)curr.entry;
-                ct = currEntry.scheduledLength - (Clock.ticksSinceNewSong * 1000);
+                ct = currEntry.scheduledLength - Math.Min(currEntry.scheduledLength, Clock.ticksSinceNewSong * 1000);
             }
             else
             {
@@ -913,11 +918,11 @@ namespace GARVEVEX
         /// </summary>
         public void Upload()
         {
-        
+            WebClient client = null;
             try
             {
                 EchoLogging.Logging.Info("Attempting to upload log export:");
-                WebClient client = new WebClient();
+                client = new WebClient();
                 client.Proxy = null;
                 byte[] response = null;
 
@@ -1001,14 +1006,18 @@ namespace GARVEVEX
                         System.Threading.Thread.Sleep(500);
                     }
                 }
-
-                client.Dispose();
             }
             catch (Exception e)
             {
                 EchoLogging.Logging.Error("Error uploading log export: {0}", e.ToString());
             }
-        
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
+            }
         }
         
         
