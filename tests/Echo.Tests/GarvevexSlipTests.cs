@@ -94,5 +94,30 @@ namespace Echo.Tests
                 host.Close();
             }
         }
+
+        [Fact]
+        public void NoCategoryIsPlayableWhenTheStationRequestFails()
+        {
+            int port = Net.FreePort();
+            var host = new HttpListener();
+            host.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            host.Start();
+            host.BeginGetContext(ar =>
+            {
+                var c = host.EndGetContext(ar);
+                c.Response.StatusCode = 404;
+                c.Response.Close();
+            }, null);
+            GARVEVEX.Station._config = new StationConfiguration { WideOrbit = new StationConfigurationWideOrbit { StationId = "WRNR", Hostname = "127.0.0.1", port = port.ToString() } };
+            typeof(GARVEVEX.Station).GetField("_categories", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                Assert.False(GARVEVEX.Station.isCategoryPlayable("MUS"));
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
     }
 }

@@ -139,6 +139,20 @@ namespace Echo.Tests
                 JToken song = WoRun.Calls("Station.NowPlaying.Post")[0]["form"], spot = WoRun.Calls("Station.Spots.Post")[0]["form"];
                 Assert.Equal(new[] { "Artist B", "Two", "MUS/1002", "16", "WideOrbit" }, new[] { "artist", "title", "cut_id", "length", "client" }.Select(k => (string)song[k]));
                 Assert.Equal(new[] { "Sponsor", "Ad", "SPT/9001", "30" }, new[] { "artist", "title", "custom_id", "length" }.Select(k => (string)spot[k]));
+                Assert.All(new[] { song, spot }, p => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", (string)p["timestamp"]));
+            }
+        }
+
+        [Fact]
+        public void RequestTheStationRefusesIsNotRetried()
+        {
+            using (new WoRun("", "MUS/1001"))
+            {
+                object reply = "";
+                var post = new Thread(() => reply = GARVEVEX.WideOrbit.WO.request("playlist", "getPlaylistByName")) { IsBackground = true };
+                post.Start();
+                Assert.True(post.Join(5000));
+                Assert.Null(reply);
             }
         }
 
