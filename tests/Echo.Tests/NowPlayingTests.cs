@@ -96,23 +96,27 @@ namespace Echo.Tests
         }
 
         [Fact]
-        public void MaestroUdpReaderTakesDatagramsFromTheMaestroHost()
+        public void MaestroUdpReaderTakesDatagramsOnTheConfiguredPortAndRecyclingRenewsItsSocket()
         {
             using (var run = new Run(new Station { connectiontype = "udp", nowplaying = new StationConfigNowPlaying { maestro = true } }))
-            using (var maestro = new UdpClient(new IPEndPoint(IPAddress.Loopback, run.Port)))
+            using (var maestro = new UdpClient())
             {
-                new Echo.Maestro.NowPlayingUDP().begin_watching();
-                // The reader's socket is connected to the Maestro host; find its own port.
-                string remote = "0100007F:" + run.Port.ToString("X4");
-                int local = 0;
-                Assert.True(Net.WaitFor(() => (local = File.ReadAllLines("/proc/net/udp").Select(l => l.Trim().Split(' ')).Where(f => f[2] == remote)
-                    .Select(f => Convert.ToInt32(f[1].Split(':')[1], 16)).FirstOrDefault()) != 0));
-                foreach (string d in new[] { Maestro("2099", status: "STOPPED"), "Welcome to Maestro NowPlaying stream" + Maestro("2001") })
-                {
-                    byte[] b = Encoding.ASCII.GetBytes(d);
-                    maestro.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, local));
-                }
-                Assert.Equal(new[] { "|2001|A|T2001|215|SONG" }, run.Posted(1));
+                // Maestro sends to the configured address and port from a port of its own; the reader's socket is known by its inode.
+                Func<string[]> sockets = () => File.ReadAllLines("/proc/net/udp").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Where(f => f[1] == "0100007F:" + run.Port.ToString("X4")).Select(f => f[9]).ToArray();
+                Action<string> send = d => { byte[] b = Encoding.UTF8.GetBytes(d); maestro.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, run.Port)); };
+                var reader = new Echo.Maestro.NowPlayingUDP();
+                reader.begin_watching();
+                Assert.True(Net.WaitFor(() => sockets().Length == 1));
+                send(Maestro("2099", status: "STOPPED"));
+                send("Welcome to Maestro NowPlaying stream" + Maestro("2001").Replace("T2001", "Café"));
+                Assert.Equal(new[] { "|2001|A|Café|215|SONG" }, run.Posted(1));
+                // Recycling replaces the reader's socket, with no second reader beside it.
+                string first = sockets()[0];
+                reader.recycling_event(null, null);
+                Assert.True(Net.WaitFor(() => sockets().Length == 1 && sockets()[0] != first));
+                send(Maestro("2002"));
+                Assert.Equal(new[] { "|2001|A|Café|215|SONG", "|2002|A|T2002|215|SONG" }, run.Posted(2));
             }
         }
 

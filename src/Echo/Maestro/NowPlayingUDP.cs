@@ -23,13 +23,15 @@ namespace Echo.Maestro
 
         public static DateTime last_received_time;
 
+        static UdpClient client;
+
         public NowPlayingUDP()
         {
             Logging.Info("Configuring for UDP."); 
         }
         /// <summary>
-        /// The timer is never stopped or kept, so every tick starts another reader thread beside
-        /// any running one.
+        /// The timer is never stopped or kept; every tick closes the running reader's socket, and that
+        /// reader then starts the next one.
         /// </summary>
         public void start_recycling(int seconds)
         {
@@ -41,7 +43,7 @@ namespace Echo.Maestro
         //when the timer expires
         public void recycling_event(object sender, System.Timers.ElapsedEventArgs e)
         {
-            begin_watching();
+            if (client != null) client.Close();
         }
         //check if this is a duplicate, and has been for less than 5 second
         public bool is_duplicate_data(string cut)
@@ -89,13 +91,13 @@ namespace Echo.Maestro
         
             try
             {
-                Logging.Info("Connecting to {0}:{1} to watch for now playing data", Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
-                // This constructor binds a local port and calls Connect, so Connected is true
-                // without any server; is_connected then decides when the loop ends.
-                UdpClient client = new UdpClient(Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
-                Logging.Info("Connected to Maestro. Waiting for data.");
+                Logging.Info("Listening on {0}:{1} for now playing data", Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
+                // Bound to the configured address and port, where Maestro sends its datagrams from
+                // any port. Close sets Client to null, which ends the loop; is_connected also ends it.
+                client = new UdpClient(new IPEndPoint(IPAddress.Parse(Program.mainStation.nowplaying.bindaddress), Program.mainStation.nowplaying.port));
+                Logging.Info("Waiting for data from Maestro.");
                 last_reader_started = DateTime.Now;
-                while (client.Client.Connected)
+                while (client.Client != null)
                 {
                     //see if we lost connection
                     if (!is_connected(client))
@@ -112,7 +114,7 @@ namespace Echo.Maestro
                         // Receive blocks until a datagram arrives, so a quiet stream keeps this
                         // thread waiting here.
                         byte[] receiveBytes = client.Receive(ref remoteEP);
-                        string returnData = Encoding.ASCII.GetString(receiveBytes);
+                        string returnData = Encoding.UTF8.GetString(receiveBytes);
                         if (returnData.Contains("Welcome to Maestro NowPlaying stream"))
                         {
                             // The greeting text may arrive in the same datagram as XML, so it is
@@ -166,6 +168,10 @@ namespace Echo.Maestro
             catch (Exception e)
             {
                 Logging.Error("Error while connecting to/reading from Maestro: {0}", e.ToString());
+            }
+            finally
+            {
+                if (client != null) client.Close();
             }
             // The 2 second pause keeps a failing connect from restarting in a tight loop.
             System.Threading.Thread.Sleep(2000);
