@@ -139,6 +139,49 @@ namespace Echo.Tests
             }
         }
 
+        /// <summary>
+        /// Starts a reader and sends it a line, recycles it, and gives whether the play-out side sees the
+        /// old connection closed once the new one is up; then ends the new reader.
+        /// </summary>
+        static bool RecyclingClosesTheOldConnection(int port, Action start, Action recycle, Action end)
+        {
+            var playout = new TcpListener(IPAddress.Loopback, port);
+            playout.Start();
+            start();
+            using (var old = playout.AcceptTcpClient())
+            {
+                Send(old, "Welcome to Maestro NowPlaying stream\r\n");
+                recycle();
+                using (var c = playout.AcceptTcpClient())
+                {
+                    old.ReceiveTimeout = 5000;
+                    try { return old.GetStream().Read(new byte[1], 0, 1) == 0; }
+                    catch (IOException) { return false; }
+                    finally { end(); playout.Stop(); }
+                }
+            }
+        }
+
+        [Fact]
+        public void MaestroRecyclingClosesTheOldConnection()
+        {
+            using (var run = new Run(new Station { nowplaying = new StationConfigNowPlaying { maestro = true, recycle_overlap_seconds = 0 } }, standIn: false))
+            {
+                var maestro = new Echo.Maestro.NowPlaying();
+                Assert.True(RecyclingClosesTheOldConnection(run.Port, maestro.begin_watching, () => maestro.recycling_event(null, null), () => Echo.Maestro.NowPlaying.guid = "ended"));
+            }
+        }
+
+        [Fact]
+        public void Jump2GoRecyclingClosesTheOldConnection()
+        {
+            using (var run = new Run(new Station { mode = "jump2go", nowplaying = new StationConfigNowPlaying { recycle_overlap_seconds = 0 } }, standIn: false))
+            {
+                var j2g = new Echo.Jump2Go.NowPlaying();
+                Assert.True(RecyclingClosesTheOldConnection(run.Port, j2g.begin_watching, () => j2g.recycling_event(null, null), () => Echo.Jump2Go.NowPlaying.guid = "ended"));
+            }
+        }
+
         [Fact]
         public void SpsModeListenerSkipsLiveAndNamesPlaceholdersRenronor()
         {

@@ -98,9 +98,11 @@ namespace Echo.Jump2Go
             // reader as old.
             var myguid = Guid.NewGuid().ToString();
             guid = myguid;
+            last_reader_started = DateTime.MaxValue; // an older reader stays until this one has connected
+            TcpClient client = null;
             try
             {
-                TcpClient client = new TcpClient(Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port); 
+                client = new TcpClient(Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port); 
                 Logging.Info("Connecting to {0}:{1} to watch for now playing data.", Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
                 Logging.Info("Connected. Waiting for data.");
                 NetworkStream stream = client.GetStream();
@@ -198,6 +200,10 @@ namespace Echo.Jump2Go
             catch (Exception e)
             {
                 Logging.Error("Error while connecting to/reading: {0}", e.ToString());
+            }
+            finally
+            {
+                if (client != null) client.Close();
             }
 
             //another reader got spawned, go away

@@ -75,11 +75,12 @@ namespace Echo.Maestro
 		{
 			String guid = System.Guid.NewGuid().ToString();
 			NowPlaying.guid = guid;
-			
+			last_reader_started = DateTime.MaxValue; // an older reader stays until this one has connected
+			TcpClient client = null;
 			try
 			{
 
-				TcpClient client = new TcpClient(Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
+				client = new TcpClient(Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
 
 				EchoLogging.Logging.Info("Connecting to {0}:{1} to watch for now playing data", Program.mainStation.nowplaying.bindaddress, Program.mainStation.nowplaying.port);
 
@@ -164,6 +165,10 @@ namespace Echo.Maestro
 			catch (Exception e)
 			{
 				EchoLogging.Logging.Error("Error while connecting to/reading from Maestro: {0}", e.ToString());
+			}
+			finally
+			{
+				if (client != null) client.Close();
 			}
 
 			if (guid != NowPlaying.guid)
