@@ -119,6 +119,7 @@ namespace Echo.Tests
                 Utf16("gselector.xml", "<GSelector xmlns=\"GSelectorSchemaGS\">"
                     + GsSong("Z100", "Gs One", @"media\a.wav", "120")
                     + GsSong(null, "Not In Zetta", @"media\b.wav", "100")
+                    + GsSong("Z150", "No Media", null, null)
                     + GsSong("Z200", "Gs Two", @"media\c.wav", "90") + "</GSelector>");
                 File.WriteAllText(@"media\a.wav", "gs audio a");
                 File.WriteAllText(@"media\b.wav", "gs audio b"); // media\c.wav is missing
@@ -197,8 +198,8 @@ namespace Echo.Tests
         {
             return "<Song ID=\"7\" internalID=\"70\" xmlns=\"SongSchemaGS\">"
                 + (zetta == null ? "" : "<ThirdPartyReference type=\"Zetta\" value=\"" + zetta + "\" xmlns=\"PEContentSchemaGS\" />")
-                + "<Title name=\"" + title + "\" /><Artist name=\"Gs Artist\" /><Media runtime=\"" + time + "\" ID=\"m\" fileName=\"" + file
-                + "\" xmlns=\"PEContentSchemaGS\" /></Song>";
+                + "<Title name=\"" + title + "\" /><Artist name=\"Gs Artist\" />"
+                + (file == null ? "" : "<Media runtime=\"" + time + "\" ID=\"m\" fileName=\"" + file + "\" xmlns=\"PEContentSchemaGS\" />") + "</Song>";
         }
     }
 }

@@ -156,6 +156,7 @@ namespace Echo.RCS.GSelector40
 
 			song.ID = this.ZettaID;
 			song.title = this.Title;
+			if (this.Media == null) return song; // no Media child: Media stays null and GetSongs skips the song
 			song.totalTime = this.Media.runTime; // *should* be the same
 
 			song.Media = new List<Echo.RCSXml.SongMedia>();
