@@ -46,6 +46,7 @@ namespace Echo.CSRDS
 		
 		public static void stop()
 		{
+			tcpListener.Stop();
 			listenThread.Abort();
 		}
 		

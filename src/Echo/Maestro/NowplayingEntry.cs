@@ -34,7 +34,7 @@ namespace Echo.Maestro
 				evt.Title = this.title;
 				evt.Artist = this.artist;
 				evt.Type = "SONG";
-				evt.Len = this.actualLength.Substring(0, this.actualLength.IndexOf('.'));
+				evt.Len = this.actualLength.Split('.')[0];
 
 				return evt;
 			}

@@ -52,6 +52,7 @@ namespace Echo.Nexgen
 
 		public static void stop()
 		{
+			tcpListener.Stop();
 			listenThread.Abort();
 		}
 

@@ -52,6 +52,7 @@ namespace Echo.SPS
 
 		public static void stop()
 		{
+			tcpListener.Stop();
 			listenThread.Abort();
 		}
 
@@ -142,6 +143,7 @@ namespace Echo.SPS
 			{
 				Logging.Error("Error receiving now playing data from SPS: {0}", e.ToString());
 			}
+			if (tcpClient != null) tcpClient.Close();
 		}
 	}
 

@@ -41,6 +41,7 @@ namespace Echo.Zetta
 
 		public static void stop()
 		{
+			tcpListener.Stop();
 			listenThread.Abort();
 		}
 
@@ -116,6 +117,7 @@ namespace Echo.Zetta
 
 						XPathNodeIterator xnic = navigator.Select("ZettaClipboard/LogEvents/LogEvent[@StatusCode=\"2\"]//Asset[@AssetTypeID=\"1\"]/ancestor-or-self::node()[name()=\"LogEvent\"]");
 
+						lock (ParsedEvents) // client threads share the queues
 						while (xnic.MoveNext())
 						{
 							try
@@ -149,7 +151,7 @@ namespace Echo.Zetta
 								int cartLengthSecs = 210;
 								if (int.TryParse(cartLength, out cartLengthSecs))
 								{
-									cartLength = string.Format("{0}:{1}", Math.Floor(cartLengthSecs / 60.0), cartLengthSecs % 60);
+									cartLength = string.Format("{0}:{1:00}", Math.Floor(cartLengthSecs / 60.0), cartLengthSecs % 60);
 								}
 								else
 								{
