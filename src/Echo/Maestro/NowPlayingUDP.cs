@@ -173,7 +173,7 @@ namespace Echo.Maestro
             {
                 if (client != null) client.Close();
             }
-            // The 2 second pause keeps a failing connect from restarting in a tight loop.
+            // The 2 second pause keeps a failing bind from restarting in a tight loop.
             System.Threading.Thread.Sleep(2000);
             // Each restart is a new thread, and this one ends once it has started the next.
             begin_watching();
