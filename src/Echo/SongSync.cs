@@ -22,19 +22,23 @@ namespace Echo
 			try
 			{
 				FileOps.async(500, 10, delegate(object obj) {
-					FileStream file = File.Create(filename);
-					StringBuilder str = new StringBuilder();
-					foreach (Song song in (List<Song>)obj)
+					using (FileStream file = File.Create(filename))
 					{
-						str.AppendLine(String.Format("\"{0}\",\"{1}\",\"{2}\"", song.Artist.Replace("\"", "\"\""), song.title.Replace("\"", "\"\""), song.ID.Replace("\"", "\"\"")));
+						StringBuilder str = new StringBuilder();
+						foreach (Song song in (List<Song>)obj)
+						{
+							str.AppendLine(String.Format("\"{0}\",\"{1}\",\"{2}\"", song.Artist.Replace("\"", "\"\""), song.title.Replace("\"", "\"\""), song.ID.Replace("\"", "\"\"")));
+						}
+						var output_string = str.ToString();
+						Byte[] tmp = Encoding.UTF8.GetBytes(output_string);
+						file.Write(tmp, 0, tmp.Length);
+						file.Close();
 					}
-					var output_string = str.ToString();
-					Byte[] tmp = Encoding.UTF8.GetBytes(output_string);
-					file.Write(tmp, 0, tmp.Length);
-					file.Close();
 
-					WebClient wc = new WebClient();
-					wc.UploadFile(String.Format("http://stations.example/ss32/song_sync.php?username={0}&password={1}", HttpUtility.UrlEncode(Program.mainStation.nowplaying.user), HttpUtility.UrlEncode(Program.mainStation.nowplaying.pass)), "POST", filename);
+					using (WebClient wc = new WebClient())
+					{
+						wc.UploadFile(String.Format("https://stations.example/ss32/song_sync.php?username={0}&password={1}", HttpUtility.UrlEncode(Program.mainStation.nowplaying.user), HttpUtility.UrlEncode(Program.mainStation.nowplaying.pass)), "POST", filename);
+					}
 				}, songs, null);
 			}
 			catch (Exception)

@@ -136,10 +136,10 @@ namespace Echo.Tests
         }
 
         /// <summary>
-        /// Starts the syncer with song_sync.php reaching the RENRONOR stand-in through the proxy, waits
-        /// for the first pass and the upload, and returns the upload as the stand-in recorded it.
-        /// Mono reads http_proxy only on the first request of a process, so the proxy is set directly;
-        /// it is left on loopback afterwards, so a late retry of the upload cannot leave this machine.
+        /// Starts the syncer with song_sync.php reaching the RENRONOR stand-in, waits for the first
+        /// pass and the upload, and returns the upload as the stand-in recorded it. Requests to
+        /// https://stations.example/ are created as plain http to the stand-in (the prefix stays
+        /// registered for the process, so a late retry of the upload cannot leave this machine).
         /// </summary>
         private static JObject SyncWithStandIn(string folder, StationConfigFileSyncDirectory syncDir)
         {
@@ -147,17 +147,30 @@ namespace Echo.Tests
             Renronor.Server.Start(port, Path.Combine(folder, "renronor"));
             try
             {
-                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
+                StandInRoute.Port = port;
+                StandInRoute.Asked = null;
+                WebRequest.RegisterPrefix("https://stations.example/", new StandInRoute());
                 Start(syncDir);
                 Func<JObject> upload = () => Renronor.Server.Requests().SingleOrDefault(r => (string)r["path"] == "/ss32/song_sync.php");
                 Assert.True(Net.WaitFor(() => upload() != null && !FileSync.processing));
-                JObject got = upload();
-                Assert.Equal("http://stations.example/ss32/song_sync.php?username=station+one&password=p%26w", (string)got["url"]);
-                return got;
+                Assert.Equal("https://stations.example/ss32/song_sync.php?username=station+one&password=p%26w", StandInRoute.Asked.AbsoluteUri);
+                return upload();
             }
             finally
             {
                 Renronor.Server.Stop();
+            }
+        }
+
+        private class StandInRoute : IWebRequestCreate
+        {
+            public static int Port;
+            public static Uri Asked;
+
+            public WebRequest Create(Uri uri)
+            {
+                Asked = uri;
+                return WebRequest.Create("http://127.0.0.1:" + Port + uri.PathAndQuery);
             }
         }
 
