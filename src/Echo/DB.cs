@@ -44,13 +44,17 @@ namespace Echo
             DataTable dataTable = new DataTable();
             try
             {
-                SQLiteCommand command = new SQLiteCommand(db);
-                command.CommandText = sql;
+                using (SQLiteCommand command = new SQLiteCommand(db))
+                {
+                    command.CommandText = sql;
 
-                SQLiteDataReader reader = command.ExecuteReader();
-                dataTable.Load(reader);
+                    using (SQLiteDataReader reader = command.ExecuteReader())
+                    {
+                        dataTable.Load(reader);
 
-                reader.Close();
+                        reader.Close();
+                    }
+                }
 
                 db.Close();
             }

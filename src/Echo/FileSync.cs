@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Timers;
 using System.Threading;
+using System.Text.RegularExpressions;
 using EchoLogging;
 using Echo.RCSXml;
 using System.Data.SQLite;
@@ -169,18 +170,22 @@ namespace Echo
         {
             try
             {
-                if (FileSync.processing == true)
+                DateTime startTime;
+                lock (FileSync.Syncers)
                 {
-                    if (DateTime.Now.Subtract(FileSync.last_process).TotalMinutes < 5)
+                    if (FileSync.processing == true)
                     {
-                        return;
+                        if (DateTime.Now.Subtract(FileSync.last_process).TotalMinutes < 5)
+                        {
+                            return;
+                        }
                     }
-                }
 
-                // last_process is refreshed after every file, so a long pass keeps its claim for
-                // as long as it keeps making progress.
-                DateTime startTime = FileSync.last_process = DateTime.Now;
-                FileSync.processing = true;
+                    // last_process is refreshed after every file, so a long pass keeps its claim for
+                    // as long as it keeps making progress.
+                    startTime = FileSync.last_process = DateTime.Now;
+                    FileSync.processing = true;
+                }
 
                 Logging.Info("Getting list of files to sync");
 
@@ -315,7 +320,7 @@ namespace Echo
                 DB database = new DB();
                 SQLiteCommand insertCommand = database.db.CreateCommand();
                 // All inserts and updates share one transaction, committed only after every song
-                // has been processed.
+                // has been processed; an error rolls it back and the connection is closed.
                 SQLiteTransaction statusTransaction = database.db.BeginTransaction();
 
                 // insert statement for new songs
@@ -339,49 +344,55 @@ namespace Echo
                 updateCommand.Parameters.AddWithValue("@guid", "");
                 updateCommand.Parameters.AddWithValue("@length", "");
 
-                // enumerate RCS songs
-                foreach (Song song in songs)
+                try
                 {
-                    insertCommand.Parameters["@cut"].Value = song.ID.Trim();
-                    insertCommand.Parameters["@artist"].Value = song.Artist.Trim();
-                    insertCommand.Parameters["@title"].Value = song.title.Trim();
-                    insertCommand.Parameters["@guid"].Value = song.guid.Trim();
-                    insertCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
-
-                    // insert this new song
-                    int results = insertCommand.ExecuteNonQuery();
-
-                    // if there were 0 rows affected, try updating
-                    if (results < 1)
+                    // enumerate RCS songs
+                    foreach (Song song in songs)
                     {
-                        updateCommand.Parameters["@cut"].Value = song.ID.Trim();
-                        updateCommand.Parameters["@artist"].Value = song.Artist.Trim();
-                        updateCommand.Parameters["@title"].Value = song.title.Trim();
-                        updateCommand.Parameters["@guid"].Value = song.guid.Trim();
-                        updateCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
+                        insertCommand.Parameters["@cut"].Value = song.ID.Trim();
+                        insertCommand.Parameters["@artist"].Value = song.Artist.Trim();
+                        insertCommand.Parameters["@title"].Value = song.title.Trim();
+                        insertCommand.Parameters["@guid"].Value = song.guid.Trim();
+                        insertCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
 
-                        int updateResults = updateCommand.ExecuteNonQuery();
+                        // insert this new song
+                        int results = insertCommand.ExecuteNonQuery();
 
-                        // Only songs whose row actually changed are sent; unchanged songs are left
-                        // out.
-                        if (updateResults > 0)
+                        // if there were 0 rows affected, try updating
+                        if (results < 1)
                         {
+                            updateCommand.Parameters["@cut"].Value = song.ID.Trim();
+                            updateCommand.Parameters["@artist"].Value = song.Artist.Trim();
+                            updateCommand.Parameters["@title"].Value = song.title.Trim();
+                            updateCommand.Parameters["@guid"].Value = song.guid.Trim();
+                            updateCommand.Parameters["@length"].Value = (int)(song.totalTime * 100);
+
+                            int updateResults = updateCommand.ExecuteNonQuery();
+
+                            // Only songs whose row actually changed are sent; unchanged songs are left
+                            // out.
+                            if (updateResults > 0)
+                            {
+                                songsToUpdate.Add(song);
+                            }
+                        }
+                        else
+                        {
+                            // A newly inserted song is always sent.
                             songsToUpdate.Add(song);
                         }
                     }
-                    else
-                    {
-                        // A newly inserted song is always sent.
-                        songsToUpdate.Add(song);
-                    }
+
+                    statusTransaction.Commit();
                 }
+                finally
+                {
+                    insertCommand.Dispose();
+                    updateCommand.Dispose();
+                    statusTransaction.Dispose();
 
-                statusTransaction.Commit();
-
-                insertCommand.Dispose();
-                updateCommand.Dispose();
-
-                database.close();
+                    database.close();
+                }
 
                 if (songsToUpdate.Count > 0)
                 {
@@ -506,7 +517,7 @@ namespace Echo
         }
 
         /// <summary>
-        /// Returns false if the source is gone or any step throws. The exception is discarded, so
+        /// Returns false if the source is gone or any step throws. The exception is logged, and
         /// the retry loop sees only false.
         /// </summary>
         public bool copy()
@@ -543,6 +554,7 @@ namespace Echo
             }
             catch (Exception ex)
             {
+                Logging.Error("Error copying sync file: {0}\n to: {1}\n{2}", Source, Destination, ex.ToString());
             }
 
             return false;
@@ -566,8 +578,9 @@ namespace Echo
                 if (OutputFile != "")
                 {
                     // For example, output folder X:\out\ with OutputFile 1234 and extension wav
-                    // gives X:\out\1234.wav. The Replace collapses the doubled backslash.
-                    return (Syncer.Options.OutputDirectory + "\\" + OutputFile + "." + Syncer.Options.OutputExtension).Replace("\\\\", "\\");
+                    // gives X:\out\1234.wav. The Replace collapses a doubled backslash, but not the
+                    // leading pair of a network share path such as \\server\share.
+                    return Regex.Replace(Syncer.Options.OutputDirectory + "\\" + OutputFile + "." + Syncer.Options.OutputExtension, @"(?<!^)\\\\", @"\");
                 }
                 // do riff parsing if needed
                 else if (Syncer.Options.RiffParsing == true)
@@ -583,17 +596,17 @@ namespace Echo
 
                     // RIFF-named files all land directly in OutputDirectory; source subfolders are
                     // not kept.
-                    String new_dest_file = (Syncer.Options.OutputDirectory + "\\" + riff.cut + "." + Syncer.Options.OutputExtension).Replace("\\\\", "\\");
+                    String new_dest_file = Regex.Replace(Syncer.Options.OutputDirectory + "\\" + riff.cut + "." + Syncer.Options.OutputExtension, @"(?<!^)\\\\", @"\");
 
                     return new_dest_file;
                 }
                 // just replace the extension
                 else
                 {
-                    // Keeps the relative subfolder and the dot, then appends the new extension.
-                    // For example, source X:\in with X:\in\a\song.mp3 and extension wav gives
-                    // OutputDirectory\a\song.wav.
-                    return (Syncer.Options.OutputDirectory + "\\" + rel_path.Remove(rel_path.LastIndexOf('.') + 1) + Syncer.Options.OutputExtension).Replace("\\\\", "\\");
+                    // Keeps the relative subfolder and swaps the extension, or adds it to a file
+                    // without one. For example, source X:\in with X:\in\a\song.mp3 and extension
+                    // wav gives OutputDirectory\a\song.wav.
+                    return Regex.Replace(Syncer.Options.OutputDirectory + "\\" + Path.ChangeExtension(rel_path, Syncer.Options.OutputExtension), @"(?<!^)\\\\", @"\");
                 }
             }
             catch (Exception ex)
@@ -615,7 +628,7 @@ namespace Echo
 
                 // generate destination filename
                 String file_rel = Source.Replace(source_directory,"");
-                return (Syncer.Options.OutputDirectory + "\\" + file_rel.Remove(file_rel.LastIndexOf('\\'))).Replace("\\\\", "\\");
+                return Regex.Replace(Syncer.Options.OutputDirectory + "\\" + file_rel.Remove(file_rel.LastIndexOf('\\')), @"(?<!^)\\\\", @"\");
             }
             catch (Exception ex)
             {

@@ -61,6 +61,21 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void NetworkShareOutputKeepsItsLeadingDoubleBackslash()
+        {
+            using (new TempDir())
+            {
+                FileSyncer syncer = Start(new StationConfigFileSyncDirectory
+                {
+                    input = @"X:\in", output = @"\\srv\share\out", input_extension = "mp3", output_extension = "wav", recursive = "1",
+                });
+                var file = new FileSyncFile(syncer, @"X:\in\a\song.mp3");
+                Assert.Equal(@"\\srv\share\out\a\song.wav", file.Destination);
+                Assert.Equal(@"\\srv\share\out\a", file.get_destination_directory());
+            }
+        }
+
+        [Fact]
         public void RiffNamingUsesTheCartCutAndSkipsFilesWithoutOne()
         {
             using (new TempDir())
