@@ -184,7 +184,7 @@ namespace Echo
                     {
                         Nexgen.NowPlaying.NPServer();
                     }
-                    else if ((mainStation.nowplaying.bindaddress != "") && (mainStation.nowplaying.port != 0) && (mainStation.nowplaying.url != ""))
+                    else if ((mainStation.nowplaying != null) && (mainStation.nowplaying.bindaddress != "") && (mainStation.nowplaying.port != 0) && (mainStation.nowplaying.url != ""))
                     {
                         // not maestro but configuration for playinfo server is set
                         npServer = new NPServer();
@@ -226,7 +226,7 @@ namespace Echo
                     test_for_input_file();
                 }
 
-                if (mainStation.nowplaying.forwarding != null)
+                if (mainStation.nowplaying != null && mainStation.nowplaying.forwarding != null)
                 {
                     ForwardingServer forwardingServer = new ForwardingServer();
                 }
@@ -356,9 +356,9 @@ namespace Echo
             // Directories are normalised to end in a separator, because the path formats append
             // names directly.
             if (!audiodir.EndsWith("\\")) { audiodir += "\\"; }
-            inboxpath.TrimEnd('\\');
-            if (!outputdir.EndsWith("\\")) { outputdir += "\\"; }
+            inboxpath = inboxpath.TrimEnd('\\');
             if (String.IsNullOrEmpty(outputdir)) { outputdir = audiodir; }
+            if (!outputdir.EndsWith("\\")) { outputdir += "\\"; }
 
             double copyInterval = mainStation.filecopyinterval < 0.0 ? 0.0 : mainStation.filecopyinterval;
 
@@ -404,7 +404,7 @@ namespace Echo
                     int code = 200;
                     // The code attribute is read as an int. A value that does not parse falls back
                     // to 200, so servers that send no numeric code are handled like success.
-                    if (!Int32.TryParse(doc.SelectSingleNode("/data/@code").Value, out code))
+                    if (!Int32.TryParse(doc.SelectSingleNode("/data/@code")?.Value, out code))
                     {
                         code = 200; // old api couldn't give it a code
                     }
@@ -576,9 +576,9 @@ namespace Echo
                        outputdir = mainStation.outputdir;
 
                 if (!audiodir.EndsWith("\\")) { audiodir += "\\"; }
-                inboxpath.TrimEnd('\\');
-                if (!outputdir.EndsWith("\\")) { outputdir += "\\"; }
+                inboxpath = inboxpath.TrimEnd('\\');
                 if (String.IsNullOrEmpty(outputdir)) { outputdir = audiodir; }
+                if (!outputdir.EndsWith("\\")) { outputdir += "\\"; }
 
                 double copyInterval = mainStation.filecopyinterval < 0.0 ? 0.0 : mainStation.filecopyinterval;
 
@@ -901,7 +901,7 @@ namespace Echo
         public static string output_example(string placeholder)
         {
             String inboxpath = mainStation.inboxpath;
-            inboxpath.TrimEnd('\\');
+            inboxpath = inboxpath.TrimEnd('\\');
 
             String outputdir = mainStation.outputdir;
             if (!outputdir.EndsWith("\\")) { outputdir += "\\"; }

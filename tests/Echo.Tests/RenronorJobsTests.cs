@@ -163,6 +163,33 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void EmptyOutputDirectoryFallsBackToTheAudioDirectory()
+        {
+            using (new TempDir())
+            using (var s = new RenronorStandIn())
+            {
+                s.Station().outputdir = "";
+                RenronorStandIn.Audio(@"audio\rok\1111.mp3");
+                Assert.True(Program.copyFile("rok", "1111", "0101"));
+                Assert.Equal(@"audio of audio\rok\1111.mp3", File.ReadAllText(@"audio\rn\0101.mp3"));
+            }
+        }
+
+        [Fact]
+        public void UpdateWithoutACodeIsTheOldApiAndItsSongsAreCopied()
+        {
+            using (new TempDir())
+            using (var s = new RenronorStandIn())
+            {
+                s.Station().updateurl = new Uri(Path.GetFullPath("old.xml")).AbsoluteUri;
+                File.WriteAllText("old.xml", "<data message=\"1 song\"><song category=\"rok\" cut=\"1111\" placeholder=\"0101\" /></data>");
+                RenronorStandIn.Audio(@"audio\rok\1111.mp3");
+                RenronorStandIn.Poll();
+                Assert.Equal(@"audio of audio\rok\1111.mp3", File.ReadAllText(@"out\rn\0101.mp3"));
+            }
+        }
+
+        [Fact]
         public void AudioVaultCcModeWritesTheCutToEachCcFile()
         {
             using (new TempDir())
