@@ -140,7 +140,7 @@ namespace Echo
 		{
 			if (_minLength != -2)
 				return _minLength;
-			if (!minimumlength.Equals(""))
+			if (!String.IsNullOrEmpty(minimumlength))
 				_minLength = int.Parse(minimumlength);
 			else
 				_minLength = -1;
@@ -187,7 +187,7 @@ namespace Echo
 
 	public class StationConfigEchoLogs
 	{
-		public string url = "http://stations.example/ss32/echo_log.php";
+		public string url = "https://stations.example/ss32/echo_log.php";
 		public int interval = 15;
 	}
 
