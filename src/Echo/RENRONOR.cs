@@ -149,8 +149,8 @@ namespace Echo
             thread.Start();
         }
         /// <summary>
-        /// station.xml is uploaded before wideorbit.xml. If station.xml is missing, the method
-        /// returns early and wideorbit.xml is never uploaded.
+        /// station.xml is uploaded before wideorbit.xml. Each is uploaded when it exists, so a
+        /// missing station.xml does not stop wideorbit.xml.
         /// </summary>
         public static void UploadConfig()
         {
@@ -160,14 +160,16 @@ namespace Echo
             {
                 string filename = "station.xml";
 
-                if (!File.Exists(filename)) return;
+                if (File.Exists(filename))
+                {
+                    Logging.Info("Uploading station.xml to RENRONOR server for reference");
 
-                Logging.Info("Uploading station.xml to RENRONOR server for reference");
-
-                WebClient client = new WebClient();
-                client.Proxy = null;
-                client.UploadFile(RENRONORApi.getMethodUri("Station.Echo.ConfigUpload"), filename);
-                client.Dispose();
+                    using (WebClient client = new WebClient())
+                    {
+                        client.Proxy = null;
+                        client.UploadFile(RENRONORApi.getMethodUri("Station.Echo.ConfigUpload"), filename);
+                    }
+                }
 
             }
             catch (Exception e)
@@ -183,10 +185,11 @@ namespace Echo
 
                 Logging.Info("Uploading wideorbit.xml to RENRONOR server for reference");
 
-                WebClient client = new WebClient();
-                client.Proxy = null;
-                client.UploadFile(RENRONORApi.getMethodUri("Station.Echo.ConfigUpload"), filename);
-                client.Dispose();
+                using (WebClient client = new WebClient())
+                {
+                    client.Proxy = null;
+                    client.UploadFile(RENRONORApi.getMethodUri("Station.Echo.ConfigUpload"), filename);
+                }
 
             }
             catch (Exception e)
@@ -265,6 +268,7 @@ namespace Echo
                 Logging.Info("Calling out to RENRONOR: {0}?method={1}", Program.mainStation.api_url, method);
             }
 
+            client.UploadValuesCompleted += (sender, e) => client.Dispose();
             client.UploadValuesAsync(getMethodUri(method), kvp);
         }
 
@@ -285,9 +289,11 @@ namespace Echo
 
             try
             {
-                WebClient wc = new WebClient();
-                string json = wc.DownloadString(getMethodUrl("Station.VotingSession.LastActive"));
-                response = JsonConvert.DeserializeObject<VotingSessionResponse>(json);
+                using (WebClient wc = new WebClient())
+                {
+                    string json = wc.DownloadString(getMethodUrl("Station.VotingSession.LastActive"));
+                    response = JsonConvert.DeserializeObject<VotingSessionResponse>(json);
+                }
             }
             catch (Exception e)
             {
@@ -309,20 +315,22 @@ namespace Echo
 
             try
             {
-                TimeoutWebClient client = new TimeoutWebClient();
-                client.Timeout = timeout;
-
-                System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
-                data.Add("m", "1");
-
-                if (count > 0)
+                using (TimeoutWebClient client = new TimeoutWebClient())
                 {
-                    data.Add("count", count.ToString());
-                };
+                    client.Timeout = timeout;
 
-                responseString = Encoding.UTF8.GetString(client.UploadValues(getMethodUrl("Station.Takeover.QueueAutomation"), data));
+                    System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
+                    data.Add("m", "1");
 
-                response = JsonConvert.DeserializeObject<TakeoverResponse>(responseString);
+                    if (count > 0)
+                    {
+                        data.Add("count", count.ToString());
+                    };
+
+                    responseString = Encoding.UTF8.GetString(client.UploadValues(getMethodUrl("Station.Takeover.QueueAutomation"), data));
+
+                    response = JsonConvert.DeserializeObject<TakeoverResponse>(responseString);
+                }
             }
             catch (Exception e)
             {
@@ -339,20 +347,22 @@ namespace Echo
 
             try
             {
-                WebClient client = new WebClient();
-                NameValueCollection kvp = new NameValueCollection();
-                try
+                using (WebClient client = new WebClient())
                 {
-                    // The executing assembly's version is included in the client name, falling
-                    // back to plain "Echo".
-                    kvp.Add("client", string.Format("Echo {0}", Assembly.GetExecutingAssembly().GetName().Version));
+                    NameValueCollection kvp = new NameValueCollection();
+                    try
+                    {
+                        // The executing assembly's version is included in the client name, falling
+                        // back to plain "Echo".
+                        kvp.Add("client", string.Format("Echo {0}", Assembly.GetExecutingAssembly().GetName().Version));
+                    }
+                    catch(Exception)
+                    {
+                        kvp.Add("client", "Echo");
+                    }
+                    string responseString = Encoding.UTF8.GetString(client.UploadValues(getMethodUrl("Station.HeartbeatEcho"), kvp));
+                    response = JsonConvert.DeserializeObject<ApiHeartbeatResponse>(responseString);
                 }
-                catch(Exception)
-                {
-                    kvp.Add("client", "Echo");
-                }
-                string responseString = Encoding.UTF8.GetString(client.UploadValues(getMethodUrl("Station.HeartbeatEcho"), kvp));
-                response = JsonConvert.DeserializeObject<ApiHeartbeatResponse>(responseString);
             }
             catch (Exception e)
             {
