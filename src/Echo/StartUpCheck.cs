@@ -38,6 +38,7 @@ namespace Echo
 			if (!config.disable_api_checking && !AudiovaultCC.IsCCMode())
 			{
 				config.audiodir = endSlash(config.audiodir);
+				if (String.IsNullOrEmpty(config.outputdir)) { config.outputdir = config.audiodir; }
 				config.outputdir = endSlash(config.outputdir);
 
 				success = success && createDirectory(config.audiodir);

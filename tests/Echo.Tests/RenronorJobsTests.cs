@@ -169,6 +169,7 @@ namespace Echo.Tests
             using (var s = new RenronorStandIn())
             {
                 s.Station().outputdir = "";
+                StartUpCheck.Check();
                 RenronorStandIn.Audio(@"audio\rok\1111.mp3");
                 Assert.True(Program.copyFile("rok", "1111", "0101"));
                 Assert.Equal(@"audio of audio\rok\1111.mp3", File.ReadAllText(@"audio\rn\0101.mp3"));
