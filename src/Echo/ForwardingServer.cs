@@ -5,6 +5,7 @@ using System.Text;
 using System.Net.Sockets;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using EchoLogging;
 
 namespace Echo
@@ -97,6 +98,9 @@ namespace Echo
             try
             {
                 listenThread.Abort();
+                // Releases the port and the connected clients, so the next server can listen again.
+                tcpListener.Stop();
+                lock (clients) clients.FindAll((client) => true).ForEach((client) => client.disconnect());
             }
             catch (Exception ex)
             {
@@ -161,14 +165,15 @@ namespace Echo
         {
             try
             {
-                // FindAll copies the list so clients removed during sending do not disturb the
-                // iteration; each send runs on the thread pool so one slow client does not delay
-                // the rest.
-                clients.FindAll((client) => true).ForEach((client) =>
+                // FindAll copies the list, under the lock add_client and remove_client take, so
+                // clients removed during sending do not disturb the iteration; each client's sends
+                // run on the thread pool one after another, in order, so one slow client does not
+                // delay the rest.
+                lock (clients) clients.FindAll((client) => true).ForEach((client) =>
                 {
                     try
                     {
-                        ThreadPool.QueueUserWorkItem(o =>
+                        client.sending = client.sending.ContinueWith((t, o) =>
                         {
                             try
                             {
@@ -179,7 +184,7 @@ namespace Echo
                             {
                                 Logging.Error("Error sending single client message during broadcast: {0}", ex.ToString());
                             }
-                        }, new BroadcastMessage(client, message));
+                        }, new BroadcastMessage(client, message), TaskScheduler.Default);
                     }
                     catch (Exception) { }
                 });
@@ -195,18 +200,21 @@ namespace Echo
             try
             {
                 // Clients are matched by guid rather than reference.
-                int index = clients.FindIndex((c) =>
+                lock (clients)
                 {
-                    try
+                    int index = clients.FindIndex((c) =>
                     {
-                        return c.guid.Equals(client.guid);
+                        try
+                        {
+                            return c.guid.Equals(client.guid);
+                        }
+                        catch (Exception) { }
+                        return false;
+                    });
+                    if (index >= 0)
+                    {
+                        clients.RemoveAt(index);
                     }
-                    catch (Exception) { }
-                    return false;
-                });
-                if (index >= 0)
-                {
-                    clients.RemoveAt(index);
                 }
             }
             catch (Exception) { }
@@ -216,7 +224,7 @@ namespace Echo
         {
             try
             {
-                clients.Add(client);
+                lock (clients) clients.Add(client);
             }
             catch (Exception) { }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.IO;
+using System.Threading.Tasks;
 using EchoLogging;
 
 namespace Echo
@@ -14,6 +15,8 @@ namespace Echo
         public TcpClient client;
         public StreamWriter writer;
         public string guid;
+        // The last queued send; the next send runs after it.
+        public Task sending = Task.CompletedTask;
 
         public ForwardingServerClient(TcpClient client)
         {

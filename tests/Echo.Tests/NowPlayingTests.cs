@@ -291,6 +291,28 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void ForwardingStopReleasesPortAndClientsForTheNextStart()
+        {
+            using (var run = new Run(new Station { nowplaying = new StationConfigNowPlaying { forwarding = new StationConfigNowPlayingForwarding { bindaddress = "127.0.0.1", port = Net.FreePort() } } }, standIn: false))
+            using (var first = new TcpClient { ReceiveTimeout = 5000 })
+            using (var second = new TcpClient { ReceiveTimeout = 5000 })
+            {
+                int port = Program.mainStation.nowplaying.forwarding.port;
+                new ForwardingServer();
+                Assert.True(Net.WaitFor(() => { first.Connect("127.0.0.1", port); return true; }));
+                Thread.Sleep(500); // the server adds the client on its own thread
+                ForwardingServer.Server.stop();
+                Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
+                new ForwardingServer();
+                Assert.True(Net.WaitFor(() => { second.Connect("127.0.0.1", port); return true; }));
+                Thread.Sleep(500);
+                ForwardingServer.Server.broadcast("a record\r");
+                Assert.Equal("a record\r", Encoding.UTF8.GetString(new BinaryReader(second.GetStream()).ReadBytes(9)));
+                ForwardingServer.Server.stop();
+            }
+        }
+
+        [Fact]
         public void LastPlaceholderIsSavedAndLoadedAtNextStart()
         {
             using (new TempDir())
