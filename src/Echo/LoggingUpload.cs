@@ -14,6 +14,7 @@ namespace Echo
     class LoggingUpload
     {
         public static Timer timer;
+        private static readonly object uploading = new object();
 
         public static void begin()
         {
@@ -33,6 +34,9 @@ namespace Echo
 
         private static void timer_Elapsed(object sender, ElapsedEventArgs args)
         {
+            // A tick that comes while the last one still compresses or uploads waits for it, so
+            // two ticks never rewrite or send the same .gz at once.
+            lock (uploading)
             try
             {
                 // Compression runs first so the upload loop picks up this tick's archives. Every
@@ -56,18 +60,20 @@ namespace Echo
                     {
                         // A null Proxy sends the request directly, ignoring system proxy settings.
                         // The credentials travel URL-encoded in the query string.
-                        WebClient client = new WebClient();
-                        client.Proxy = null;
-                        // Only an exception marks an upload as failed; any response text is logged
-                        // as sent.
-                        String result = System.Text.Encoding.UTF8.GetString(client.UploadFile
-                        (
-                            String.Format("{0}?username={1}&password={2}&date={3}",
-                            Program.mainStation.echologs.url, 
-                            HttpUtility.UrlEncode(Program.mainStation.nowplaying.user), 
-                            HttpUtility.UrlEncode(Program.mainStation.nowplaying.pass),
-                            HttpUtility.UrlEncode(date())
-                            ), file));
+                        using (WebClient client = new WebClient())
+                        {
+                            client.Proxy = null;
+                            // Only an exception marks an upload as failed; any response text is
+                            // logged as sent.
+                            String result = System.Text.Encoding.UTF8.GetString(client.UploadFile
+                            (
+                                String.Format("{0}?username={1}&password={2}&date={3}",
+                                Program.mainStation.echologs.url, 
+                                HttpUtility.UrlEncode(Program.mainStation.nowplaying.user), 
+                                HttpUtility.UrlEncode(Program.mainStation.nowplaying.pass),
+                                HttpUtility.UrlEncode(date())
+                                ), file));
+                        }
 
                         EchoLogging.Logging.Info("Sent Echo logs to RENRONOR: {0}", file);
                     }
@@ -87,13 +93,15 @@ namespace Echo
         {
             try
             {
+                // The log is opened first, read-only and shared with the logger that may still
+                // write it, so a log that cannot be opened leaves an earlier .gz as it was.
                 // FileMode.Create replaces an earlier .gz. The nested usings dispose the
                 // GZipStream before outfs, so the gzip trailer is written before the file closes.
-                using (FileStream outfs = new FileStream(file + ".gz", FileMode.Create))
+                using (FileStream inputfs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    using (GZipStream zipStream = new GZipStream(outfs, CompressionMode.Compress))
+                    using (FileStream outfs = new FileStream(file + ".gz", FileMode.Create))
                     {
-                        using (FileStream inputfs = new FileStream(file, FileMode.Open))
+                        using (GZipStream zipStream = new GZipStream(outfs, CompressionMode.Compress))
                         {
                             byte[] buffer = new byte[inputfs.Length];
                             inputfs.Read(buffer, 0, buffer.Length);

@@ -244,12 +244,15 @@ namespace Echo.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, "Info.txt"), "info lines");
                 File.WriteAllText(Path.Combine(folder, "Error.txt"), "error lines");
+                File.WriteAllText(Path.Combine(folder, "Warn.txt"), "warn lines");
 
-                typeof(LoggingUpload).GetMethod("timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });
+                // A log still held open for writing, sharing reads only, while the tick runs.
+                using (new StreamWriter(Path.Combine(folder, "Warn.txt"), true))
+                    typeof(LoggingUpload).GetMethod("timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });
 
                 JObject[] got = s.Received("/echologs");
                 Assert.All(got, r => Assert.Equal(new[] { "u", "p w", LoggingUpload.date() }, new[] { "username", "password", "date" }.Select(k => (string)r["query"][k])));
-                Assert.Equal(new[] { "error lines", "info lines" }, got.Select(r => Gunzip("srv/" + (string)r["files"][0])).OrderBy(t => t));
+                Assert.Equal(new[] { "error lines", "info lines", "warn lines" }, got.Select(r => Gunzip("srv/" + (string)r["files"][0])).OrderBy(t => t));
             }
         }
 
