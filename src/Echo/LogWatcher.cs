@@ -12,8 +12,8 @@ namespace Echo
 {
     /// <summary>
     /// Polls the export folder once a second on its own thread and uploads each matching file once
-    /// its upload_delay timer fires with no further change; the dictionaries are touched from both
-    /// the watch thread and timer callbacks without a lock.
+    /// its upload_delay timer fires with no further change; the watch thread and timer callbacks
+    /// touch the dictionaries under a lock on NewLogs.
     /// </summary>
     class LogWatcher
     {
@@ -234,8 +234,13 @@ namespace Echo
             {
                 // Marked as uploaded before any work so a change detected while uploading is
                 // ignored for 2 seconds.
-                UploadedLogs[filepath] = DateTime.Now;
-                NewLogs.Remove(filepath);
+                lock (NewLogs)
+                {
+                    UploadedLogs[filepath] = DateTime.Now;
+                    Timer timer;
+                    if (NewLogs.TryGetValue(filepath, out timer)) timer.Dispose();
+                    NewLogs.Remove(filepath);
+                }
 
                 if (!File.Exists(filepath))
                 {
@@ -304,6 +309,7 @@ namespace Echo
                         if (tries >= MAX_TRIES)
                         {
                             Logging.Error("Log file {0} was locked for too long. Stopped trying to read it.", filepath);
+                            client.Dispose();
                             return;
                         }
                         Thread.Sleep(10000);
@@ -420,9 +426,9 @@ namespace Echo
 
                             //We don't want it anymore. Move it to backup directory
                             string backup = Program.mainStation.logexport.backup;
-                            // A null backup setting passes this check and fails on EndsWith, which
-                            // the outer catch logs before the original is deleted.
-                            if (backup != "")
+                            // With no backup setting (null or empty) the original is deleted
+                            // without a backup.
+                            if (!string.IsNullOrEmpty(backup))
                             {
                                 Logging.Info("Start of write log to backup {0}", backup);
                                 if (!backup.EndsWith("\\"))
@@ -554,7 +560,7 @@ namespace Echo
                     NLog.LogManager.GetCurrentClassLogger().Debug("Non-matching file: {0}", source);
                     return;
                 }
-                HandleFile(source, "create");
+                lock (NewLogs) HandleFile(source, "create");
             }
             catch (Exception ex)
             {
