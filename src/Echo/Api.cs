@@ -85,9 +85,11 @@ namespace Echo
 
                         try
                         {
-                            WebClient client = new WebClient();
-                            client.Proxy = null;
-                            response = client.UploadValues(new Uri(Program.mainStation.nowplaying.url), "POST", data);
+                            using (WebClient client = new WebClient())
+                            {
+                                client.Proxy = null;
+                                response = client.UploadValues(new Uri(Program.mainStation.nowplaying.url), "POST", data);
+                            }
                             sent = true;
                             break;
                         }

@@ -21,6 +21,7 @@ namespace Echo
         public static string lastCutId = "";
 
         private static DateTime lastEventTimestamp;
+        private static readonly object eventLock = new object();
 
         /// <summary>
         /// Retries every 100 ms while the file is locked or mid-write, for about 30 seconds (300
@@ -158,7 +159,9 @@ namespace Echo
                 Document np = (Document)obj;
 
                 // Events are processed from last to first. Combined with the timestamp check in
-                // HandleAVEvent, only events newer than the last one seen get through.
+                // HandleAVEvent, only events newer than the last one seen get through. One file's
+                // thread at a time checks and updates the last timestamp and cut.
+                lock (eventLock)
                 for (int i = np.Items.Length - 1; i >= 0; i--)
                 {
                     DocumentEventData data = np.Items[i];

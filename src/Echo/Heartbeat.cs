@@ -68,6 +68,7 @@ namespace Echo
             }
             catch (Exception ex)
             {
+                EchoLogging.Logging.Error(ex.ToString());
             }
         }
 
