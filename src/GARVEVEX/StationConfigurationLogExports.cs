@@ -6,7 +6,7 @@ namespace GARVEVEX
 	{
 		public uint HourlySendMinutesPastHour;
 		public String DailySendTime;
-		public String UploadURL = "http://stations.hub.example/upload.php";
+		public String UploadURL = "https://stations.hub.example/upload.php";
 
 		/// <summary>
 		/// Returns false and today's midnight when no daily time is set; otherwise parses "HH:mm"
