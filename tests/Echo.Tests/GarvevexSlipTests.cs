@@ -65,8 +65,11 @@ namespace Echo.Tests
 
     public class StationCategoriesTests
     {
-        [Fact]
-        public void CategoryNamedWithSurroundingSpacesIsFoundByItsTrimmedName()
+        /// <summary>
+        /// Answers the station's one category request with the given status and body, and points
+        /// the WideOrbit configuration at it.
+        /// </summary>
+        private static HttpListener StationHost(int status, string body)
         {
             int port = Net.FreePort();
             var host = new HttpListener();
@@ -75,13 +78,21 @@ namespace Echo.Tests
             host.BeginGetContext(ar =>
             {
                 var c = host.EndGetContext(ar);
-                byte[] reply = Encoding.UTF8.GetBytes("<getAllRadioStationsReply><radioStations><radioStation><stationName>WRNR</stationName><categories>"
-                    + "<category><name> MUS </name><mediaType>Song</mediaType></category><category><name>SPT  </name><mediaType>spot</mediaType></category>"
-                    + "</categories></radioStation></radioStations></getAllRadioStationsReply>");
+                c.Response.StatusCode = status;
+                byte[] reply = Encoding.UTF8.GetBytes(body);
                 c.Response.OutputStream.Write(reply, 0, reply.Length);
                 c.Response.Close();
             }, null);
             GARVEVEX.Station._config = new StationConfiguration { WideOrbit = new StationConfigurationWideOrbit { StationId = "WRNR", Hostname = "127.0.0.1", port = port.ToString() } };
+            return host;
+        }
+
+        [Fact]
+        public void CategoryNamedWithSurroundingSpacesIsFoundByItsTrimmedName()
+        {
+            var host = StationHost(200, "<getAllRadioStationsReply><radioStations><radioStation><stationName>WRNR</stationName><categories>"
+                + "<category><name> MUS </name><mediaType>Song</mediaType></category><category><name>SPT  </name><mediaType>spot</mediaType></category>"
+                + "</categories></radioStation></radioStations></getAllRadioStationsReply>");
             try
             {
                 GARVEVEX.Station.setCategories();
@@ -98,17 +109,7 @@ namespace Echo.Tests
         [Fact]
         public void NoCategoryIsPlayableWhenTheStationRequestFails()
         {
-            int port = Net.FreePort();
-            var host = new HttpListener();
-            host.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            host.Start();
-            host.BeginGetContext(ar =>
-            {
-                var c = host.EndGetContext(ar);
-                c.Response.StatusCode = 404;
-                c.Response.Close();
-            }, null);
-            GARVEVEX.Station._config = new StationConfiguration { WideOrbit = new StationConfigurationWideOrbit { StationId = "WRNR", Hostname = "127.0.0.1", port = port.ToString() } };
+            var host = StationHost(404, "");
             typeof(GARVEVEX.Station).GetField("_categories", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             try
             {
