@@ -228,7 +228,7 @@ namespace Echo
 
                 if (mainStation.nowplaying != null && mainStation.nowplaying.forwarding != null)
                 {
-                    ForwardingServer forwardingServer = new ForwardingServer();
+                    new ForwardingServer();
                 }
 
                 // The downloaded configuration is persisted only after start-up has got this far.
@@ -347,7 +347,7 @@ namespace Echo
                 return;
             }
 
-            String update = "",
+            String url = "",
                    audiodir = mainStation.audiodir,
                    updateurl = mainStation.updateurl,
                    inboxpath = mainStation.inboxpath,
@@ -368,21 +368,21 @@ namespace Echo
             if (forceFull ||
                 ((DateTime.Now.Hour == 0) && (DateTime.Now.Minute <= 1)))
             {
-                update = String.Format("{0}?key={1}&full&date={2}", updateurl, mainStation.apikey, date);
+                url = String.Format("{0}?key={1}&full&date={2}", updateurl, mainStation.apikey, date);
                 // Clearing the flag here means only the forced start-up poll is affected. The
                 // midnight check does not depend on it.
                 forceFull = false; // only do it once
             }
             else
             {
-                update = String.Format("{0}?key={1}", updateurl, mainStation.apikey);
+                url = String.Format("{0}?key={1}", updateurl, mainStation.apikey);
             }
 
             // Audiovault CC mode always uses the incremental request and overrides the full-update
             // URL built above.
             if (AudiovaultCC.IsCCMode())
             {
-                update = String.Format("{0}?key={1}", updateurl, mainStation.apikey);
+                url = String.Format("{0}?key={1}", updateurl, mainStation.apikey);
             }
 
             {
@@ -391,7 +391,7 @@ namespace Echo
                 // Request the xml and load it into a document
                 try
                 {
-                    WebRequest wr = WebRequest.Create(update);
+                    WebRequest wr = WebRequest.Create(url);
                     // The request timeout is the poll interval minus one second, so a slow
                     // response ends before the next poll. With updateinterval 30 this is 29000 ms.
                     wr.Timeout = 1000 * mainStation.updateinterval - 1000;
@@ -399,7 +399,6 @@ namespace Echo
                     // the line above becomes 9000 ms.
                     wr.Timeout = Math.Max(wr.Timeout, 9 * 1000); // we're going to wait at least 9 seconds for the server
                     using (WebResponse response = wr.GetResponse()) { doc.Load(response.GetResponseStream()); }
-                    wr = null;
 
                     int code = 200;
                     // The code attribute is read as an int. A value that does not parse falls back
@@ -460,24 +459,24 @@ namespace Echo
                     }
 
                     // At most 500 songs per response are processed; the rest are ignored.
-                    foreach (XmlNode s in songs)
+                    foreach (XmlNode song in songs)
                     {
                         counter++;
                         if (counter > maxCounter) { break; }
-                        String category_ = s.Attributes["category"].InnerText,
-                               cut_ = s.Attributes["cut"].InnerText,
-                               placeholder_ = s.Attributes["placeholder"].InnerText;
+                        String category = song.Attributes["category"].InnerText,
+                               cut = song.Attributes["cut"].InnerText,
+                               placeholder = song.Attributes["placeholder"].InnerText;
 
                         // Only the first song of each consecutive run with the same placeholder is
                         // copied. The same placeholder appearing again after a different one is
                         // copied again.
-                        if (lastplaceholder != placeholder_)
+                        if (lastplaceholder != placeholder)
                         {
-                            Logging.Info("Category {0}; Cut {1}; Placeholder {2}", category_, cut_, placeholder_);
+                            Logging.Info("Category {0}; Cut {1}; Placeholder {2}", category, cut, placeholder);
 
-                            lastplaceholder = placeholder_;
+                            lastplaceholder = placeholder;
 
-                            copyFile(category_, cut_, placeholder_, code == 101, false);
+                            copyFile(category, cut, placeholder, code == 101, false);
                         }
                     }
                 }
@@ -570,7 +569,7 @@ namespace Echo
                     return AudiovaultCC.InsertSong(category, cut, placeholder);
                 }
 
-                String update = "",
+                String format = "",
                        audiodir = mainStation.audiodir,
                        inboxpath = mainStation.inboxpath,
                        outputdir = mainStation.outputdir;
@@ -599,7 +598,7 @@ namespace Echo
                            outpath = "";
 
                     // now figure out and build outputdir path
-                    update = (String.IsNullOrEmpty(inboxpath)) ? "{0}{2}{3}.{4}" : @"{0}{1}\{2}{3}.{4}";
+                    format = (String.IsNullOrEmpty(inboxpath)) ? "{0}{2}{3}.{4}" : @"{0}{1}\{2}{3}.{4}";
 
                     if (mainStation.mode == "sps")
                     {
@@ -607,7 +606,7 @@ namespace Echo
                         // the placeholder, and inboxpath is not used. Placeholder "0101" goes to
                         // outputdir\01\0101.ext. The placeholder must be at least two characters
                         // long.
-                        update = @"{0}" + placeholder.Substring(0, 2) + @"\{2}{3}.{4}";
+                        format = @"{0}" + placeholder.Substring(0, 2) + @"\{2}{3}.{4}";
                         string outdir = outputdir + placeholder.Substring(0, 2);
                         // The placeholder comes from the server response, so the sub-folder is
                         // checked to be under outputdir before it is created.
@@ -622,7 +621,7 @@ namespace Echo
                         }
                     }
 
-                    outpath = String.Format(update, outputdir, inboxpath, mainStation.prefix, maestro_cut(placeholder), mainStation.extension);
+                    outpath = String.Format(format, outputdir, inboxpath, mainStation.prefix, maestro_cut(placeholder), mainStation.extension);
 
                     // The whole output path, including prefix and extension, must stay under
                     // outputdir before anything is written.
@@ -741,13 +740,13 @@ namespace Echo
             try
             {
                 string[] song_file_directories = get_song_file_directories(category, cut);
-                string update = "{0}{1}{2}.{3}";
+                string format = "{0}{1}{2}.{3}";
                 if (mainStation.mode == "sps")
                 {
                     // In SPS mode a non-empty category becomes the start of the file name instead
                     // of a folder. Category "cat" with cut "9999" gives dir + "cat" + prefix +
                     // "9999.ext".
-                    update = (category == "") ? "{0}{1}{2}.{3}" : "{0}{4}{1}{2}.{3}";
+                    format = (category == "") ? "{0}{1}{2}.{3}" : "{0}{4}{1}{2}.{3}";
                 }
                 string[] result = new string[song_file_directories.Length];
                 for (int i = 0; i < song_file_directories.Length; i++)
@@ -755,7 +754,7 @@ namespace Echo
                     // Format arguments: {0} directory, {1} prefix, {2} cut, {3} extension, {4}
                     // category (used only by the SPS form). The order of the result follows the
                     // directory order, and get_song_file_path takes the first path that exists.
-                    string filepath = String.Format(update, song_file_directories[i],
+                    string filepath = String.Format(format, song_file_directories[i],
                                                      mainStation.prefix,
                                                      cut,
                                                      mainStation.extension,
@@ -802,16 +801,16 @@ namespace Echo
                 String audiodir = mainStation.audiodir;
                 if (!audiodir.EndsWith("\\")) { audiodir += "\\"; }
 
-                String[] update_directories;
+                String[] directories;
 
                 // A non-empty category is one folder under audiodir, for example B:\audio\in\cat\.
                 // audiosubdir is used only when the category is empty.
-                String update = (category == "") ? "{0}" : "{0}{1}\\";
-                String root_directory = String.Format(update, audiodir, category);
+                String format = (category == "") ? "{0}" : "{0}{1}\\";
+                String root_directory = String.Format(format, audiodir, category);
 
                 if (category != "")
                 {
-                    update_directories = new String[] {
+                    directories = new String[] {
                         root_directory
                     };
                 }
@@ -819,7 +818,7 @@ namespace Echo
                 { // category is empty...
                     if (mainStation.audiosubdir == null || mainStation.audiosubdir == "")
                     { // no audio sub-directories configured
-                        update_directories = new String[] {
+                        directories = new String[] {
                             root_directory
                         };
                     }
@@ -839,12 +838,12 @@ namespace Echo
                             // "*" searches every immediate sub-directory of the root, in the order
                             // the file system returns them, and not deeper. A trailing separator
                             // is added so the path format can append the file name directly.
-                            update_directories = Directory.GetDirectories(root_directory);
-                            for (int i = 0; i < update_directories.Length; i++)
+                            directories = Directory.GetDirectories(root_directory);
+                            for (int i = 0; i < directories.Length; i++)
                             {
-                                if (!update_directories[i].EndsWith("\\")) { update_directories[i] += "\\"; }
+                                if (!directories[i].EndsWith("\\")) { directories[i] += "\\"; }
                             }
-                            return update_directories;
+                            return directories;
                         }
                         else
                         {
@@ -862,7 +861,7 @@ namespace Echo
                     }
                 }
 
-                return update_directories;
+                return directories;
             }
             catch (Exception e)
             {
@@ -884,12 +883,12 @@ namespace Echo
         /// </summary>
         public static string input_example(string category, string cut)
         {
-            string[] update_choices = get_potential_song_file_paths(category, cut);
-            if (update_choices.Length == 0)
+            string[] paths = get_potential_song_file_paths(category, cut);
+            if (paths.Length == 0)
             {
                 return "";
             }
-            return update_choices[0];
+            return paths[0];
         }
 
         public static string output_example()
@@ -908,10 +907,10 @@ namespace Echo
 
             // This mirrors the output path built in copyFile so the logged example matches real
             // copies. It creates the SPS folder, but it does not run the outside-folder check.
-            String update = (String.IsNullOrEmpty(inboxpath)) ? "{0}{2}{3}.{4}" : @"{0}{1}\{2}{3}.{4}";
+            String format = (String.IsNullOrEmpty(inboxpath)) ? "{0}{2}{3}.{4}" : @"{0}{1}\{2}{3}.{4}";
             if (mainStation.mode == "sps")
             {
-                update = @"{0}" + placeholder.Substring(0, 2) + @"\{2}{3}.{4}";
+                format = @"{0}" + placeholder.Substring(0, 2) + @"\{2}{3}.{4}";
                 string outdir = outputdir + placeholder.Substring(0, 2);
                 if (!Directory.Exists(outdir))
                 {
@@ -919,7 +918,7 @@ namespace Echo
                 }
             }
 
-            string outpath = String.Format(update, outputdir, inboxpath, mainStation.prefix, maestro_cut(placeholder), mainStation.extension);
+            string outpath = String.Format(format, outputdir, inboxpath, mainStation.prefix, maestro_cut(placeholder), mainStation.extension);
 
             return outpath;
         }
@@ -955,9 +954,9 @@ namespace Echo
                     // Wildcards are passed as category and cut to build a pattern such as
                     // B:\audio\in\*\*.ext for Glob. Finding any one file counts as success.
                     exampleWithCategory = input_example("*", "*");
-                    foreach (var word in Glob(exampleWithCategory))
+                    foreach (var file in Glob(exampleWithCategory))
                     {
-                        Logging.Info("Found input file (with category): {0}", word);
+                        Logging.Info("Found input file (with category): {0}", file);
                         success = true;
                         break;
                     }
@@ -966,13 +965,13 @@ namespace Echo
                 {
                     // With sub-directories configured, every candidate pattern is tried until one
                     // matches a file.
-                    string[] update_choices = get_potential_song_file_paths("*", "*");
-                    foreach (string update in update_choices)
+                    string[] paths = get_potential_song_file_paths("*", "*");
+                    foreach (string pattern in paths)
                     {
-                        exampleWithCategory = update;
-                        foreach (var word in Glob(update))
+                        exampleWithCategory = pattern;
+                        foreach (var file in Glob(pattern))
                         {
-                            Logging.Info("Found input file (with category): {0}", word);
+                            Logging.Info("Found input file (with category): {0}", file);
                             success = true;
                             break;
                         }
@@ -984,9 +983,9 @@ namespace Echo
                 // The category-less layout is checked too. A hit in either layout is enough to
                 // skip the error.
                 string exampleWithoutCategory = input_example("", "*");
-                foreach (var word in Glob(exampleWithoutCategory))
+                foreach (var file in Glob(exampleWithoutCategory))
                 {
-                    Logging.Info("Found input file: (without category) {0}", word);
+                    Logging.Info("Found input file: (without category) {0}", file);
                     success = true;
                     break;
                 }
@@ -1007,9 +1006,9 @@ namespace Echo
         /// </summary>
         public static IEnumerable<string> Glob(string glob)
         {
-            foreach (var subdir in Glob(PathHead(glob) + DirSep,
+            foreach (var path in Glob(PathHead(glob) + DirSep,
                                         PathTail(glob)))
-                                             yield return subdir;
+                                             yield return path;
         }
 
         public static IEnumerable<string> Glob(string head, string tail)
