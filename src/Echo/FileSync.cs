@@ -68,8 +68,8 @@ namespace Echo
                         syncOptions.OutputExtension     = syncDir.output_extension;
                         // Only the string "1" turns these flags on; any other value, including
                         // "true", leaves them off.
-                        syncOptions.Recursive           = syncDir.recursive == "1" ? true : false;
-                        syncOptions.RiffParsing         = syncDir.riff_parsing == "1" ? true : false;
+                        syncOptions.Recursive           = syncDir.recursive == "1";
+                        syncOptions.RiffParsing         = syncDir.riff_parsing == "1";
 
                         // Intervals of 30 seconds or less keep the default WatchRate of 10
                         // seconds; for example, 20 gives 10 and 45 gives 45.
@@ -173,7 +173,7 @@ namespace Echo
                 DateTime startTime;
                 lock (FileSync.Syncers)
                 {
-                    if (FileSync.processing == true)
+                    if (FileSync.processing)
                     {
                         if (DateTime.Now.Subtract(FileSync.last_process).TotalMinutes < 5)
                         {
@@ -189,9 +189,9 @@ namespace Echo
 
                 Logging.Info("Getting list of files to sync");
 
-                List<FileSyncFile> FilesToCopy = GetFilesToCopy();
+                List<FileSyncFile> filesToCopy = GetFilesToCopy();
 
-                foreach (FileSyncFile file in FilesToCopy)
+                foreach (FileSyncFile file in filesToCopy)
                 {
                     try
                     {
@@ -199,15 +199,13 @@ namespace Echo
                         // turned into an exception so sync counts it as a failed try.
                         FileOps.sync(500, 20, (object o) =>
                         {
-                            // Inside this lambda, FileSync names the file being copied, not the
-                            // FileSync class.
-                            FileSyncFile FileSync = (FileSyncFile)o;
+                            FileSyncFile syncFile = (FileSyncFile)o;
 
-                            if (FileSync.destination_writeable())
+                            if (syncFile.destination_writeable())
                             {
-                                if (FileSync.copy())
+                                if (syncFile.copy())
                                 {
-                                    Logging.Info("File copied from: {0}\n to: {1}", FileSync.Source, FileSync.Destination);
+                                    Logging.Info("File copied from: {0}\n to: {1}", syncFile.Source, syncFile.Destination);
                                 }
                                 else
                                 {
@@ -285,13 +283,9 @@ namespace Echo
 
         public String[] GetFilenamesToCopy()
         {
-            String[] filenames;
-
             // The default SourceExtension gives the pattern "*.*". A three-letter extension
             // pattern such as "*.wav" also matches longer extensions that start with it.
-            filenames = Directory.GetFiles(Options.SourceDirectory, "*." + Options.SourceExtension, (Options.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
-
-            return filenames;
+            return Directory.GetFiles(Options.SourceDirectory, "*." + Options.SourceExtension, (Options.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
         }
 
         /// <summary>
@@ -321,7 +315,7 @@ namespace Echo
                 SQLiteCommand insertCommand = database.db.CreateCommand();
                 // All inserts and updates share one transaction, committed only after every song
                 // has been processed; an error rolls it back and the connection is closed.
-                SQLiteTransaction statusTransaction = database.db.BeginTransaction();
+                SQLiteTransaction transaction = database.db.BeginTransaction();
 
                 // insert statement for new songs
                 insertCommand.CommandText = "INSERT OR IGNORE INTO songs (cut, artist, title, guid, length) VALUES (@cut, @artist, @title, @guid, @length)";
@@ -383,13 +377,13 @@ namespace Echo
                         }
                     }
 
-                    statusTransaction.Commit();
+                    transaction.Commit();
                 }
                 finally
                 {
                     insertCommand.Dispose();
                     updateCommand.Dispose();
-                    statusTransaction.Dispose();
+                    transaction.Dispose();
 
                     database.close();
                 }
@@ -488,12 +482,12 @@ namespace Echo
                     return false;
                 }
 
-                if (File.Exists(Source) == false)
+                if (!File.Exists(Source))
                 {
                     return false;
                 }
 
-                if (destination_exists() == false)
+                if (!destination_exists())
                 {
                     return true;
                 }
@@ -524,14 +518,14 @@ namespace Echo
         {
             try
             {
-                if (File.Exists(Source) == false)
+                if (!File.Exists(Source))
                 {
                     return false;
                 }
 
                 // mkdir
                 String destination_directory = get_destination_directory();
-                if (Directory.Exists(destination_directory) == false)
+                if (!Directory.Exists(destination_directory))
                 {
                     Directory.CreateDirectory(destination_directory);
                 }
@@ -583,7 +577,7 @@ namespace Echo
                     return Regex.Replace(Syncer.Options.OutputDirectory + "\\" + OutputFile + "." + Syncer.Options.OutputExtension, @"(?<!^)\\\\", @"\");
                 }
                 // do riff parsing if needed
-                else if (Syncer.Options.RiffParsing == true)
+                else if (Syncer.Options.RiffParsing)
                 {
                     // parse riff header with help from RiffParser class
                     RiffParserResult riff = RiffParser.RENRONORParse(Source);
@@ -596,9 +590,7 @@ namespace Echo
 
                     // RIFF-named files all land directly in OutputDirectory; source subfolders are
                     // not kept.
-                    String new_dest_file = Regex.Replace(Syncer.Options.OutputDirectory + "\\" + riff.cut + "." + Syncer.Options.OutputExtension, @"(?<!^)\\\\", @"\");
-
-                    return new_dest_file;
+                    return Regex.Replace(Syncer.Options.OutputDirectory + "\\" + riff.cut + "." + Syncer.Options.OutputExtension, @"(?<!^)\\\\", @"\");
                 }
                 // just replace the extension
                 else
