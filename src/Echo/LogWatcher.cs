@@ -138,18 +138,18 @@ namespace Echo
             try
             {
                 string filter = Program.mainStation.logexport.filter.ToUpper();
-                string[] test = new string[] { "%DD", "%MM" };
+                string[] tokens = new string[] { "%DD", "%MM" };
                 int found = 0;
-                foreach (string part in test)
+                foreach (string token in tokens)
                 {
-                    if (filter.Contains(part))
+                    if (filter.Contains(token))
                     {
                         found++;
                     }
                 }
                 // Day and month must both appear or both be absent; the year is optional and not
                 // checked here.
-                return found == 0 || (found == test.Length);
+                return found == 0 || (found == tokens.Length);
             }
             catch (Exception ex)
             {
@@ -192,11 +192,11 @@ namespace Echo
 
         void executePoll()
         {
-            string[] directories = Directory.GetFiles(Program.mainStation.logexport.input);
+            string[] files = Directory.GetFiles(Program.mainStation.logexport.input);
             string regex = getRegexFromFilter();
             Regex reg = new Regex(regex, RegexOptions.IgnoreCase);
             Dictionary<string, DateTime> newLastFileDict = new Dictionary<string, DateTime>();
-            foreach (var file in directories)
+            foreach (var file in files)
             {
                 Match m = reg.Match(file);
                 if (m.Success)
