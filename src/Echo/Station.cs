@@ -102,13 +102,13 @@ namespace Echo
 			if (_valid_categories != null)
 				return _valid_categories;
 
-			string[] decks = valid_categories.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] categories = valid_categories.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-			for (int i = 0; i < decks.Length; i++)
+			for (int i = 0; i < categories.Length; i++)
 			{
-				decks[i] = decks[i].ToUpper().Trim();
+				categories[i] = categories[i].ToUpper().Trim();
 			}
-			return decks;
+			return categories;
 		}
 
 		public string[] get_valid_cart_types()
@@ -116,13 +116,13 @@ namespace Echo
 			if (_valid_cart_types != null)
 				return _valid_cart_types;
 
-			string[] decks = valid_cart_types.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] cartTypes = valid_cart_types.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-			for (int i = 0; i < decks.Length; i++)
+			for (int i = 0; i < cartTypes.Length; i++)
 			{
-				decks[i] = decks[i].ToUpper().Trim();
+				cartTypes[i] = cartTypes[i].ToUpper().Trim();
 			}
-			return decks;
+			return cartTypes;
 		}
 
 		public bool debug;
