@@ -21,39 +21,39 @@ namespace Echo
 				EchoLogging.Logging.Info("New Takeover top song. Trying to update..");
 
 				// attempt to get next placeholder time
-				int h;
-				int s;
+				int hour;
+				int seq;
 				if (NPServer.lastPlaceholder != null)
 				{
-					h = NPServer.lastPlaceholder._hour;
-					s = NPServer.lastPlaceholder._seq + 1;
+					hour = NPServer.lastPlaceholder._hour;
+					seq = NPServer.lastPlaceholder._seq + 1;
 				}
 				else
 				{
-					h = DateTime.Now.Hour;
-					s = 1;
+					hour = DateTime.Now.Hour;
+					seq = 1;
 				}
 
-				string H = "" + h;
-				string S = "" + s;
-				H = H.PadLeft(2, '0');
-				S = S.PadLeft(2, '0');
-				if (!Program.mainStation.copy_placeholders_once || H + S != last_copied_placeholder)
+				string hourText = "" + hour;
+				string seqText = "" + seq;
+				hourText = hourText.PadLeft(2, '0');
+				seqText = seqText.PadLeft(2, '0');
+				if (!Program.mainStation.copy_placeholders_once || hourText + seqText != last_copied_placeholder)
 				{
-					if (Program.copyFile(category, cut, H + S) == true)
+					if (Program.copyFile(category, cut, hourText + seqText))
 					{
-						last_copied_placeholder = H + S;
+						last_copied_placeholder = hourText + seqText;
 						if (!AudiovaultCC.IsCCMode())
 							for (int i = 1; i <= Program.mainStation.takeoverfuturehours; i++)
 							{
-								string hour = ((h + i) % 24).ToString().PadLeft(2, '0');
-								Program.copyFile(category, cut, hour + "01", true, true);
+								string futureHour = ((hour + i) % 24).ToString().PadLeft(2, '0');
+								Program.copyFile(category, cut, futureHour + "01", true, true);
 							}
 					}
 				}
 				else
 				{
-					EchoLogging.Logging.Info("Needed to copy '{0}' into placeholder '{1}', but already copied something into this placeholder", category + "/" + cut, H + S);
+					EchoLogging.Logging.Info("Needed to copy '{0}' into placeholder '{1}', but already copied something into this placeholder", category + "/" + cut, hourText + seqText);
 				}
 			}
 		}
