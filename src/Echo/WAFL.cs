@@ -29,13 +29,12 @@ namespace Echo
 					}
 					using (StreamReader sr = new StreamReader(path))
 					{
-						XmlSerializer serial = new XmlSerializer(typeof(PlayList));
-						PlayList data = new PlayList();
+						XmlSerializer serializer = new XmlSerializer(typeof(PlayList));
 						using (XmlReader reader = XmlReader.Create(sr))
 						{
-							if (serial.CanDeserialize(reader))
+							if (serializer.CanDeserialize(reader))
 							{
-								PlayList np = (PlayList)serial.Deserialize(reader);
+								PlayList np = (PlayList)serializer.Deserialize(reader);
 								reader.Close();
 								sr.Close();
 								HandleWAFLEvents(np);
@@ -90,19 +89,19 @@ namespace Echo
 
 					if (File.Exists(np_file_pattern))
 					{
-						FileInfo fi = new FileInfo(np_file_pattern);
-						DateTime lwt = fi.LastWriteTime;
+						FileInfo info = new FileInfo(np_file_pattern);
+						DateTime lastWriteTime = info.LastWriteTime;
 
-						if (lastTimestamp.CompareTo(lwt) < 0)
+						if (lastTimestamp.CompareTo(lastWriteTime) < 0)
 						{
 							handleNewFile(np_file_pattern);
-							lastTimestamp = lwt;
+							lastTimestamp = lastWriteTime;
 						}
 					}
 				}
-				catch (Exception e2)
+				catch (Exception e)
 				{
-					EchoLogging.Logging.Error("Error while trying to check Now Playing XML: {0}", e2.ToString());
+					EchoLogging.Logging.Error("Error while trying to check Now Playing XML: {0}", e.ToString());
 					Thread.Sleep(2000);
 					continue;
 				}
@@ -153,10 +152,10 @@ namespace Echo
 
 				String timestamp = np.StartTime;
 
-				string[] ts_arr = timestamp.Split(new char[] { ' ' }, 2);
-				if (ts_arr.Length == 2)
+				string[] parts = timestamp.Split(new char[] { ' ' }, 2);
+				if (parts.Length == 2)
 				{
-					timestamp = ts_arr[1];
+					timestamp = parts[1];
 				}
 
 				if (!DateTime.TryParseExact(timestamp, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out entry_timestamp))
