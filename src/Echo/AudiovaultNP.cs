@@ -29,7 +29,7 @@ namespace Echo
         /// </summary>
         public static void handleNewFile(string path)
         {
-            int i = 1;
+            int attempts = 1;
 
             while (true)
             {
@@ -70,13 +70,13 @@ namespace Echo
 
                 Thread.Sleep(100);
 
-                if (i % 10 == 0)
+                if (attempts % 10 == 0)
                 {
-                    Logging.Info("Waited {0} seconds to read file..", i / 10);
+                    Logging.Info("Waited {0} seconds to read file..", attempts / 10);
                 }
-                i += 1;
+                attempts += 1;
 
-                if (i >= 300)
+                if (attempts >= 300)
                 {
                     Logging.Warn("Waited too long to read Now Playing file");
                     return;
