@@ -70,18 +70,18 @@ namespace Echo
 
                     // Up to 29 attempts are made, because the check comes after incrementing. At 2
                     // seconds each, that is about a minute before an item is dropped.
-                    int max_trys = 30;
-                    int trys = 0;
+                    int maxTries = 30;
+                    int tries = 0;
 
                     while (true)
                     {
                         // Refreshing lastTry on every attempt keeps currentlyProcessing true while
                         // retries are still going on.
                         lastTry = DateTime.Now;
-                        trys += 1;
+                        tries += 1;
 
                         //give up if we have tried too many times
-                        if (trys >= max_trys) break;
+                        if (tries >= maxTries) break;
 
                         try
                         {
