@@ -24,14 +24,13 @@ namespace Echo
 				FileOps.async(500, 10, delegate(object obj) {
 					using (FileStream file = File.Create(filename))
 					{
-						StringBuilder str = new StringBuilder();
+						StringBuilder csv = new StringBuilder();
 						foreach (Song song in (List<Song>)obj)
 						{
-							str.AppendLine(String.Format("\"{0}\",\"{1}\",\"{2}\"", song.Artist.Replace("\"", "\"\""), song.title.Replace("\"", "\"\""), song.ID.Replace("\"", "\"\"")));
+							csv.AppendLine(String.Format("\"{0}\",\"{1}\",\"{2}\"", song.Artist.Replace("\"", "\"\""), song.title.Replace("\"", "\"\""), song.ID.Replace("\"", "\"\"")));
 						}
-						var output_string = str.ToString();
-						Byte[] tmp = Encoding.UTF8.GetBytes(output_string);
-						file.Write(tmp, 0, tmp.Length);
+						Byte[] bytes = Encoding.UTF8.GetBytes(csv.ToString());
+						file.Write(bytes, 0, bytes.Length);
 						file.Close();
 					}
 
