@@ -448,13 +448,13 @@ namespace Echo
 
                     if (last != null)
                     {
-                        double lastUpdate = DateTime.Now.Subtract(last.timestamp).TotalSeconds;
+                        double secondsSinceLastUpdate = DateTime.Now.Subtract(last.timestamp).TotalSeconds;
                         // and finally if a fullupdate is happening its best to ensure there is enough time to process everything
                         // if we just pulled songs less than 'copyInterval' sec there could be a problem.
-                        if (code == 101 && lastUpdate < copyInterval)
+                        if (code == 101 && secondsSinceLastUpdate < copyInterval)
                         {
-                            Logging.Info("Waiting " + (copyInterval + 1 - lastUpdate) + " to do a full update");
-                            Thread.Sleep(TimeSpan.FromSeconds(copyInterval + 1 - lastUpdate));
+                            Logging.Info("Waiting " + (copyInterval + 1 - secondsSinceLastUpdate) + " to do a full update");
+                            Thread.Sleep(TimeSpan.FromSeconds(copyInterval + 1 - secondsSinceLastUpdate));
                         }
                     }
 
