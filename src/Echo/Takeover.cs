@@ -68,7 +68,7 @@ namespace Echo
 			
 			backup = new List<string[]>();
 			
-			bool first = false;
+			bool swapped = false;
 			foreach (XmlNode node in list)
 			{
 				try
@@ -79,7 +79,7 @@ namespace Echo
 						backup.Add(songinfo);
 						
 						// swap first song
-						if (!first)
+						if (!swapped)
 						{
 							if (NPServer.lastSong != null
 							&& NPServer.lastSong.category.Equals(songinfo[0])
@@ -89,7 +89,7 @@ namespace Echo
 								continue;
 							}
 							SwapSong(songinfo[0], songinfo[1]);
-							first = true;
+							swapped = true;
 						}
 					}
 					else
