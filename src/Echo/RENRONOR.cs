@@ -68,35 +68,35 @@ namespace Echo
             string fileList = GetCCFile();
             string[] files = fileList.Split(',');
 
-            bool ret = true;
+            bool allWritten = true;
 
             foreach (string file in files)
             {
-                string formattedFile = file.Trim();
+                string path = file.Trim();
                 try
                 {
-                    Logging.Info("Attempting to write CC file: {0}", formattedFile);
-                    ret &= FileOps.sync(1500, 10,
+                    Logging.Info("Attempting to write CC file: {0}", path);
+                    allWritten &= FileOps.sync(1500, 10,
                         delegate(object o)
                         {
-                            File.WriteAllText(formattedFile, contents, Encoding.UTF8);
+                            File.WriteAllText(path, contents, Encoding.UTF8);
                         },
                         null,
                         delegate(Exception ex)
                         {
-                            Logging.Error("Error writing CC file: {0}\n{1}\n{2}", formattedFile, contents, ex.ToString());
+                            Logging.Error("Error writing CC file: {0}\n{1}\n{2}", path, contents, ex.ToString());
 
                         }
                     );
                 }
                 catch (Exception e)
                 {
-                    Logging.Error("Error writing CC file: {0}\n{1}\n{2}", formattedFile, contents, e.ToString());
-                    ret = false;
+                    Logging.Error("Error writing CC file: {0}\n{1}\n{2}", path, contents, e.ToString());
+                    allWritten = false;
                 }
             }
 
-            return ret;
+            return allWritten;
         }
 
         public static bool InsertSong(string category, string cut, string placeholder)
