@@ -55,19 +55,19 @@ namespace Echo
         {
             try
             {
-                StringBuilder s = new StringBuilder();
-                s.Append(make_length(song.CatId, 3));
-                s.Append(make_length(song.CutId, 4));
-                s.Append("SONG");
-                s.Append(make_length(song.Title, 43));
-                s.Append(make_length(song.Artist, 34));
-                s.Append(make_length("", 34));
-                s.Append(make_length("", 2));
-                s.Append(make_length("", 1));
-                s.Append(make_length(song.Len, 5));
-                s.Append('\r');
-                s.Append('\0');
-                return s.ToString();
+                StringBuilder record = new StringBuilder();
+                record.Append(make_length(song.CatId, 3));
+                record.Append(make_length(song.CutId, 4));
+                record.Append("SONG");
+                record.Append(make_length(song.Title, 43));
+                record.Append(make_length(song.Artist, 34));
+                record.Append(make_length("", 34));
+                record.Append(make_length("", 2));
+                record.Append(make_length("", 1));
+                record.Append(make_length(song.Len, 5));
+                record.Append('\r');
+                record.Append('\0');
+                return record.ToString();
             }
             catch (Exception ex)
             {
