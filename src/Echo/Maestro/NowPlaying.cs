@@ -203,8 +203,7 @@ namespace Echo.Maestro
 			try
 			{
 				XmlSerializer serializer = new XmlSerializer(typeof(NowPlayingEntry));
-				NowPlayingEntry np = (NowPlayingEntry)serializer.Deserialize(new StringReader(xml));
-				return np;
+				return (NowPlayingEntry)serializer.Deserialize(new StringReader(xml));
 			}
 			catch (Exception e)
 			{

@@ -55,9 +55,9 @@ namespace Echo.Maestro
 				if (this.cartType == null || this.cartType == "") return false;
 				cartType = cartType.ToUpper().Trim();
 
-				foreach (String t in Program.mainStation.nowplaying.get_valid_cart_types())
+				foreach (String validType in Program.mainStation.nowplaying.get_valid_cart_types())
 				{
-					if (this.cartType == t) valid = true;
+					if (this.cartType == validType) valid = true;
 				}
 				if (!valid) return false;				
 			}
@@ -67,9 +67,9 @@ namespace Echo.Maestro
 			if (Program.mainStation.nowplaying.valid_categories != null && Program.mainStation.nowplaying.valid_categories.Trim() != "") {
 				if (this.category == null || this.category == "") return false;
 				category = category.ToUpper().Trim();
-				foreach (String t in Program.mainStation.nowplaying.get_valid_categories())
+				foreach (String validCategory in Program.mainStation.nowplaying.get_valid_categories())
 				{
-					if (this.category == t) valid = true;
+					if (this.category == validCategory) valid = true;
 				}
 				if (!valid) return false;				
 			}
@@ -79,9 +79,9 @@ namespace Echo.Maestro
 			if (Program.mainStation.nowplaying.valid_decks != null && Program.mainStation.nowplaying.valid_decks.Trim() != "") {
 				if (this.wrkstnPlayline == null || this.wrkstnPlayline == "") return false;
 				wrkstnPlayline = wrkstnPlayline.ToUpper().Trim();
-				foreach (String t in Program.mainStation.nowplaying.get_valid_decks())
+				foreach (String validDeck in Program.mainStation.nowplaying.get_valid_decks())
 				{
-					if (this.wrkstnPlayline == t) valid = true;
+					if (this.wrkstnPlayline == validDeck) valid = true;
 				}
 				if(!valid) return false;
 			}

@@ -36,9 +36,9 @@ namespace Echo.Maestro
         public void start_recycling(int seconds)
         {
             //start recycling timer
-            System.Timers.Timer t = new System.Timers.Timer(seconds * 1000);
-            t.Elapsed += recycling_event;
-            t.Start();
+            System.Timers.Timer timer = new System.Timers.Timer(seconds * 1000);
+            timer.Elapsed += recycling_event;
+            timer.Start();
         }
         //when the timer expires
         public void recycling_event(object sender, System.Timers.ElapsedEventArgs e)
@@ -124,14 +124,14 @@ namespace Echo.Maestro
                         returnData = returnData.Trim();
                         Logging.Info("This is the message you received " + returnData);
                         {
-                            NowPlayingEntry n = get_from_xml(returnData);
-                            if (n != null)
+                            NowPlayingEntry entry = get_from_xml(returnData);
+                            if (entry != null)
                             {
 
                                 {
-                                    if (n.is_valid_song())
+                                    if (entry.is_valid_song())
                                     {
-                                        SS32Event e = n.get_ss32event();
+                                        SS32Event e = entry.get_ss32event();
 
                                         if (e != null)
                                         {
@@ -185,8 +185,8 @@ namespace Echo.Maestro
 
             try
             {
-                System.Threading.Thread t = new System.Threading.Thread(connect_and_read);
-                t.Start();
+                System.Threading.Thread thread = new System.Threading.Thread(connect_and_read);
+                thread.Start();
             }
             catch (Exception e)
             {
@@ -202,12 +202,11 @@ namespace Echo.Maestro
         {
             try
             {
-                System.Xml.Serialization.XmlSerializer s = new System.Xml.Serialization.XmlSerializer(typeof(NowPlayingEntry));
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(NowPlayingEntry));
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.DtdProcessing = DtdProcessing.Prohibit;
                 settings.XmlResolver = null;
-                NowPlayingEntry entry = (NowPlayingEntry) s.Deserialize(XmlReader.Create(new System.IO.StringReader(xml), settings));
-                return entry;
+                return (NowPlayingEntry) serializer.Deserialize(XmlReader.Create(new System.IO.StringReader(xml), settings));
             }
             catch (Exception e)
             {
