@@ -30,9 +30,9 @@ namespace Echo.Jump2Go
         //start recycling timer
         public void start_recycling(int seconds)
         {
-            System.Timers.Timer t = new System.Timers.Timer(seconds * 1000);
-            t.Elapsed += recycling_event;
-            t.Start();
+            System.Timers.Timer timer = new System.Timers.Timer(seconds * 1000);
+            timer.Elapsed += recycling_event;
+            timer.Start();
         }
         //when the timer expires
         public void recycling_event(object sender, System.Timers.ElapsedEventArgs e)
@@ -162,7 +162,7 @@ namespace Echo.Jump2Go
                                 Logging.Info("Next event found. Discarding.");
                             }
 
-                            NowPlayingEntry nowPlayingEntry = string.IsNullOrEmpty(eventdata) == false ? new NowPlayingEntry(eventdata) : null;
+                            NowPlayingEntry nowPlayingEntry = !string.IsNullOrEmpty(eventdata) ? new NowPlayingEntry(eventdata) : null;
                             if (nowPlayingEntry != null)
                             {
                                 var e = nowPlayingEntry != null && nowPlayingEntry.isValid() ? nowPlayingEntry.getSS32Event() : null;
@@ -222,8 +222,8 @@ namespace Echo.Jump2Go
             {
                 try
                 {
-                    Thread t = new Thread(connect_and_read);
-                    t.Start();
+                    Thread thread = new Thread(connect_and_read);
+                    thread.Start();
                 }
                 catch (Exception e)
                 {
@@ -248,24 +248,24 @@ namespace Echo.Jump2Go
                 return;
             }
             eventString = eventString.Trim();
-            int artist = eventString.IndexOf("ArtistName");
-            int cutId = eventString.IndexOf("CutID");
-            int duration = eventString.IndexOf("Duration");
-            int song = eventString.IndexOf("SongTitle");
-            int type = eventString.IndexOf("Type");
+            int artistIndex = eventString.IndexOf("ArtistName");
+            int cutIdIndex = eventString.IndexOf("CutID");
+            int durationIndex = eventString.IndexOf("Duration");
+            int songTitleIndex = eventString.IndexOf("SongTitle");
+            int typeIndex = eventString.IndexOf("Type");
 
             // Field spans come from the neighbouring key's position, so the fields must appear in
             // the order Type, ArtistName, CutID, SongTitle, Duration; Duration takes the rest of
             // the line.
-            ArtistName = eventString.Substring(artist + "ArtistName=".Length, (song - (artist + "SongTitle=".Length) - 1)).Trim();
+            ArtistName = eventString.Substring(artistIndex + "ArtistName=".Length, (songTitleIndex - (artistIndex + "SongTitle=".Length) - 1)).Trim();
             // IndexOf is case-sensitive and needs "CutID"; "CutId=" is used here only for its
             // length, which is the same.
-            CutId = eventString.Substring(cutId + "CutId=".Length, (type - (cutId + "Type=".Length)) - 1).Trim();
-            Duration = eventString.Substring(duration + "Duration=".Length).Trim();
-            SongTitle = eventString.Substring(song + "SongTitle=".Length, (duration - (song + "Duration=".Length)) - 1).Trim();
+            CutId = eventString.Substring(cutIdIndex + "CutId=".Length, (typeIndex - (cutIdIndex + "Type=".Length)) - 1).Trim();
+            Duration = eventString.Substring(durationIndex + "Duration=".Length).Trim();
+            SongTitle = eventString.Substring(songTitleIndex + "SongTitle=".Length, (durationIndex - (songTitleIndex + "Duration=".Length)) - 1).Trim();
             // The span lengths assume one separator character between fields. If the order is
             // different a length is negative and Substring throws.
-            Type = eventString.Substring(type + "Type=".Length, (artist - (type + "Type=".Length))).Trim();
+            Type = eventString.Substring(typeIndex + "Type=".Length, (artistIndex - (typeIndex + "Type=".Length))).Trim();
         }
 
 
