@@ -87,12 +87,12 @@ namespace Echo.CSRDS
 							{
 								try
 								{
-									XmlSerializer serial = new XmlSerializer(typeof(NowPlayingEntry));
-									using (XmlReader sxr = XmlReader.Create(new StringReader(xmlString)))
+									XmlSerializer serializer = new XmlSerializer(typeof(NowPlayingEntry));
+									using (XmlReader xmlReader = XmlReader.Create(new StringReader(xmlString)))
 									{
-										if (serial.CanDeserialize(sxr))
+										if (serializer.CanDeserialize(xmlReader))
 										{
-											NowPlayingEntry np = (NowPlayingEntry)serial.Deserialize(sxr);
+											NowPlayingEntry np = (NowPlayingEntry)serializer.Deserialize(xmlReader);
 											Echo.NPServer.HandleSS32Event(np.getSS32Event());
 										}
 										else
