@@ -93,10 +93,10 @@ namespace Echo.Nexgen
 
 					while (!reader.EndOfStream) // nexgen does not close the connection as soon as it is done sending data
 					{
-						int x = reader.Read();
-						if (x <= 0) continue;
+						int character = reader.Read();
+						if (character <= 0) continue;
 						
-						input += ((Char)x).ToString();
+						input += ((Char)character).ToString();
 						if (input.ToLower().EndsWith("</audio>"))
 						{
 							// it's all here, de-serialize it
