@@ -80,10 +80,10 @@ namespace Echo.Zetta
 					string input = "";
 					while (!reader.EndOfStream)
 					{
-						int x = reader.Read();
-						if (x <= 0) continue;
+						int character = reader.Read();
+						if (character <= 0) continue;
 
-						input += ((Char)x).ToString();
+						input += ((Char)character).ToString();
 						if (input.EndsWith("</ZettaClipboard>"))
 						{
 							HandleNP(input);
@@ -104,32 +104,32 @@ namespace Echo.Zetta
 		{
 			try
 			{
-				using (StringReader xmlSR = new StringReader(xml))
+				using (StringReader stringReader = new StringReader(xml))
 				{
 					XmlReaderSettings settings = new XmlReaderSettings();
 					settings.DtdProcessing = DtdProcessing.Prohibit;
 					settings.XmlResolver = null;
 
-					using (XmlReader xmlReader = XmlReader.Create(xmlSR, settings))
+					using (XmlReader xmlReader = XmlReader.Create(stringReader, settings))
 					{
 						XPathDocument doc = new XPathDocument(xmlReader);
 						XPathNavigator navigator = doc.CreateNavigator();
 
-						XPathNodeIterator xnic = navigator.Select("ZettaClipboard/LogEvents/LogEvent[@StatusCode=\"2\"]//Asset[@AssetTypeID=\"1\"]/ancestor-or-self::node()[name()=\"LogEvent\"]");
+						XPathNodeIterator logEvents = navigator.Select("ZettaClipboard/LogEvents/LogEvent[@StatusCode=\"2\"]//Asset[@AssetTypeID=\"1\"]/ancestor-or-self::node()[name()=\"LogEvent\"]");
 
 						lock (ParsedEvents) // client threads share the queues
-						while (xnic.MoveNext())
+						while (logEvents.MoveNext())
 						{
 							try
 							{
-								string eventId = xnic.Current.GetAttribute("LogEventID", "");
+								string eventId = logEvents.Current.GetAttribute("LogEventID", "");
 
 								if (ParsedEvents.Contains(eventId)) continue; // I don't know if this would be bad or not, but we don't need to send another event... right?
 
-								string assetId = xnic.Current.SelectSingleNode(".//Asset/@AssetID").Value;
+								string assetId = logEvents.Current.SelectSingleNode(".//Asset/@AssetID").Value;
 
-								string title = xnic.Current.SelectSingleNode(".//Asset/@Title").Value;
-								string artist = xnic.Current.SelectSingleNode(".//Artist/@Name").Value;
+								string title = logEvents.Current.SelectSingleNode(".//Asset/@Title").Value;
+								string artist = logEvents.Current.SelectSingleNode(".//Artist/@Name").Value;
 
 
 								if (SentNowPlaying.Contains(assetId))
@@ -139,7 +139,7 @@ namespace Echo.Zetta
 									continue;
 								}
 
-								string cartLength = xnic.Current.SelectSingleNode(".//Resource/@Length").Value;
+								string cartLength = logEvents.Current.SelectSingleNode(".//Resource/@Length").Value;
 								if (cartLength.Contains(".")) cartLength = cartLength.Substring(0, cartLength.IndexOf('.'));
 
 								SS32Event evt = new SS32Event();
