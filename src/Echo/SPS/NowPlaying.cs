@@ -91,11 +91,11 @@ namespace Echo.SPS
 
 				while (!reader.EndOfStream) // can't use connected since SPS closes the connection as soon as it is done sending data. VERY annoying I think it should stay connected.
 				{
-					string text = reader.ReadLine();
+					string line = reader.ReadLine();
 
-					NLog.LogManager.GetCurrentClassLogger().Debug("Now Playing string from SPS:\n{0}", text);
+					NLog.LogManager.GetCurrentClassLogger().Debug("Now Playing string from SPS:\n{0}", line);
 
-					String[] arr = new string[] {
+					String[] fields = new string[] {
 						"artist",
 						"title",
 						"category",
@@ -103,19 +103,19 @@ namespace Echo.SPS
 						"length"
 					};
 
-					for (int i = 0; i < arr.Length; i++)
+					for (int i = 0; i < fields.Length; i++)
 					{
-						arr[i] = "(?<" + arr[i] + ">.*" + (i == arr.Length - 1 ? "" : "?") + ")";
+						fields[i] = "(?<" + fields[i] + ">.*" + (i == fields.Length - 1 ? "" : "?") + ")";
 					}
 
-					Match m =  Regex.Match(text, String.Join(Regex.Escape(Program.mainStation.nowplaying.separator), arr));
+					Match match =  Regex.Match(line, String.Join(Regex.Escape(Program.mainStation.nowplaying.separator), fields));
 
 					NowPlayingEntry np = new NowPlayingEntry();
 
-					np.Artist = m.Groups["artist"].Value.Trim();
-					np.Title = m.Groups["title"].Value.Trim();
-					np.Cut = m.Groups["cut"].Value.Trim();
-					np.Cat = m.Groups["category"].Value.Trim().ToLower();
+					np.Artist = match.Groups["artist"].Value.Trim();
+					np.Title = match.Groups["title"].Value.Trim();
+					np.Cut = match.Groups["cut"].Value.Trim();
+					np.Cat = match.Groups["category"].Value.Trim().ToLower();
 					// this is terribie! the problem is SPS will tell us that a live cart is a live cart, even if you play it on an RENRONOR desk
 					// WHICH is totally unlike how RCS does it, who puts LDRs in their own category. idiots. anyway, we need to find it out ourselves
 					// this is a skullduggery hack but i dont know how else i can change the desk if it is a "live" cart.
@@ -130,7 +130,7 @@ namespace Echo.SPS
 						}
 					}
 
-					np.Length = m.Groups["length"].Value.Trim();
+					np.Length = match.Groups["length"].Value.Trim();
 
 					if (np.isSong())
 					{
