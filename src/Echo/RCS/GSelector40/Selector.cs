@@ -19,16 +19,16 @@ namespace Echo.RCS.GSelector40
 			{
 				using (StreamReader file = new StreamReader(filename))
 				{
-					XmlSerializer xs = new XmlSerializer(typeof(GSelector));
+					XmlSerializer serializer = new XmlSerializer(typeof(GSelector));
 					using (XmlReader reader = XmlReader.Create(file))
 					{
-						if (xs.CanDeserialize(reader))
+						if (serializer.CanDeserialize(reader))
 						{
-							GSelector buffer = (GSelector)xs.Deserialize(reader);
+							GSelector selector = (GSelector)serializer.Deserialize(reader);
 							reader.Close();
 							file.Close();
 
-							foreach (Object item in buffer.Items)
+							foreach (Object item in selector.Items)
 							{
 								if (item.GetType() != typeof(Song)) continue;
 
