@@ -111,9 +111,9 @@ namespace EchoUI
                 DownloadedXML = xmlstring;
                 try
                 {
-                    XmlDocument d = new XmlDocument();
-                    d.XmlResolver = null;
-                    d.LoadXml(xmlstring);
+                    XmlDocument document = new XmlDocument();
+                    document.XmlResolver = null;
+                    document.LoadXml(xmlstring);
                     DownloadedValid = true;
                 }
                 catch (Exception e) 
@@ -143,13 +143,13 @@ namespace EchoUI
         {
             try
             {
-                WebClient w = new WebClient();
-                w.Proxy = null;
-                w.Encoding = Encoding.UTF8;
+                WebClient client = new WebClient();
+                client.Proxy = null;
+                client.Encoding = Encoding.UTF8;
                 // Set before the download and reset only if it fails, so after a failure it is
                 // false.
                 Downloaded = true;
-                return w.DownloadString(url).Trim(); 
+                return client.DownloadString(url).Trim(); 
             }
             catch (Exception e)
             {
@@ -188,7 +188,7 @@ namespace EchoUI
                 {
 
                     //if it's got something different than we got...
-                    if (File.ReadAllText("station.xml").Equals(DownloadedXML) == false)
+                    if (!File.ReadAllText("station.xml").Equals(DownloadedXML))
                     {
                         //and there's a directory to store it
                         if (!Directory.Exists("backup_config"))

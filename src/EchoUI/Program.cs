@@ -41,8 +41,8 @@ namespace EchoUI
 
             // Backslashes are replaced because a backslash in a mutex name marks a kernel
             // namespace prefix. This mutex limits one running copy per install path.
-            Mutex mutex = new Mutex(true, "RENRONOR.Echo:" + Application.ExecutablePath.Replace("\\", "_"), out createdNew);
-            Mutex mutex2 = null;
+            Mutex pathMutex = new Mutex(true, "RENRONOR.Echo:" + Application.ExecutablePath.Replace("\\", "_"), out createdNew);
+            Mutex keyMutex = null;
 
             // The second mutex, keyed on the station's API key, stops two copies installed in
             // different folders from serving the same station.
@@ -50,14 +50,14 @@ namespace EchoUI
             {
                 try
                 {
-                    global::Echo.Station _station = global::Echo.Program.GetStationConfig();
+                    global::Echo.Station station = global::Echo.Program.GetStationConfig();
 
-                    string key = _station.get_old_api_key();
+                    string key = station.get_old_api_key();
                     // With no key, only the path mutex applies; a failed config read is also
                     // ignored and leaves createdNew true.
                     if (key != null && key != "")
                     {
-                        mutex2 = new Mutex(true, "RENRONOR.Echo:" + key, out createdNew);
+                        keyMutex = new Mutex(true, "RENRONOR.Echo:" + key, out createdNew);
                     }
                 }
                 catch (Exception) { }
@@ -79,10 +79,10 @@ namespace EchoUI
 
             // Keeps both mutexes reachable until the form closes; otherwise the collector could
             // free them and release the single-instance lock while the app still runs.
-            GC.KeepAlive(mutex);
-            if (mutex2 != null)
+            GC.KeepAlive(pathMutex);
+            if (keyMutex != null)
             {
-                GC.KeepAlive(mutex2);
+                GC.KeepAlive(keyMutex);
             }
         }
 
@@ -98,9 +98,9 @@ namespace EchoUI
                 MessageBox.Show("Unhandled exception. Sending to RENRONOR: \n\n" + e.ToString());
 
                 System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
-                System.Net.WebClient c = new System.Net.WebClient();
+                System.Net.WebClient client = new System.Net.WebClient();
                 // No proxy is used, so the post goes out directly.
-                c.Proxy = null;
+                client.Proxy = null;
 
                 data.Add("client", "Echo");
                 data.Add("exception", e.ToString());
@@ -162,7 +162,7 @@ namespace EchoUI
                 }
                 catch (Exception) { }
 
-                c.UploadValues("https://crash-reports.example/ss32/crash.php", data);
+                client.UploadValues("https://crash-reports.example/ss32/crash.php", data);
             }
             catch (Exception)
             {

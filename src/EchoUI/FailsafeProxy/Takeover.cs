@@ -240,8 +240,7 @@ namespace EchoUI.FailsafeProxy
                     return;
                 }
 
-                int i = 0;
-                for (i = 0; i < CurrentQueue.Songs.Count; i++)
+                for (int i = 0; i < CurrentQueue.Songs.Count; i++)
                 {
                     if (CurrentQueue.Songs[i].CutID == cut_id)
                     {

@@ -105,9 +105,7 @@ namespace EchoUI.WebAPI
                     NexgenTakeoverResponse resp = new NexgenTakeoverResponse(FailsafeProxy.Takeover.CurrentQueue);
                     EchoLogging.Logging.Info("Nexgen Takeover Winner Request - Sending '{0}'", resp.winner.song.id);
 
-                    Nancy.Response response;
-
-                    response = new Nancy.Response();
+                    Nancy.Response response = new Nancy.Response();
                     response.ContentType = "text/xml";
 
                     
