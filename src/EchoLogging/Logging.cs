@@ -54,10 +54,10 @@ namespace EchoLogging
         /// </summary>
         public static void ToNLog(string type, string message) {
             try {
-                StackFrame callStack = new StackFrame(frame_count + 1);
-                MethodBase methodInfo = callStack.GetMethod();
+                StackFrame callerFrame = new StackFrame(frame_count + 1);
+                MethodBase methodInfo = callerFrame.GetMethod();
 
-                String source = (methodInfo.DeclaringType).ToString();
+                String source = methodInfo.DeclaringType.ToString();
 
                 NLog.LogManager
                             .GetLogger(source)
@@ -88,22 +88,22 @@ namespace EchoLogging
 
                 if (type == "Debug") return;
 
-                Log l = new Log(type, message);
+                Log entry = new Log(type, message);
 
                 lock (Queues) {
                     if (!Queues.ContainsKey(type)) {
                         Queues.Add(type, new LimitedQueue<Log>(100));
                     }
 
-                    LimitedQueue<Log> tQueue = Queues[type];
-                    tQueue.Enqueue(l);
+                    LimitedQueue<Log> queue = Queues[type];
+                    queue.Enqueue(entry);
 
                     if (!Queues.ContainsKey("All")) {
                         Queues.Add("All", new LimitedQueue<Log>(100));
                     }
 
-                    tQueue = Queues["All"];
-                    tQueue.Enqueue(l);
+                    queue = Queues["All"];
+                    queue.Enqueue(entry);
                 }
 
             } catch (System.Exception e) {
@@ -117,9 +117,9 @@ namespace EchoLogging
         /// string.Format throws if the format has more placeholders than arguments. That happens
         /// before the try block in Log, so the exception reaches the caller.
         /// </summary>
-        public static void Log(string type, string format, params object[] strings) {
+        public static void Log(string type, string format, params object[] args) {
             frame_count += 1;
-            string message = string.Format(format, strings);
+            string message = string.Format(format, args);
             Log(type, message);
         }
 
@@ -129,9 +129,9 @@ namespace EchoLogging
             Log("Info", message);
         }
 
-        public static void Info(string format, params object[] strings) {
+        public static void Info(string format, params object[] args) {
             frame_count += 1;
-            Log("Info", format, strings);
+            Log("Info", format, args);
         }
 
         public static void Warn(string message) {
@@ -139,9 +139,9 @@ namespace EchoLogging
             Log("Warn", message);
         }
 
-        public static void Warn(string format, params object[] strings) {
+        public static void Warn(string format, params object[] args) {
             frame_count += 1;
-            Log("Warn", format, strings);
+            Log("Warn", format, args);
         }
 
         public static void Error(string message) {
@@ -149,9 +149,9 @@ namespace EchoLogging
             Log("Error", message);
         }
 
-        public static void Error(string format, params object[] strings) {
+        public static void Error(string format, params object[] args) {
             frame_count += 1;
-            Log("Error", format, strings);
+            Log("Error", format, args);
         }
 
         public static void Debug(string message) {
@@ -159,9 +159,9 @@ namespace EchoLogging
             Log("Debug", message);
         }
 
-        public static void Debug(string format, params object[] strings) {
+        public static void Debug(string format, params object[] args) {
             frame_count += 1;
-            Log("Debug", format, strings);
+            Log("Debug", format, args);
         }
 
         public static void ErrorException(string message, Exception ex) {
