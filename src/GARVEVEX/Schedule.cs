@@ -54,16 +54,16 @@ namespace GARVEVEX
                 entries = new Dictionary<uint, ScheduleEntry>();
 
                 bool first = true;
-                ScheduleEntry lastentry = null;
+                ScheduleEntry lastEntry = null;
                 // Only generic entries are linked; other item types are skipped and never appear
                 // in entries or in the chain. A duplicate id overwrites the dictionary slot but
                 // both objects stay in the chain.
                 foreach (Object o in reply.schedule.sequentialEntries.Items)
                 {
                     if(o is IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry) {
-                        IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry gd = (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry)o;
-                        ScheduleEntry entry = new ScheduleEntry(this, gd);
-                        entries[gd.id] = entry;
+                        IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry genericEntry = (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry)o;
+                        ScheduleEntry entry = new ScheduleEntry(this, genericEntry);
+                        entries[genericEntry.id] = entry;
 
                         if (first)
                         {
@@ -72,22 +72,22 @@ namespace GARVEVEX
                         }
                         else
                         {
-                            lastentry.next = entry;
-                            entry.prev = lastentry;
+                            lastEntry.next = entry;
+                            entry.prev = lastEntry;
                         }
-                        lastentry = entry;
+                        lastEntry = entry;
 
-                        if (gd.status == "Playing")
+                        if (genericEntry.status == "Playing")
                         {
                             currentlyPlaying = entry;
                             // The entry time is treated as milliseconds since midnight, so
                             // 3,600,000 sets the clock to 01:00 today.
-                            Clock.UpdateTimeWithTicks(DateTime.Today.AddMilliseconds(gd.time.value));
+                            Clock.UpdateTimeWithTicks(DateTime.Today.AddMilliseconds(genericEntry.time.value));
                         }
                     }
                 }
                 GARVEVEX.Events.fire("Schedule", this);
-           }
+            }
             catch (Exception e)
             {
                 EchoLogging.Logging.Error("Error while parsing schedule reply {0}", e.ToString());
@@ -108,14 +108,14 @@ namespace GARVEVEX
                 entries = new Dictionary<uint, ScheduleEntry>();
 
                 bool first = true;
-                ScheduleEntry lastentry = null;
+                ScheduleEntry lastEntry = null;
                 foreach (Object o in reply.schedule.sequentialEntries.Items)
                 {
                     if (o is IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry)
                     {
-                        IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry gd = (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry)o;
-                        ScheduleEntry entry = new ScheduleEntry(this, gd);
-                        entries[gd.id] = entry;
+                        IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry genericEntry = (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry)o;
+                        ScheduleEntry entry = new ScheduleEntry(this, genericEntry);
+                        entries[genericEntry.id] = entry;
 
                         if (first)
                         {
@@ -124,10 +124,10 @@ namespace GARVEVEX
                         }
                         else
                         {
-                            lastentry.next = entry;
-                            entry.prev = lastentry;
+                            lastEntry.next = entry;
+                            entry.prev = lastEntry;
                         }
-                        lastentry = entry;
+                        lastEntry = entry;
                     }
                 }
                 if (fireEvent)
@@ -246,11 +246,11 @@ namespace GARVEVEX
                     currentlyPlayingId != 0 
                     && ! schedule.entries[currentlyPlayingId].entry.isCommand
                     && ! VotingSession.hasActive
-                    && schedule.entries[currentlyPlayingId].inMiddleOfVotingSession(out VotingSessionListEntry bvs)
-                    && bvs != null
+                    && schedule.entries[currentlyPlayingId].inMiddleOfVotingSession(out VotingSessionListEntry session)
+                    && session != null
                     )
                 {                   
-                    bvs.activate(false);
+                    session.activate(false);
                 }
             }
             catch (Exception e)
@@ -280,12 +280,12 @@ namespace GARVEVEX
             return null;
         }
 
-        public static getScheduleByDateReply loadFromWO (DateTime Date)
+        public static getScheduleByDateReply loadFromWO (DateTime date)
         {
-            return loadFromWO(Date.ToString("yyyy-MM-dd"));
+            return loadFromWO(date.ToString("yyyy-MM-dd"));
         }
 
-        public static getScheduleByDateReply loadFromWO(string Date)
+        public static getScheduleByDateReply loadFromWO(string date)
         {
             try
             {
@@ -296,7 +296,7 @@ namespace GARVEVEX
                 getScheduleByDateReply reply = (getScheduleByDateReply)WideOrbit.WO.request("playlist", "getScheduleByDate", string.Format(@"
                 <radioStationName>{0}</radioStationName>
                 <date>{1}</date>
-            ", Station.config.WideOrbit.StationId, System.Security.SecurityElement.Escape(Date)));
+            ", Station.config.WideOrbit.StationId, System.Security.SecurityElement.Escape(date)));
 
                 if (reply == null || reply.schedule == null)
                 {
@@ -333,8 +333,8 @@ namespace GARVEVEX
         /// </summary>
         public bool hasBreaknoteWithinMinutes (string breaknote, uint minutes)
         {
-            ScheduleEntry fe;
-            if (timeUntilBreaknote(breaknote, minutes, out fe) < 1)
+            ScheduleEntry breaknoteEntry;
+            if (timeUntilBreaknote(breaknote, minutes, out breaknoteEntry) < 1)
             {
                 return false;
             }
@@ -343,8 +343,8 @@ namespace GARVEVEX
 
         public bool hasBreaknoteWithinMinutes(string breaknote, uint minutes, out int seconds)
         {
-            ScheduleEntry fe;
-            seconds = timeUntilBreaknote(breaknote, minutes, out fe);
+            ScheduleEntry breaknoteEntry;
+            seconds = timeUntilBreaknote(breaknote, minutes, out breaknoteEntry);
             if (seconds < 1)
             {
                 return false;
@@ -393,8 +393,8 @@ namespace GARVEVEX
                 }
                 if(next.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
                 {
-                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)next.entry;
-                    untilBreaknote += currEntry.scheduledLength;
+                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry nextEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)next.entry;
+                    untilBreaknote += nextEntry.scheduledLength;
                 }
                 // The integer minute check only fails once the total reaches a full minute past
                 // the limit. With a 5-minute limit, 5 min 59 s still passes.
@@ -452,8 +452,8 @@ namespace GARVEVEX
                 }
                 if (next.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
                 {
-                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)next.entry;
-                    untilBreaknote += currEntry.scheduledLength;
+                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry nextEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)next.entry;
+                    untilBreaknote += nextEntry.scheduledLength;
                 }
                 if ((untilBreaknote / 1000 / 60) > withinMinutes)
                 {
@@ -503,23 +503,23 @@ namespace GARVEVEX
                 if (entry.entry is getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)
                 {
                     getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry pe = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry;
-                    List<ScheduleEntry> entries = findEntries(pe.category, pe.cart);
+                    List<ScheduleEntry> matches = findEntries(pe.category, pe.cart);
 
                     uint fiveMins = 300000;
 
-                    for (uint a = 1; a < 6; a++)
+                    for (uint step = 1; step < 6; step++)
                     {
-                        ulong span = fiveMins * a;
+                        ulong span = fiveMins * step;
                         // Near midnight the window starts at midnight, as the unsigned
                         // subtraction would wrap.
-                        ulong p1 = pe.time.value > span ? pe.time.value - span : 0;
-                        ulong p2 = pe.time.value + span;
+                        ulong windowStart = pe.time.value > span ? pe.time.value - span : 0;
+                        ulong windowEnd = pe.time.value + span;
 
-                        foreach (ScheduleEntry entrycand in entries)
+                        foreach (ScheduleEntry candidate in matches)
                         {
-                            if (entrycand.entry.time.value >= p1 && entrycand.entry.time.value <= p2)
+                            if (candidate.entry.time.value >= windowStart && candidate.entry.time.value <= windowEnd)
                             {
-                                return entrycand;
+                                return candidate;
                             }
                         }
                     }
@@ -651,33 +651,33 @@ namespace GARVEVEX
             if (Schedule.currentlyPlayingId == 0 || !Schedule.schedule.entries.ContainsKey(Schedule.currentlyPlayingId)) return 10000;
 
             ScheduleEntry curr = Schedule.schedule.entries[Schedule.currentlyPlayingId];
-            ScheduleEntry temp = curr.next;
-            uint ct;
+            ScheduleEntry at = curr.next;
+            uint untilThis;
             if (curr.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
             {
                 getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)curr.entry;
-                ct = currEntry.scheduledLength - Math.Min(currEntry.scheduledLength, Clock.ticksSinceNewSong * 1000);
+                untilThis = currEntry.scheduledLength - Math.Min(currEntry.scheduledLength, Clock.ticksSinceNewSong * 1000);
             }
             else
             {
-                ct = 0;
+                untilThis = 0;
             }
-                while (temp != null && this.id != temp.id)
+                while (at != null && this.id != at.id)
                 {
-                    if (temp.id == this.id) break;
+                    if (at.id == this.id) break;
 
-                    if (temp.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
+                    if (at.entry.GetType() == typeof(getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry))
                     {
-                        getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry currEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry) temp.entry;
-                        ct += currEntry.scheduledLength;
+                        getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry atEntry = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry) at.entry;
+                        untilThis += atEntry.scheduledLength;
                     }
 
-                    temp = temp.next;
+                    at = at.next;
                 }
 
-                if (temp == null || ct == 0) return 10000;
+                if (at == null || untilThis == 0) return 10000;
 
-                return (uint)Math.Round((double)(ct / 1000));
+                return (uint)Math.Round((double)(untilThis / 1000));
             }
             catch(Exception)
             {
@@ -754,7 +754,7 @@ namespace GARVEVEX
                 // The flag is set only after both requests return without throwing. A failed
                 // insert leaves the entry removed but still marked as replaceable.
                 replaced = true;
-             }
+            }
             catch (Exception e)
             {
                 EchoLogging.Logging.Error("Error replacing schedule entry: {0}", e.ToString());
@@ -927,7 +927,7 @@ namespace GARVEVEX
                 byte[] response = null;
 
                 short maxTries = 60;
-                short tmpTries = 0;
+                short tries = 0;
 
                 string tempfile = "temp\\" + this.Filename();
                 EchoLogging.Logging.Info("Temp file for log export: " + tempfile);
@@ -948,15 +948,15 @@ namespace GARVEVEX
                 {
                     try
                     {
-                        EchoLogging.Logging.Info("Attempt to write temporary log export #{0}", tmpTries + 1);
+                        EchoLogging.Logging.Info("Attempt to write temporary log export #{0}", tries + 1);
                         System.IO.File.WriteAllText(tempfile, GenerateExportString());
                         break;
                     }
                     catch (Exception e)
                     {
                         EchoLogging.Logging.Error("Error on attempt to write temporary log export: {0}", e.ToString());
-                        tmpTries++;
-                        if (tmpTries >= maxTries)
+                        tries++;
+                        if (tries >= maxTries)
                         {
                             EchoLogging.Logging.Error("Temporary log file {0} was locked for too long. Stopped trying to read it.", tempfile);
                             return;
@@ -965,13 +965,13 @@ namespace GARVEVEX
                     }
                 }
 
-                tmpTries = 0;
+                tries = 0;
 
                 while (true)
                 {
                     try
                     {
-                        EchoLogging.Logging.Info("Attempt to upload new log export #{0}", tmpTries + 1);
+                        EchoLogging.Logging.Info("Attempt to upload new log export #{0}", tries + 1);
                         // The credentials travel in the query string, URL-encoded.
                         string url = string.Format("{0}?username={1}&password={2}&native_wideorbit=1&mode={3}&prefix={4}", 
                             Station.config.LogExports.UploadURL, 
@@ -997,8 +997,8 @@ namespace GARVEVEX
                     }
                     catch (Exception)
                     {
-                        tmpTries++;
-                        if (tmpTries >= maxTries)
+                        tries++;
+                        if (tries >= maxTries)
                         {
                             EchoLogging.Logging.Error("Log file '{0}' could not be uploaded Max tries exceeded.", tempfile);
                             break;
@@ -1060,8 +1060,8 @@ namespace GARVEVEX
             {
                 getScheduleByDateReply reply = Schedule.loadFromWO(DateTime.Today);
                 Schedule tmpSchedule = new Schedule(reply, false);
-                ScheduleExport loe = new ScheduleExport(tmpSchedule);
-                loe.Upload();
+                ScheduleExport export = new ScheduleExport(tmpSchedule);
+                export.Upload();
             }
             catch (Exception e)
             {
@@ -1076,8 +1076,8 @@ namespace GARVEVEX
             {
                 getScheduleByDateReply reply = Schedule.loadFromWO(DateTime.Now.AddDays(1));
                 Schedule tmpSchedule = new Schedule(reply, false);
-                ScheduleExport tumorrow = new ScheduleExport(tmpSchedule);
-                tumorrow.Upload();
+                ScheduleExport export = new ScheduleExport(tmpSchedule);
+                export.Upload();
             }
             catch (Exception e)
             {
