@@ -66,11 +66,11 @@ namespace GARVEVEX {
                             //We found the last playing id in the old playlist.
                             //New playlist could very well not have the right ids.
                             //Try to find right id in new playlist
-                            ScheduleEntry oldSE = Schedule.schedule.entries[lastID];
-                            ScheduleEntry newSE = newSchedule.findEntryWithinMinutes(oldSE);
-                            if (newSE != null) {
-                                Schedule.currentlyPlayingId = newSE.id;
-                                lastID = newSE.id;
+                            ScheduleEntry oldEntry = Schedule.schedule.entries[lastID];
+                            ScheduleEntry newEntry = newSchedule.findEntryWithinMinutes(oldEntry);
+                            if (newEntry != null) {
+                                Schedule.currentlyPlayingId = newEntry.id;
+                                lastID = newEntry.id;
                             }
                         }
                     }
@@ -88,14 +88,14 @@ namespace GARVEVEX {
 
                             if (session.session.optionsStart.entry is getScheduleByDateReplyScheduleSequentialEntriesMemoEntry) {
 
-                                getScheduleByDateReplyScheduleSequentialEntriesMemoEntry beenDeleted = null;
+                                getScheduleByDateReplyScheduleSequentialEntriesMemoEntry optionsStartMemo = null;
 
                                 if (newSchedule.entries.ContainsKey(session.session.optionsStart.id)) {
-                                    beenDeleted = (getScheduleByDateReplyScheduleSequentialEntriesMemoEntry)newSchedule.entries[session.session.optionsStart.id].entry;
+                                    optionsStartMemo = (getScheduleByDateReplyScheduleSequentialEntriesMemoEntry)newSchedule.entries[session.session.optionsStart.id].entry;
                                 }
                                 // When the id is missing the first test is true and
-                                // short-circuits, so beenDeleted is only read when it was set.
-                                if (!newSchedule.entries.ContainsKey(session.session.optionsStart.id) || beenDeleted.deleted.ToLower() == "true") {
+                                // short-circuits, so optionsStartMemo is only read when it was set.
+                                if (!newSchedule.entries.ContainsKey(session.session.optionsStart.id) || optionsStartMemo.deleted.ToLower() == "true") {
                                     //Remove this session.
                                     if (session.active) {
                                         session.active = false;
@@ -148,14 +148,14 @@ namespace GARVEVEX {
                                 Logging.Error("Bad voting session {0}", notification.playlistEntryId);
                             }
                         } else if (notification.scheduleEntry.entry.getCommand == "RENRONOR Vote Options Start") {
-                            VotingSessionListEntry sesh = VotingSession.list.getActive();
-                            if (sesh != null) {
-                                sesh.deactivate();
+                            VotingSessionListEntry activeSession = VotingSession.list.getActive();
+                            if (activeSession != null) {
+                                activeSession.deactivate();
                             } else {
-                                foreach (VotingSessionListEntry e in VotingSession.list.Items.Values) {
-                                    if (e.session.optionsStart.id == notification.scheduleEntry.id) {
+                                foreach (VotingSessionListEntry listEntry in VotingSession.list.Items.Values) {
+                                    if (listEntry.session.optionsStart.id == notification.scheduleEntry.id) {
                                         //Still clean up if voting wasn't open..
-                                        e.deleteLosers();
+                                        listEntry.deleteLosers();
                                         break;
                                     }
                                 }
@@ -204,9 +204,9 @@ namespace GARVEVEX {
                             // If playback entered a session that is not active, an active session
                             // is swapped for this one; nothing happens when no session is active.
                             if (entry.inMiddleOfVotingSession(out sessionStart) && !sessionStart.active) {
-                                VotingSessionListEntry inActive = VotingSession.list.getActive();
-                                if (inActive != null) {
-                                    inActive.active = false;
+                                VotingSessionListEntry activeSession = VotingSession.list.getActive();
+                                if (activeSession != null) {
+                                    activeSession.active = false;
                                     sessionStart.activate();
                                 }
                             }
@@ -219,13 +219,13 @@ namespace GARVEVEX {
                     Logging.Info("Now Playing: {0} - {1}", entry.artist, entry.title);
                     // The cast throws for non-playable entries; the catch below logs it and
                     // nothing is posted.
-                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry ent = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry;
+                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry playable = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry;
                     RENRONORApi.async("Station.NowPlaying.Post",
                         "artist", entry.artist,
                         "title", entry.title,
-                        "cut_id", ent.category + "/" + ent.cart,
+                        "cut_id", playable.category + "/" + playable.cart,
                         "timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                        "length", Math.Round((double)(ent.scheduledLength / 1000)).ToString()
+                        "length", Math.Round((double)(playable.scheduledLength / 1000)).ToString()
                     );
                 } catch (Exception e) {
                     Logging.Error("Error on NowPlaying event: {0}", e.ToString());
@@ -238,15 +238,15 @@ namespace GARVEVEX {
                     entryStatusNotification notification = (entryStatusNotification)pl;
                     ScheduleEntry entry = Schedule.schedule.entries[notification.playlistEntryId];
                     Logging.Info("Spot Started: {0} - {1}", entry.artist, entry.title);
-                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry ent = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry;
+                    getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry playable = (getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)entry.entry;
 
-                    Logging.Info("Spot Started: {0} - {1}", ent.category, ent.cart);
+                    Logging.Info("Spot Started: {0} - {1}", playable.category, playable.cart);
                     RENRONORApi.async("Station.Spots.Post",
                         "artist", entry.artist,
                         "title", entry.title,
-                        "custom_id", ent.category + "/" + ent.cart,
+                        "custom_id", playable.category + "/" + playable.cart,
                         "timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                        "length", Math.Round((double)(ent.scheduledLength / 1000)).ToString()
+                        "length", Math.Round((double)(playable.scheduledLength / 1000)).ToString()
                     );
                 } catch (Exception e) {
                     Logging.Error("Error on SpotStarted event: {0}", e.ToString());
