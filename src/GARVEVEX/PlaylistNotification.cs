@@ -52,14 +52,14 @@ namespace GARVEVEX
                     //check to see if this is a new voting session
                     if (!Schedule.schedule.entries[playlistEntryId].entry.isCommand)
                     {
-                        VotingSessionListEntry ls;
+                        VotingSessionListEntry session;
                         // Activates a session when a song inside it starts and none is active;
                         // false is passed, but activate sends it anyway.
-                        if (!VotingSession.hasActive && Schedule.schedule.entries[playlistEntryId].inMiddleOfVotingSession(out ls))
+                        if (!VotingSession.hasActive && Schedule.schedule.entries[playlistEntryId].inMiddleOfVotingSession(out session))
                         {
-                            if (ls != null)
+                            if (session != null)
                             {
-                                ls.activate(false);
+                                session.activate(false);
                             }
                         }
                     }
@@ -68,7 +68,7 @@ namespace GARVEVEX
                     // Set before the events fire so handlers see the new current entry.
                     Schedule.currentlyPlayingId = this.playlistEntryId;
                     // Entry time is milliseconds after today's midnight, e.g. 3600000 gives 01:00.
-                    System.DateTime playlistEntryTime = System.DateTime.Today.AddMilliseconds((double)Schedule.schedule.entries[this.playlistEntryId].entry.time.value);
+                    System.DateTime playlistEntryTime = System.DateTime.Today.AddMilliseconds(Schedule.schedule.entries[this.playlistEntryId].entry.time.value);
 
                     Clock.UpdateTime(playlistEntryTime);
 
@@ -106,11 +106,11 @@ namespace GARVEVEX
         /// </summary>
         public override void handle()
         {
-            foreach (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry x in this.affectedEntries.Items)
+            foreach (IgetScheduleByDateReplyScheduleSequentialEntriesGenericEntry affectedEntry in this.affectedEntries.Items)
             {
-                if (Schedule.schedule.entries.ContainsKey(x.id))
+                if (Schedule.schedule.entries.ContainsKey(affectedEntry.id))
                 {
-                    Schedule.schedule.entries[x.id] = new ScheduleEntry(Schedule.schedule, x);
+                    Schedule.schedule.entries[affectedEntry.id] = new ScheduleEntry(Schedule.schedule, affectedEntry);
                 }
             }
             Schedule.refresh();
