@@ -25,36 +25,36 @@ namespace GARVEVEX
                     VotingSession.list = new VotingSessionList();
 
                 state = States.UPickStart;
-                VotingSession vs_candidate = null;
+                VotingSession candidate = null;
                 // Lets an options start with no uPick reuse the previous session's options start
                 // as its uPick key.
-                VotingSession vs_lastActive = null; //for continous voting sessions (where one plays immediately after another)
-                int count = 0;
+                VotingSession lastSession = null; //for continous voting sessions (where one plays immediately after another)
+                int songCount = 0;
 
-                foreach (ScheduleEntry se in schedule.entries.Values)
+                foreach (ScheduleEntry entry in schedule.entries.Values)
                 {
                     switch (state)
                     {
                         case States.UPickStart:
-                            if (se.entry.isCommand == true)
+                            if (entry.entry.isCommand)
                             {
 
-                                string command = se.entry.getCommand;
+                                string command = entry.entry.getCommand;
                                 if (command == "UPickStart")
                                 {
-                                    vs_candidate = new VotingSession();
-                                    vs_candidate.uPickStart = se;
+                                    candidate = new VotingSession();
+                                    candidate.uPickStart = entry;
                                     state = States.VoteStart;
                                 }
-                                else if (command == "RENRONOR Vote Options Start" && vs_lastActive != null)
+                                else if (command == "RENRONOR Vote Options Start" && lastSession != null)
                                 {
                                     //this happens if a previous session was back to back with this one
                                     //in this case, we won't get inthe UPickStart stage, so we need to use the last active to create a new candidate
-                                    vs_candidate = new VotingSession();
-                                    vs_candidate.uPickStart = vs_lastActive.optionsStart;
-                                    count = 0;
-                                    vs_candidate.optionsStart = se;
-                                    vs_candidate.songs = new List<VotingSessionSong>();
+                                    candidate = new VotingSession();
+                                    candidate.uPickStart = lastSession.optionsStart;
+                                    songCount = 0;
+                                    candidate.optionsStart = entry;
+                                    candidate.songs = new List<VotingSessionSong>();
                                     state = States.Options;
                                 }
 
@@ -62,9 +62,9 @@ namespace GARVEVEX
 
                             break;
                         case States.VoteStart:
-                            if (se.entry.isCommand == true)
+                            if (entry.entry.isCommand)
                             {
-                                string command = se.entry.getCommand;
+                                string command = entry.entry.getCommand;
 
                                 // A second uPick before the options start means the earlier one
                                 // moved; its stored session is dropped.
@@ -72,17 +72,17 @@ namespace GARVEVEX
                                 {
                                     //If there's another upick before VoteStart, 
                                     //that means the upick is being moved and what we needed to do is delete that previous Voting Session
-                                    if (VotingSession.list.Items.ContainsKey(vs_candidate.uPickStart.id))
+                                    if (VotingSession.list.Items.ContainsKey(candidate.uPickStart.id))
                                     {
-                                        VotingSession.list.Items.Remove(vs_candidate.uPickStart.id);
+                                        VotingSession.list.Items.Remove(candidate.uPickStart.id);
                                     }
-                                    vs_candidate.uPickStart = se;
+                                    candidate.uPickStart = entry;
                                 }
                                 else if (command == "RENRONOR Vote Options Start")
                                 {
-                                    count = 0;
-                                    vs_candidate.optionsStart = se;
-                                    vs_candidate.songs = new List<VotingSessionSong>();
+                                    songCount = 0;
+                                    candidate.optionsStart = entry;
+                                    candidate.songs = new List<VotingSessionSong>();
                                     state = States.Options;
                                 }
                             }
@@ -90,30 +90,30 @@ namespace GARVEVEX
                         case States.Options:
                             // After 20 songs the candidate is abandoned and never added to the
                             // list.
-                            if (count >= 20) //too many candidates...
+                            if (songCount >= 20) //too many candidates...
                             {
-                                count = 0;
+                                songCount = 0;
                                 state = States.UPickStart;
                             }
-                            else if (se.isPlayable)
+                            else if (entry.isPlayable)
                             {
-                                count += 1;
-                                vs_candidate.addSong(se);
+                                songCount += 1;
+                                candidate.addSong(entry);
                             }
-                            else if (se.entry.isCommand == true)
+                            else if (entry.entry.isCommand)
                             {
-                                string command = se.entry.getCommand;
+                                string command = entry.entry.getCommand;
                                 if (command == "RENRONOR Vote Options End")
                                 {
-                                    count = 0;
-                                    vs_candidate.optionsEnd = se;
+                                    songCount = 0;
+                                    candidate.optionsEnd = entry;
                                     
                                     // Registered only when an options end is seen; an unfinished
                                     // session at the end of the log is dropped.
-                                    VotingSession.list.add(vs_candidate);
+                                    VotingSession.list.add(candidate);
                                     
-                                    vs_lastActive = vs_candidate;
-                                    vs_candidate = null;
+                                    lastSession = candidate;
+                                    candidate = null;
                                     state = States.UPickStart;
                                 }
 
