@@ -21,19 +21,19 @@ namespace GARVEVEX
 
             try
             {
-            VotingSessionListEntry vse = VotingSession.getActive();
+            VotingSessionListEntry activeSession = VotingSession.getActive();
 
-				if (vse == null) {
+				if (activeSession == null) {
 					return false;
                 }
                 
 				// Seconds until the options start of the active session.
-				UInt32 sec = vse.session.optionsStart.timeUntil();
+				UInt32 seconds = activeSession.session.optionsStart.timeUntil();
                 
 				// Pulls only when more than the minimum seconds remain and less than
 				// ApiStartMinutes; e.g. min 10 and 5 minutes gives 11 through 299 seconds.
-				if (sec < Station.config.VotingSession.MinimumSecondsBeforeEnd + 1 ||
-                    sec >= Station.config.VotingSession.ApiStartMinutes * 60)
+				if (seconds < Station.config.VotingSession.MinimumSecondsBeforeEnd + 1 ||
+                    seconds >= Station.config.VotingSession.ApiStartMinutes * 60)
 				{
 					return false;
 				}

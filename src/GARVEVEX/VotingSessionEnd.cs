@@ -24,31 +24,31 @@ namespace GARVEVEX
             try
             {
 
-                ScheduleEntry curLoc = Schedule.schedule.currentlyPlaying;
+                ScheduleEntry current = Schedule.schedule.currentlyPlaying;
 
-                if (curLoc == null)
+                if (current == null)
                 {
-                    VotingSessionListEntry vse = VotingSession.getActive();
-                    if (vse == null)
+                    VotingSessionListEntry activeSession = VotingSession.getActive();
+                    if (activeSession == null)
                     {
                         return null;
                     }
-                    curLoc = vse.session.optionsStart;
+                    current = activeSession.session.optionsStart;
                 }
 
-                ScheduleEntry com = curLoc;
+                ScheduleEntry candidate = current;
 
 
-                while(com != null) {
-                    if(com.entry.isCommand == true && com.entry.getCommand == "RENRONOR Vote Options Start") {
+                while(candidate != null) {
+                    if(candidate.entry.isCommand && candidate.entry.getCommand == "RENRONOR Vote Options Start") {
 
                         break;
                         
                     }
-                    com = com.next;
+                    candidate = candidate.next;
                 }
 
-                return com;
+                return candidate;
             }
             catch (Exception ex)
             {
@@ -66,23 +66,23 @@ namespace GARVEVEX
 			{
 				//this is only the ending timer, so it only applies to this session
 
-                VotingSessionListEntry vse = VotingSession.getActive();
+                VotingSessionListEntry activeSession = VotingSession.getActive();
 
-                if(vse == null)
+                if(activeSession == null)
                     return false;
 
-			    UInt32 sec = vse.session.optionsStart.timeUntil();
+			    UInt32 seconds = activeSession.session.optionsStart.timeUntil();
 
 				// Sessions with zero or one song have no losers to delete, and deletion runs only
 				// once.
-				if (vse.losersDeleted || vse.session.songs.Count <= 1)
+				if (activeSession.losersDeleted || activeSession.session.songs.Count <= 1)
                 {
                     return false;
                 }
 
                 // Window is inclusive; outside it, the timer waits for a later tick.
-                if (sec > Station.config.VotingSession.MaximumSecondsBeforeEnd ||
-					sec < Station.config.VotingSession.MinimumSecondsBeforeEnd)
+                if (seconds > Station.config.VotingSession.MaximumSecondsBeforeEnd ||
+					seconds < Station.config.VotingSession.MinimumSecondsBeforeEnd)
                 {
                     //not ready yet
 					return false;
@@ -106,39 +106,39 @@ namespace GARVEVEX
             EchoLogging.Logging.Info("Winning song for current voting session about to play. Deleting losers.");
 			try
 			{
-				VotingSessionListEntry vse = VotingSession.getActive();
+				VotingSessionListEntry activeSession = VotingSession.getActive();
 
-				if (vse != null)
+				if (activeSession != null)
 				{
 					if (VotingSession.LastApiVotingSession != null)
 					{
 						//determine winner
 						String winner = "";
 						// Highest vote count wins; ties keep the first song listed by the service.
-						int num = -1;
-						foreach (ApiVotingSessionSong s in VotingSession.LastApiVotingSession.songs)
+						int mostVotes = -1;
+						foreach (ApiVotingSessionSong song in VotingSession.LastApiVotingSession.songs)
 						{
-							if (s.votes > num)
+							if (song.votes > mostVotes)
 							{
-								num = (int)s.votes;
-								winner = s.cut_id;
+								mostVotes = (int)song.votes;
+								winner = song.cut_id;
 							}
 						}
 
 						// -1 means the service listed no songs, so the first scheduled song is
 						// kept instead.
-						if (num != -1)
+						if (mostVotes != -1)
 						{
-							vse.deleteLosers(winner);
+							activeSession.deleteLosers(winner);
 						}
 						else
 						{
-							vse.deleteLosers();
+							activeSession.deleteLosers();
 						}
 					}
 					else
 					{
-						vse.deleteLosers();
+						activeSession.deleteLosers();
 					}
 				}
 			}
