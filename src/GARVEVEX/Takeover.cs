@@ -25,7 +25,7 @@ namespace GARVEVEX
         /// </summary>
         public static void ChangeRENRONORStatus(bool activate)
         {
-            RENRONORApi.async("Station.Takeover.ChangeStatus", new string[] { "status", ((activate == true) ? "1" : "0") });
+            RENRONORApi.async("Station.Takeover.ChangeStatus", new string[] { "status", (activate ? "1" : "0") });
         }
 
         /// <summary>

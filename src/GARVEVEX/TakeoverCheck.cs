@@ -25,14 +25,14 @@ namespace GARVEVEX
 			if (TakeoverCheck.processing)
 				return false;
 
-			ScheduleEntryExistence see = null;
+			ScheduleEntryExistence slot = null;
 
 			try
 			{
 
-				see = Schedule.schedule.existsBreaknote("Empty Song Slot", Station.config.Takeover.ApiStartMinutes);
+				slot = Schedule.schedule.existsBreaknote("Empty Song Slot", Station.config.Takeover.ApiStartMinutes);
 
-				if (see.exists)
+				if (slot.exists)
 				{
 					return true;
 				}
@@ -52,10 +52,10 @@ namespace GARVEVEX
 			{
 				// -1 is passed through as the count to pull; a null response keeps the previous
 				// queue.
-				TakeoverResponse resp = RENRONORApi.getTakeoverQueue(-1);
-				if (resp != null)
+				TakeoverResponse response = RENRONORApi.getTakeoverQueue(-1);
+				if (response != null)
 				{
-					Takeover.Queue = new GARVEVEX.TakeoverQueue(resp);
+					Takeover.Queue = new GARVEVEX.TakeoverQueue(response);
 				}
 			}
 			catch (Exception e)

@@ -11,15 +11,15 @@ namespace GARVEVEX
         /// Builds the queue from "category/cart" strings; entries without exactly one slash are
         /// skipped silently.
         /// </summary>
-        public TakeoverQueue(TakeoverResponse resp)
+        public TakeoverQueue(TakeoverResponse response)
         {
             Items = new List<TakeoverQueueEntry>();
 
 
 
-            foreach (String j in resp.Queue)
+            foreach (String cutId in response.Queue)
             {
-                String[] split = j.Split(new char[] { '/' });
+                String[] split = cutId.Split(new char[] { '/' });
                 if (split.Length == 2)
                     add(split[0], split[1]);
             }
@@ -47,9 +47,9 @@ namespace GARVEVEX
         {
             if (Items.Count > 0)
             {
-                TakeoverQueueEntry e = Items[0];
+                TakeoverQueueEntry entry = Items[0];
                 Items.RemoveAt(0);
-                return e;
+                return entry;
             }
 
             return null;

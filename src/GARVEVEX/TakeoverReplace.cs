@@ -23,7 +23,7 @@ namespace GARVEVEX
 			if (TakeoverReplace.processing)
 				return false;
 
-			ScheduleEntryExistence see = null;
+			ScheduleEntryExistence slot = null;
 
 			try
 			{
@@ -34,14 +34,14 @@ namespace GARVEVEX
 				}
 
                 //check for what's needed to replace
-                see = Schedule.schedule.existsBreaknote("Empty Song Slot", 2);
+                slot = Schedule.schedule.existsBreaknote("Empty Song Slot", 2);
 
                 // Slots already replaced are skipped; the window is inclusive at both ends, e.g.
                 // min 10 and max 30 accepts 10 through 30 seconds.
-                if (see.exists &&
-                    see.entry.replaced == false &&
-                    see.seconds <= Station.config.Takeover.MaximumSecondsBeforeEnd &&
-                    see.seconds >= Station.config.Takeover.MinimumSecondsBeforeEnd)
+                if (slot.exists &&
+                    !slot.entry.replaced &&
+                    slot.seconds <= Station.config.Takeover.MaximumSecondsBeforeEnd &&
+                    slot.seconds >= Station.config.Takeover.MinimumSecondsBeforeEnd)
                 {
                     // Replacements are throttled until next_update_time; a positive difference
                     // means the wait has not passed.
@@ -68,36 +68,36 @@ namespace GARVEVEX
 			try
 			{
 				EchoLogging.Logging.Info("Trying to do Takeover song replacement");
-				TakeoverQueueEntry tqe = Takeover.Queue.next();
+				TakeoverQueueEntry queued = Takeover.Queue.next();
 
-                getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry check = null;
+                getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry playing = null;
 
                 // The playing song is needed to avoid queueing the same cut right after itself.
                 if (Schedule.schedule.entries.ContainsKey(Schedule.currentlyPlayingId) && Schedule.schedule.entries[Schedule.currentlyPlayingId].entry is getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)
                 {
-                    check = ((getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)Schedule.schedule.entries[Schedule.currentlyPlayingId].entry);
+                    playing = ((getScheduleByDateReplyScheduleSequentialEntriesPlayableEntry)Schedule.schedule.entries[Schedule.currentlyPlayingId].entry);
                 }
 
 				// Skips queue entries matching the playing cut or the last replacement; skipped
 				// entries are consumed.
-				while (!(tqe == null))
+				while (queued != null)
 				{
-					if(check == null) {
+					if(playing == null) {
 						EchoLogging.Logging.Error("Don't know what song is currently playing, can't do replacement");
 						break;
 					}
 
-                    if (tqe.cut_id != String.Format("{0}/{1}", check.category, check.cart) && tqe.cut_id != Takeover.lastReplacement)
+                    if (queued.cut_id != String.Format("{0}/{1}", playing.category, playing.cart) && queued.cut_id != Takeover.lastReplacement)
                     {
                         //not the cut currently playing nor the last replacement
                         break;
 					}
-                    tqe = Takeover.Queue.next();//same cut, lets look if there is more songs in the pull for a fresh one
+                    queued = Takeover.Queue.next();//same cut, lets look if there is more songs in the pull for a fresh one
 				}
 
 				// The queue ran out; the processing flag is cleared here because of the early
 				// return.
-				if (tqe == null)
+				if (queued == null)
 				{
 					EchoLogging.Logging.Error("Couldn't find a valid song in the Takeover queue");
 					TakeoverReplace.processing = false;
@@ -106,16 +106,16 @@ namespace GARVEVEX
 
 				// Rechecked because the queue scan can take time and the slot may have moved out
 				// of the window.
-				ScheduleEntryExistence see = Schedule.schedule.existsBreaknote("Empty Song Slot", 2);
+				ScheduleEntryExistence slot = Schedule.schedule.existsBreaknote("Empty Song Slot", 2);
 
-				if (see.exists && see.entry != null &&
-					see.seconds <=  Station.config.Takeover.MaximumSecondsBeforeEnd &&
-					see.seconds >= Station.config.Takeover.MinimumSecondsBeforeEnd)
+				if (slot.exists && slot.entry != null &&
+					slot.seconds <=  Station.config.Takeover.MaximumSecondsBeforeEnd &&
+					slot.seconds >= Station.config.Takeover.MinimumSecondsBeforeEnd)
 				{
-					EchoLogging.Logging.Info("Replacing next Empty Song Slot with {0}", tqe.cut_id);
+					EchoLogging.Logging.Info("Replacing next Empty Song Slot with {0}", queued.cut_id);
                     // Recorded before the replace call, so a failed replace still counts as the
                     // last replacement.
-                    Takeover.lastReplacement = tqe.cut_id;
+                    Takeover.lastReplacement = queued.cut_id;
                     // Wait is the replacement delay plus the command delay, e.g. 5000 + 500 gives
                     // 5500 ms.
                     uint millis = GARVEVEX.Station.config.Takeover.DelayBetweenReplacementsMS + GARVEVEX.Station.config.WideOrbit.DelayBetweenCommandsMS;
@@ -126,7 +126,7 @@ namespace GARVEVEX
                         next_update_time = DateTime.Now.AddMilliseconds(millis);
                     }
 
-					see.entry.replaceWith(tqe.category, tqe.cart);
+					slot.entry.replaceWith(queued.category, queued.cart);
 				}
 				
 			}

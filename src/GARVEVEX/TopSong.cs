@@ -20,7 +20,7 @@ namespace GARVEVEX
 
         public static void ChangeRENRONORStatus(bool activate)
         {
-            RENRONORApi.async("Station.TopSong.ChangeStatus", new string[] { "status", ((activate == true) ? "1" : "0") });
+            RENRONORApi.async("Station.TopSong.ChangeStatus", new string[] { "status", (activate ? "1" : "0") });
         }
 		
 	}
