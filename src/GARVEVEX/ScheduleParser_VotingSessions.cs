@@ -28,7 +28,7 @@ namespace GARVEVEX
                 VotingSession candidate = null;
                 // Lets an options start with no uPick reuse the previous session's options start
                 // as its uPick key.
-                VotingSession lastSession = null; //for continous voting sessions (where one plays immediately after another)
+                VotingSession lastSession = null; //for continuous voting sessions (where one plays immediately after another)
                 int songCount = 0;
 
                 foreach (ScheduleEntry entry in schedule.entries.Values)

@@ -17,7 +17,7 @@ namespace GARVEVEX
         /// True when another session is keyed by this session's options start, meaning the next
         /// session starts where this one ends.
         /// </summary>
-        public Boolean continous
+        public Boolean continuous
         {
             get
             {
@@ -72,19 +72,19 @@ namespace GARVEVEX
 
         public static void deleteLosers(String winner_cut_id)
         {
-            VotingSessionListEntry e = VotingSession.getActive();
-            if (e != null)
+            VotingSessionListEntry activeSession = VotingSession.getActive();
+            if (activeSession != null)
             {
-                e.deleteLosers(winner_cut_id);
+                activeSession.deleteLosers(winner_cut_id);
             }
         }
 
         public static void deactivate()
         {
-            VotingSessionListEntry e = VotingSession.getActive();
-            if (e != null)
+            VotingSessionListEntry activeSession = VotingSession.getActive();
+            if (activeSession != null)
             {
-                e.deactivate();
+                activeSession.deactivate();
             }
         }
         public static ApiVotingSession LastApiVotingSession = null;
@@ -149,7 +149,7 @@ namespace GARVEVEX
             {
                 // 0 means nothing to delete; removal waits until after the loop so the dictionary
                 // is not changed while it is being enumerated.
-                uint delete = 0;
+                uint movedUPickId = 0;
                 foreach (KeyValuePair<uint, VotingSessionListEntry> kv in Items)
                 {
                     //if we find a vote list which shares the same options start 
@@ -160,7 +160,7 @@ namespace GARVEVEX
                         {
                             //then it is an old uPick that has been moved to a new slot
                             //remove it
-                            delete = kv.Value.session.uPickStart.id;
+                            movedUPickId = kv.Value.session.uPickStart.id;
                             if (kv.Value.active)
                             {
                                  kv.Value.active = false;
@@ -174,9 +174,9 @@ namespace GARVEVEX
                 }
 
                 //ok if something needs deletion then do it.
-                if (delete != 0)
+                if (movedUPickId != 0)
                 {
-                    Items.Remove(delete);
+                    Items.Remove(movedUPickId);
                 }
 
                 //now check to see if the key already exists..
@@ -208,17 +208,17 @@ namespace GARVEVEX
 
         public VotingSessionListEntry getActive()
         {
-            VotingSessionListEntry vse = null;
+            VotingSessionListEntry activeEntry = null;
             try
             {
                 foreach (KeyValuePair<uint, VotingSessionListEntry> kv in Items)
                 {
                     if (kv.Value.active)
                     {
-                        vse = kv.Value;
+                        activeEntry = kv.Value;
                     }
                 }
-                return vse;
+                return activeEntry;
 
             }
             catch (Exception e)
@@ -267,14 +267,14 @@ namespace GARVEVEX
 
                 EchoLogging.Logging.Info("Trying to activate voting session..");
 
-                StringBuilder bl = new StringBuilder("Activated new voting session:\n");
+                StringBuilder message = new StringBuilder("Activated new voting session:\n");
 
-                foreach (VotingSessionSong vss in session.songs)
+                foreach (VotingSessionSong song in session.songs)
                 {
-                    bl.AppendFormat("{0} - {1} ({2})\n", vss.artist, vss.title, vss.cut_id);
+                    message.AppendFormat("{0} - {1} ({2})\n", song.artist, song.title, song.cut_id);
                 }
 
-                EchoLogging.Logging.Info(bl.ToString());
+                EchoLogging.Logging.Info(message.ToString());
                 active = true;
                 completed = false;
 
@@ -327,13 +327,13 @@ namespace GARVEVEX
 
                 // Back-to-back sessions are keyed by this session's options start, so the
                 // follow-on session is activated right away.
-                if (session.continous)
+                if (session.continuous)
                 {
                     EchoLogging.Logging.Info("This voting session was continuous/back-to-back. Automatically starting next voting session.");
                     if (VotingSession.list.Items.ContainsKey(session.optionsStart.id))
                     {
-                        VotingSessionListEntry vse = VotingSession.list.Items[session.optionsStart.id];
-                        vse.activate();
+                        VotingSessionListEntry nextSession = VotingSession.list.Items[session.optionsStart.id];
+                        nextSession.activate();
                     }
                 }
             }

@@ -285,7 +285,7 @@ namespace Echo.Tests
                 Assert.Equal(new uint[] { 2, 4 }, VotingSession.list.Items.Keys.OrderBy(k => k).ToArray());
                 Assert.Equal(new[] { "MUS/2001", "MUS/2002" }, VotingSession.list.Items[2].session.songs.Select(x => x.cut_id));
                 Assert.Equal(new[] { "MUS/3001", "MUS/3002" }, VotingSession.list.Items[4].session.songs.Select(x => x.cut_id));
-                Assert.True(VotingSession.list.Items[2].session.continous);
+                Assert.True(VotingSession.list.Items[2].session.continuous);
 
                 Assert.Equal(-1, s.timeUntilBreaknote("Empty Song Slot", 5, out ScheduleEntry none));
                 Schedule.currentlyPlayingId = 2;
