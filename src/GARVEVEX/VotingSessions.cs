@@ -120,11 +120,11 @@ namespace GARVEVEX
             //delete things before
             if (session.optionsStart.id != this.entry.prevId)
             {
-                GARVEVEX.WideOrbit.WO.remoteEntries(session.optionsStart.next, entry.prev);
+                GARVEVEX.WideOrbit.WO.removeEntryRange(session.optionsStart.next, entry.prev);
             }
             if (entry.nextId != session.optionsEnd.id)
             {
-                GARVEVEX.WideOrbit.WO.remoteEntries(entry.next, session.optionsEnd.prev);
+                GARVEVEX.WideOrbit.WO.removeEntryRange(entry.next, session.optionsEnd.prev);
             }
         }
     }

@@ -40,12 +40,12 @@ namespace GARVEVEX.WideOrbit {
 
                     Logging.Debug(data);
                     //write any post data to a stream for the http request to send
-                    byte[] postdataStream = System.Text.Encoding.UTF8.GetBytes(data);
+                    byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(data);
                     // ContentLength must be the UTF-8 byte count, not the character count. For
                     // example "é" is 1 character but 2 bytes.
-                    request.ContentLength = postdataStream.Length;
+                    request.ContentLength = postBytes.Length;
                     using (Stream stream = request.GetRequestStream()) {
-                        stream.Write(postdataStream, 0, postdataStream.Length);
+                        stream.Write(postBytes, 0, postBytes.Length);
                     }
 
                     //read the response stream
@@ -153,13 +153,13 @@ namespace GARVEVEX.WideOrbit {
         /// Walks the linked entries from start until it reaches the one whose id matches end. The
         /// ids are collected in order, both ends included.
         /// </summary>
-        public static void remoteEntries(ScheduleEntry start, ScheduleEntry end) {
+        public static void removeEntryRange(ScheduleEntry start, ScheduleEntry end) {
             try {
-                List<UInt32> remove = new List<UInt32>();
+                List<UInt32> ids = new List<UInt32>();
                 ScheduleEntry at = start;
 
                 while (at != null) {
-                    remove.Add(at.id);
+                    ids.Add(at.id);
                     if (at.id == end.id) break;
                     at = at.next;
                 }
@@ -167,11 +167,11 @@ namespace GARVEVEX.WideOrbit {
                 // If end was never reached, nothing is sent, which avoids deleting everything
                 // after start.
                 if (at == null) return;
-                if (remove.Count == 0) return;
+                if (ids.Count == 0) return;
 
                 // The entries just outside the range anchor the sequential delete: start.prevId
                 // comes before it and end.nextId follows it.
-                removeEntries(start.entry.playlistId, remove.ToArray(), start.prevId, end.nextId);
+                removeEntries(start.entry.playlistId, ids.ToArray(), start.prevId, end.nextId);
 
             } catch (System.Exception e) {
                 Logging.Error("Error removing playlist entries: {0}", e.ToString());
@@ -215,7 +215,6 @@ namespace GARVEVEX.WideOrbit {
         public static string requestXml(string category, string request, string xml) {
 
             string resp = null;
-            string response = request + "Reply";
             request += "Request";
 
 
@@ -267,7 +266,6 @@ namespace GARVEVEX.WideOrbit {
 
                 //try to deserialize the resulting xml
                 string response = request + "Reply";
-                request += "Request";
 
                 XmlSerializer deserializer = new XmlSerializer(Type.GetType(response));
 
