@@ -23,9 +23,9 @@ namespace GARVEVEX {
             timer = new Timer(Tick, null, 1000,1000 );
             clock = this;
         }
-        public Clock(DateTime dt) {
+        public Clock(DateTime startTime) {
             clock = this;
-            time = dt;
+            time = startTime;
             timer = new Timer(Tick, null, 1000,1000 );
         }
 
@@ -34,7 +34,7 @@ namespace GARVEVEX {
         /// Runs on a thread-pool thread; time and ticksSinceNewSong are written under sync, as in
         /// the updates below, so a new time or tick count is not overwritten by an older one.
         /// </summary>
-        public static void Tick(object ob) {
+        public static void Tick(object state) {
             lock (sync) {
                 time = time.AddSeconds(1);
                 ticksSinceNewSong++;
@@ -64,10 +64,10 @@ namespace GARVEVEX {
         /// <summary>
         /// Unparseable strings are ignored and the clock keeps its current time.
         /// </summary>
-        public static void UpdateTime (string s) {
-            DateTime dt;
-            if (DateTime.TryParse(s, out dt)) {
-                UpdateTime(dt);
+        public static void UpdateTime (string text) {
+            DateTime parsed;
+            if (DateTime.TryParse(text, out parsed)) {
+                UpdateTime(parsed);
             }
         }
         /// <summary>

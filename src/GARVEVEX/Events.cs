@@ -20,12 +20,12 @@ namespace GARVEVEX {
                 callbacks.Add(key, new List<EventCallback>());
             }
 
-            List<EventCallback> cblist;
-            callbacks.TryGetValue(key, out cblist);
-            int pos = cblist.Count;
-            cblist.Add(callback);
+            List<EventCallback> callbackList;
+            callbacks.TryGetValue(key, out callbackList);
+            int index = callbackList.Count;
+            callbackList.Add(callback);
 
-            return pos;
+            return index;
         }
 
         /// <summary>
@@ -33,12 +33,12 @@ namespace GARVEVEX {
         /// and an exception from one callback stops the ones after it.
         /// </summary>
         public static void fire(string key, object data) {
-            List<EventCallback> cblist;
-            callbacks.TryGetValue(key, out cblist);
+            List<EventCallback> callbackList;
+            callbacks.TryGetValue(key, out callbackList);
 
-            if (cblist != null && cblist.Count > 0) {
-                foreach (var cb in cblist) {
-                    cb(data);
+            if (callbackList != null && callbackList.Count > 0) {
+                foreach (var callback in callbackList) {
+                    callback(data);
                 }
             }
         }
