@@ -30,14 +30,14 @@ namespace GARVEVEX {
                     throw new Exception("Odd number of params sent to API.async()");
                 }
 
-                NameValueCollection kvp = new NameValueCollection();
+                NameValueCollection values = new NameValueCollection();
 
                 //Split our data array into key value pairs
                 for (int i = 0; i < data.Length; i+=2) {
-                    kvp.Add(data[i], data[i + 1]);
+                    values.Add(data[i], data[i + 1]);
                 }
 
-                async(method, kvp);
+                async(method, values);
             } catch (Exception e) {
                 Logging.Error("Error creating async request: {0}", e.ToString());
             }
@@ -82,8 +82,8 @@ namespace GARVEVEX {
         /// Adds client=WideOrbit to the caller's collection, so a reused collection gains a second
         /// client value.
         /// </summary>
-        public static void async (string method, NameValueCollection kvp) {
-            kvp.Add("client", "WideOrbit");
+        public static void async (string method, NameValueCollection values) {
+            values.Add("client", "WideOrbit");
 
             WebClient wc = new WebClient();
 
@@ -94,7 +94,7 @@ namespace GARVEVEX {
 
             wc.UploadValuesCompleted += async_finished;
 
-            wc.UploadValuesAsync(RENRONORApi.getMethodUri(method), kvp);
+            wc.UploadValuesAsync(RENRONORApi.getMethodUri(method), values);
         }
 
         /// <summary>
@@ -136,16 +136,16 @@ namespace GARVEVEX {
             TakeoverResponse response = null;
             try {
                 using (WebClient wc = new WebClient()) {
-                    NameValueCollection post_data = new NameValueCollection();
-                    post_data.Add("m", "1");
+                    NameValueCollection postData = new NameValueCollection();
+                    postData.Add("m", "1");
 
                     if (count == -1) {
                         count = (int)Station.config.Takeover.QueueSongsToPull;
                     }
 
-                    post_data.Add("count", count.ToString());
+                    postData.Add("count", count.ToString());
                     string data = System.Text.Encoding.UTF8.GetString(
-                        wc.UploadValues(RENRONORApi.getMethodUrl("Station.Takeover.QueueAutomation"), post_data)
+                        wc.UploadValues(RENRONORApi.getMethodUrl("Station.Takeover.QueueAutomation"), postData)
                     );
 
 
