@@ -76,14 +76,14 @@ namespace GARVEVEX
             if(reply == null) return;
 
             _categories = new Dictionary<string, StationCategory>();
-            foreach (getAllRadioStationsReplyRadioStationsRadioStation sd in reply.radioStations) {
+            foreach (getAllRadioStationsReplyRadioStationsRadioStation station in reply.radioStations) {
                 // Only the categories of the configured station are kept, keyed by trimmed name
                 // as they are looked up.
-                if(sd.stationName == Station.config.WideOrbit.StationId) {
-                    foreach(getAllRadioStationsReplyRadioStationsRadioStationCategoriesCategory c 
-                        in sd.categories) {
-                            StationCategory sc = new StationCategory(c.name, isCategoryPlayable(c), c);
-                        _categories[sc.name] = sc;
+                if(station.stationName == Station.config.WideOrbit.StationId) {
+                    foreach(getAllRadioStationsReplyRadioStationsRadioStationCategoriesCategory category 
+                        in station.categories) {
+                        StationCategory stationCategory = new StationCategory(category.name, isCategoryPlayable(category), category);
+                        _categories[stationCategory.name] = stationCategory;
                     }
                 }
             }
@@ -102,15 +102,15 @@ namespace GARVEVEX
         public static bool isCategoryPlayable(string category)
         {
             if (category == null) return false;
-            StationCategory sc;
-            return (categories.TryGetValue(category.Trim(), out sc) && sc.playable);
+            StationCategory stationCategory;
+            return (categories.TryGetValue(category.Trim(), out stationCategory) && stationCategory.playable);
         }
 
         public static bool isCategorySpot(string category)
         {
             if (category == null) return false;
-            StationCategory sc;
-            return (categories.TryGetValue(category.Trim(), out sc) && sc.isSpot());
+            StationCategory stationCategory;
+            return (categories.TryGetValue(category.Trim(), out stationCategory) && stationCategory.isSpot());
         }
     }
 
